@@ -1,0 +1,13 @@
+namespace ValviFen.Shared
+{
+    /// <summary>
+    /// App lifetime manager interface
+    /// </summary>
+    public interface IAppLifetimeManager
+    {
+        /// <summary>
+        /// Exit app
+        /// </summary>
+        public void ExitApp();
+    }
+}

@@ -1,0 +1,16 @@
+namespace LensControlService.Interfaces.ClientContext;
+
+/// <summary>
+/// Unknown comes first, so it is the default value of an uninitialised Context.
+/// </summary>
+public enum Context
+{
+    Unknown,
+    Vanilla,
+    Mtr,
+    Zoom,
+    PcRoom,
+    LensDesktopWindows,
+    LensDesktopMac,
+    StandaloneDfu
+}
