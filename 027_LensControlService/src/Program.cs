@@ -6,12 +6,16 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using LensControlService.Events;
+using LensControlService.Events.Implementation;
 using LensControlService.Interfaces;
+using LensControlService.Interfaces.ClientContext;
 using LensControlService.Interfaces.Configuration;
 using LensControlService.Interfaces.Database;
 using LensControlService.Interfaces.Proxy;
 using LensControlService.Interfaces.Version;
 using LensControlService.Utilities;
+using LensControlService.Utilities.ClientContext;
 using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.Logging;
 using Microsoft.Extensions.Configuration;
@@ -97,8 +101,35 @@ namespace LensControlService {
                     logging.ClearProviders();
                     logging.AddSerilog(dispose: true);
                 })
-                .ConfigureServices((_, services) =>
+                .ConfigureServices((context, services) =>
                 {
+                    // The Windows classes on Windows; everywhere else the Mac-style classes, which
+                    // need no registry, WMI or Win32 system events.
+                    services.UseConstantsOptions(context.Configuration)
+                        .Configure<ServiceOptions>(context.Configuration.GetSection(ServiceOptions.Service))
+                        .Configure<LensOptions>(context.Configuration.GetSection("Lens"))
+                        .AddSingleton<IBus, Bus>()
+                        .AddSingleton<Interfaces.IFileSystem, Utilities.Wrappers.FileSystem>()
+                        .AddSingleton<Interfaces.IHttpClient, Utilities.Wrappers.HttpClientWrapper>()
+                        .AddSingleton<ILensControlServiceVersion, LensControlServiceVersion>()
+                        .AddSingleton<Interfaces.IEnvironmentProvider, EnvironmentProvider>()
+                        .UseProgramDataDatabase()
+                        .UseObjectDatabase()
+                        .UseProtectedStorage();
+                    if (isWindows)
+                    {
+                        services.UseWindowsRegistrySystemDatabase()
+                            .UseWindowsSystemEvents()
+                            .AddSingleton<IClientContextProvider, WindowsClientContextProvider>();
+                    }
+                    else
+                    {
+                        services.UseMacSystemDatabase()
+                            .UseMacSystemEvents()
+                            .AddSingleton<IClientContextProvider, MacClientContextProvider>();
+                    }
+                    services.UseSystemEvents()
+                        .UseCloudNetworkAvailability(context.Configuration);
                 })
                 .UseSerilog((context, services, configuration) =>
                 {

@@ -7,10 +7,10 @@ public enum Context
 {
     Unknown,
     Vanilla,
-    Mtr,
-    Zoom,
-    PcRoom,
-    LensDesktopWindows,
-    LensDesktopMac,
-    StandaloneDfu
+    MtrApp,
+    ZoomApp,
+    PCRoom,
+    LensDesktop,
+    Mac,
+    StandaloneDFU
 }

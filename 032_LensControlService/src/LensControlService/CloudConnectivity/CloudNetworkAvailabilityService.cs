@@ -4,7 +4,7 @@ using LensControlService.Events;
 using LensControlService.Interfaces;
 using LensControlService.Utilities.ConfigurationOptions;
 using Microsoft.Extensions.Options;
-using SystemEventMonitor;
+using global::SystemEventMonitor;
 
 /// <summary>
 /// Service that monitors cloud connectivity availability.

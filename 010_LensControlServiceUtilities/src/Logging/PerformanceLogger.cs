@@ -1,0 +1,33 @@
+using System.Diagnostics;
+
+namespace LensControlService.Utilities.Logging;
+
+/// <summary>
+/// Measures the time from its creation to its disposal and logs it with the given message
+/// template and arguments.
+/// </summary>
+public sealed class PerformanceLogger : IDisposable
+{
+    private readonly ILogger logger;
+    private readonly string template;
+    private readonly LogLevel logLevel;
+    private readonly object[] args;
+    private readonly Stopwatch stopwatch = Stopwatch.StartNew();
+
+    public PerformanceLogger(ILogger logger, string template, LogLevel logLevel = LogLevel.Debug, params object[] args)
+    {
+        this.logger = logger;
+        this.template = template;
+        this.logLevel = logLevel;
+        this.args = args;
+    }
+
+    public void Dispose()
+    {
+        stopwatch.Stop();
+        if (logger.IsEnabled(logLevel))
+        {
+            logger.Log(logLevel, template + " took {ElapsedMilliseconds} ms", [.. args, stopwatch.ElapsedMilliseconds]);
+        }
+    }
+}

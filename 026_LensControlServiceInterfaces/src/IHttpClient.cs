@@ -1,0 +1,13 @@
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace LensControlService.Interfaces;
+
+/// <summary>
+/// HTTP access wrapped so responses can be faked in tests.
+/// </summary>
+public interface IHttpClient
+{
+    Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation);
+}
