@@ -12,12 +12,11 @@ public class CameraFeatureValuesDefines
 {
     public static FOVType GetFOVType(CameraFeatureName feature, string value)
     {
-        // Wide is returned for other features and for unknown text, since a failed lookup leaves
-        // the default.
+        // Wide is returned for other features and for unknown or null text.
         FOVType type = FOVType.Wide;
-        if (feature == CameraFeatureName.CameraFOV)
+        if (feature == CameraFeatureName.CameraFOV && value != null && FOVTypeValues.StringToFOVType.TryGetValue(value, out FOVType found))
         {
-            FOVTypeValues.StringToFOVType.TryGetValue(value, out type);
+            type = found;
         }
         return type;
     }

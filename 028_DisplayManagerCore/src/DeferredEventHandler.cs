@@ -13,8 +13,8 @@ namespace DisplayManagerCore
     public class DeferredEventHandler<T> : IDisposable
     {
         /// <summary>
-        /// Upper bound on each wait while the queue is empty, so cancellation is noticed within one
-        /// cycle.
+        /// Upper bound on each wait while the queue is empty or holds no ready event, so cancellation
+        /// is noticed within one cycle.
         /// </summary>
         private readonly int _cycleTimeMs;
         private readonly Action<T> _processEvent;
@@ -84,12 +84,12 @@ namespace DisplayManagerCore
                     }
 
                     // Process the events outside the lock
+                    bool anyProcessed = false;
                     foreach (var eventData in _eventsSnapshot)
                     {
                         T eventObj = eventData.Key;
                         DateTime eventTime = eventData.Value;
-                        // Events not yet ready stay queued and are checked again on the next pass;
-                        // with none ready and the queue non-empty, the loop spins without waiting.
+                        // Events not yet ready stay queued and are checked again on the next pass.
                         if (_isReadyToProcess(eventObj, eventTime))
                         {
                             // Remove the event from the dictionary before processing it
@@ -101,6 +101,20 @@ namespace DisplayManagerCore
                             }
 
                             _processEvent(eventObj);
+                            anyProcessed = true;
+                        }
+                    }
+
+                    // With none ready, the next pass waits one cycle (or until an event is added or
+                    // removed) instead of spinning.
+                    if (!anyProcessed)
+                    {
+                        lock (_events)
+                        {
+                            if (_events.Count > 0 && !_cancellationToken.IsCancellationRequested)
+                            {
+                                Monitor.Wait(_events, _cycleTimeMs);
+                            }
                         }
                     }
                 }

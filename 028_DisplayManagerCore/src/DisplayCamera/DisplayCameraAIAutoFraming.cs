@@ -14,7 +14,7 @@ namespace DisplayManagerCore.DisplayCamera
 
         public DisplayCameraAIAutoFraming(IFeatureDevice device) : base(CameraFeatureName.CameraAIAutoFraming, CameraFeatureNameDefines.GetCameraFeatureLabel(CameraFeatureName.CameraAIAutoFraming))
         {
-            _device = device ?? throw new ArgumentNullException("Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), "Feature Device cannot be null");
             Initialize();
 
             IsSupported = CameraFeatureNameDefines.AICameraVidPids.Any(vid_pid => _device.GetDeviceId().Contains(vid_pid));

@@ -18,7 +18,7 @@ namespace DisplayManagerCore.DisplayCamera
         {
             // The device is needed by every later call, so a null device fails here before
             // Initialize runs.
-            _device = device ?? throw new ArgumentNullException("Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), "Feature Device cannot be null");
 
             Initialize();
 

@@ -13,7 +13,7 @@ namespace DisplayManagerCore.DisplayCamera
 
         public DisplayCameraAIHDR(IFeatureDevice device) : base(CameraFeatureName.CameraAIHDR, CameraFeatureNameDefines.GetCameraFeatureLabel(CameraFeatureName.CameraAIHDR))
         {
-            _device = device ?? throw new ArgumentNullException("Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), "Feature Device cannot be null");
             Initialize();
 
             IsSupported = CameraFeatureNameDefines.AICameraVidPids.Any(vid_pid => _device.GetDeviceId().Contains(vid_pid));

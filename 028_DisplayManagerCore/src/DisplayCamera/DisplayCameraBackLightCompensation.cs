@@ -14,7 +14,7 @@ namespace DisplayManagerCore.DisplayCamera
         public DisplayCameraBackLightCompensation(IFeatureDevice device)
             : base(CameraFeatureName.CameraBackLightCompensation, CameraFeatureNameDefines.GetCameraFeatureLabel(CameraFeatureName.CameraBackLightCompensation))
         {
-            _device = device ?? throw new ArgumentNullException("Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), "Feature Device cannot be null");
 
             Initialize();
             // Call the actual function to get the value from display

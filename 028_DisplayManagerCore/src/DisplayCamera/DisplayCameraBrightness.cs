@@ -16,7 +16,7 @@ namespace DisplayManagerCore.DisplayCamera
         public DisplayCameraBrightness(IFeatureDevice device)
             : base(CameraFeatureName.CameraBrightness, CameraFeatureNameDefines.GetCameraFeatureLabel(CameraFeatureName.CameraBrightness), 0, 100)
         {
-            _device = device ?? throw new ArgumentNullException("Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), "Feature Device cannot be null");
 
             Initialize();
             // IsInitialized is true only if Initialize read the camera successfully, so support

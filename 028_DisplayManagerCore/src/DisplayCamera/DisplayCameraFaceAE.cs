@@ -14,7 +14,7 @@ namespace DisplayManagerCore.DisplayCamera
         public DisplayCameraFaceAE(IFeatureDevice device)
             : base(CameraFeatureName.CameraFaceAE, CameraFeatureNameDefines.GetCameraFeatureLabel(CameraFeatureName.CameraFaceAE))
         {
-            _device = device ?? throw new ArgumentNullException("Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), "Feature Device cannot be null");
 
             Initialize();
             // Support is queried before any value is read, so an unsupported camera is never asked

@@ -22,7 +22,7 @@ namespace DisplayManagerCore.Features
         public AINoiseCancellation(IFeatureDevice device) : base(FeatureName.AINoiseCancellation, FeatureNameDefines.GetFeatureLabel(FeatureName.AINoiseCancellation))
         {
             // Need a valid device to handle get AI noise cancellation into a monitor and to communicate with the monitor
-            _device = device ?? throw new ArgumentNullException(@"Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), @"Feature Device cannot be null");
 
             // Initialize Possible values
             Initialize();

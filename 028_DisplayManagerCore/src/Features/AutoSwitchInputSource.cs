@@ -27,7 +27,7 @@ namespace DisplayManagerCore.Features
         public AutoSwitchInputSource(IFeatureDevice device) : base(FeatureName.AutoSwitchInputSource, FeatureNameDefines.GetFeatureLabel(FeatureName.AutoSwitchInputSource))
         {
             // Need a valid device to handle get auto switch input source into a monitor and to communicate with the monitor
-            _device = device ?? throw new ArgumentNullException(@"Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), @"Feature Device cannot be null");
 
             // Initialize runs before the first read so base setup is done before IsSupported is
             // decided.

@@ -23,7 +23,7 @@ namespace DisplayManagerCore.Features
         public CustomGreen(IFeatureDevice device) : base(FeatureName.CustomGreen, FeatureNameDefines.GetFeatureLabel(FeatureName.CustomGreen), 0, 255)
         {
             // Need a valid device to handle color controls and to communicate with the monitor
-            _device = device ?? throw new ArgumentNullException(@"Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), @"Feature Device cannot be null");
 
             // Initialize Possible values
             Initialize();

@@ -16,7 +16,7 @@ namespace DisplayManagerCore.Features
         /// </summary>
         public DisplayBrightness(IFeatureDevice device) : base(FeatureName.Brightness, FeatureNameDefines.GetFeatureLabel(FeatureName.Brightness), 0, 100)
         {
-            _device = device ?? throw new ArgumentNullException("Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), "Feature Device cannot be null");
             Initialize();
             IsSupported = IsInitialized;
             if (IsSupported)

@@ -22,9 +22,8 @@ namespace DisplayManagerCore.Features
             OnNewRefreshRateList += refreshRateUpdate;
 
             _possibleRefreshRatesAndResolutions = possibleRefreshRatesAndResolutions;
-            // The display reports resolutions as "WxH", but this class stores them as "W X H" (for
-            // example "1920 X 1200"). Its values therefore match only map keys written in that
-            // same form.
+            // Resolutions stay in the display's own "WxH" form (for example "1920x1200"), the form of
+            // the map keys, so the current resolution matches its key.
             IsSupported = GetFeatureValueFromDisplay(out object currentResolution);
 
             if (IsSupported)
@@ -54,8 +53,7 @@ namespace DisplayManagerCore.Features
                 value = null;
                 return false;
             }
-            // For example "1920x1200" becomes "1920 X 1200".
-            value = resolution.Replace("x", " X ");
+            value = resolution;
 
             return true;
         }

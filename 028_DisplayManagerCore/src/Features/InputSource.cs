@@ -30,7 +30,7 @@ namespace DisplayManagerCore.Features
         public InputSource(IFeatureDevice device) : base(FeatureName.InputSource, FeatureNameDefines.GetFeatureLabel(FeatureName.InputSource))
         {
             // Need a valid device to handle get input source into a monitor and to communicate with the monitor
-            _device = device ?? throw new ArgumentNullException(@"Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), @"Feature Device cannot be null");
 
             // Created before Initialize because Initialize fills it and reads depend on it.
             _inputSourceMappings = new Dictionary<string, VCPSubFunction>();

@@ -24,7 +24,7 @@ namespace DisplayManagerCore.Features
         public MacAddress(IFeatureDevice device) : base(FeatureName.MacAddress, FeatureNameDefines.GetFeatureLabel(FeatureName.MacAddress))
         {
             // Need a valid device to handle get the MAC address from a monitor and to communicate with the monitor
-            _device = device ?? throw new ArgumentNullException(@"Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), @"Feature Device cannot be null");
 
             // Bail if we fail to get mac address info from monitor. This feature is unsupported
             if (!_device.GetDisplayControls().GetMACAddress(_device.GetDeviceId(), out var address))

@@ -12,7 +12,7 @@ namespace DisplayManagerCore.Features
 
         public PowerConsumption(IFeatureDevice device) : base(FeatureName.PowerConsumption, FeatureNameDefines.GetFeatureLabel(FeatureName.PowerConsumption))
         {
-            _device = device ?? throw new ArgumentNullException("Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), "Feature Device cannot be null");
             Initialize();
 
             IsSupported = GetFeatureValueFromDisplay(out object value);

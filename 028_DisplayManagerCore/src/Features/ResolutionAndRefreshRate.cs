@@ -19,7 +19,7 @@ namespace DisplayManagerCore.Features
 
         public ResolutionAndRefreshRate(IFeatureDevice device) : base(FeatureName.ResolutionAndRefreshRate, FeatureNameDefines.GetFeatureLabel(FeatureName.ResolutionAndRefreshRate))
         {
-            _device = device ?? throw new ArgumentNullException("Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), "Feature Device cannot be null");
 
             // The display supplies a map from refresh rate to the resolutions that support it. It
             // is inverted so each resolution lists its own rates.

@@ -33,7 +33,7 @@ namespace DisplayManagerCore.Features
         public ResponseTime(IFeatureDevice device) : base(FeatureName.ResponseTime, FeatureNameDefines.GetFeatureLabel(FeatureName.ResponseTime))
         {
             // Need a valid device to handle get response time into a monitor and to communicate with the monitor
-            _device = device ?? throw new ArgumentNullException(@"Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), @"Feature Device cannot be null");
 
             // Initialize Possible values
             Initialize();

@@ -25,7 +25,7 @@ namespace DisplayManagerCore.Features
         public SystemMute(IFeatureDevice device) : base(FeatureName.SystemMute, FeatureNameDefines.GetFeatureLabel(FeatureName.SystemMute))
         {
             // Need a valid device to handle audio controls and to communicate with the monitor
-            _device = device ?? throw new ArgumentNullException(@"Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), @"Feature Device cannot be null");
 
             // Initialize runs before the first read so base setup is done.
             Initialize();

@@ -25,7 +25,7 @@ namespace DisplayManagerCore.Features
         public SystemVolume(IFeatureDevice device) : base(FeatureName.SystemVolume, FeatureNameDefines.GetFeatureLabel(FeatureName.SystemVolume), 0, 100)
         {
             // Need a valid device to handle audio controls and to communicate with the monitor
-            _device = device ?? throw new ArgumentNullException(@"Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), @"Feature Device cannot be null");
 
             Initialize();
 

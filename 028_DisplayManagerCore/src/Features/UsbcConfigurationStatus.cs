@@ -32,7 +32,7 @@ namespace DisplayManagerCore.Features
         public UsbcConfigurationStatus(IFeatureDevice device) : base(FeatureName.UsbcConfigurationStatus, FeatureNameDefines.GetFeatureLabel(FeatureName.UsbcConfigurationStatus))
         {
             // Need a valid device to handle get USBC configuration into a monitor and to communicate with the monitor
-            _device = device ?? throw new ArgumentNullException(@"Feature Device cannot be null");
+            _device = device ?? throw new ArgumentNullException(nameof(device), @"Feature Device cannot be null");
 
             // Created before Initialize because Initialize fills it and later reads check it.
             _usbcConfigMappings = new Dictionary<string, VCPSubFunction>();
