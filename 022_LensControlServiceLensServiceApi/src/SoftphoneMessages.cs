@@ -49,3 +49,11 @@ public record SoftphoneStatus : LensClientApiMessage
   public bool Enabled { get; init; }
   public bool Connected { get; init; }
 }
+
+/// <summary>
+/// The softphones the call-control clients offer, for the other clients.
+/// </summary>
+public record SoftphonesList : LensClientApiMessage
+{
+  public List<SoftphonesRegisteredEntry> Softphones { get; init; } = [];
+}
