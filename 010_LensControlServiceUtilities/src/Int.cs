@@ -15,7 +15,7 @@ public static class Int
     /// <param name="padding">The expected length of the hexadecimal string if fewer characters are obtained the rest is padded with zeroes.</param>
     /// <param name="includePrefix">If true the resulting string is prefixed with "0x".</param>
     /// <returns>Returns the hexadecimal representation of the integer value.</returns>
-    public static string ToHexString(int value, int padding = 0, bool includePrefix = false)
+    public static string ToHexString(this int value, int padding = 0, bool includePrefix = false)
     {
         // The prefix is not counted in the padding: value 10 with padding 4 and a prefix gives
         // "0x000a".

@@ -37,7 +37,7 @@ public static class VersionsHelper
         return CompareSameLengthStringArrays(firstSegment, secondSegment);
     }
 
-    public static bool IsEmptyOrZero(string version)
+    public static bool IsEmptyOrZero(this string version)
     {
         // Blank input returns before Compare is called, which avoids the exception Compare raises
         // for blank arguments.

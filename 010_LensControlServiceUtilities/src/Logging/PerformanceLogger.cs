@@ -11,13 +11,18 @@ public sealed class PerformanceLogger : IDisposable
     private readonly ILogger logger;
     private readonly string template;
     private readonly LogLevel logLevel;
-    private readonly object[] args;
+    private readonly object?[] args;
     private readonly Stopwatch stopwatch = Stopwatch.StartNew();
 
-    public PerformanceLogger(ILogger logger, string template, LogLevel logLevel = LogLevel.Debug, params object[] args)
+    public PerformanceLogger(ILogger logger, string methodName, params object?[] args)
+        : this(logger, methodName, LogLevel.Debug, args)
+    {
+    }
+
+    public PerformanceLogger(ILogger logger, string methodName, LogLevel logLevel, params object?[] args)
     {
         this.logger = logger;
-        this.template = template;
+        this.template = methodName;
         this.logLevel = logLevel;
         this.args = args;
     }
