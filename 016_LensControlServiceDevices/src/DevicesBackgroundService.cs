@@ -25,7 +25,8 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
 {
     private readonly IDeviceLibrary deviceLibrary;
     private readonly IDevicesRepository devicesRepository;
-    private readonly FrozenSet<string> excludedDeviceSettings;
+    // No setting is excluded from single reads for now; the set was never assigned.
+    private readonly FrozenSet<string> excludedDeviceSettings = FrozenSet<string>.Empty;
 
     public DevicesBackgroundService(ILogger<DevicesBackgroundService> logger, IBus eventBus, IDeviceLibrary deviceLibrary, IDevicesRepository devicesRepository)
         : base(logger, nameof(DevicesBackgroundService), eventBus, ShutdownTimeouts.DevicesBackgroundService)
@@ -233,7 +234,7 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
             // The matching keys are copied into a list first and removed afterwards. This way the
             // cache is not changed while it is being enumerated. Every cached entry for this
             // device id is dropped on detach.
-            DependentCameraSettingConfigBase.DeviceIdSettingNamesMapsCache.Where(x => x.Key.deviceId == device.DeviceId).Select(x => x.Key).ToList().ForEach(x =>
+            DependentCameraSettingConfigBase.DeviceIdSettingNamesMapsCache.Where(x => x.Key.DeviceId == device.DeviceId).Select(x => x.Key).ToList().ForEach(x =>
             {
                 DependentCameraSettingConfigBase.DeviceIdSettingNamesMapsCache.TryRemove(x, out _);
             });

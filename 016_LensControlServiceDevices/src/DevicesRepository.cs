@@ -344,7 +344,8 @@ internal sealed class DevicesRepository : IDevicesRepository
                     return;
                 }
 
-                var device = new HistoricalDevice(deviceProperties, clientContextProvider.IsRoom);
+                // The flag is whether all devices are included, as AttachedDevice.Historicize passes it.
+                var device = new HistoricalDevice(deviceProperties, clientContextProvider.IncludeAllDevices);
                 idToHistoricalDevice[device.DeviceId] = device;
             });
 
@@ -684,12 +685,12 @@ internal sealed class DevicesRepository : IDevicesRepository
             deviceEvents: deviceEvents,
             graphQlQuery: graphQlQuery,
             subscription: subscription,
-            certificatesUtilities: certificatesUtilities,
+            certificateUtilties: certificatesUtilities,
             lensDeviceIdOptions: lensDeviceIdOptions,
             hardwareProductDataProvider: hardwareProductDataProvider,
             clientContextProvider: clientContextProvider,
             serviceProvider: serviceProvider,
-            type: data.DeviceType);
+            deviceType: data.DeviceType);
 
         device.Updated += HandleDeviceUpdated;
         device.Activated += HandleDeviceActivated;

@@ -120,7 +120,7 @@ namespace LensControlService.Devices
                 new FavoritesSettingConfig("Favorites"),
                 new InstaDockClearSettingConfig("InstaDock Clear", deviceOperations),
                 new InstaDockEnableSettingConfig("InstaDock Enable", deviceOperations),
-                new ValnenexPerimeterEnableSettingConfg("Valnenex Perimeter - Enable"));
+                new PolyPerimeterEnableSettingConfg("Valnenex Perimeter - Enable"));
         }
 
         public async Task<Setting> GetSettingAsync(string deviceId, string settingName, CancellationToken cancellationToken)
@@ -134,6 +134,13 @@ namespace LensControlService.Devices
             if (setting == null)
             {
                 setting = await deviceOperations.GetSettingAsync(deviceId, settingName, cancellationToken);
+            }
+
+            // The library answers an unsupported setting with null; its callers catch this
+            // exception for that case.
+            if (setting == null)
+            {
+                throw new SettingNotSupportedException($"Setting \"{settingName}\" is not supported by the device");
             }
 
             // The current status set may disable the setting before it is returned.
@@ -323,7 +330,17 @@ namespace LensControlService.Devices
         {
             foreach (string affectedSettingName in affectedSettingNames)
             {
-                Setting setting = await GetSettingAsync(device.PrimaryConnectionBusDeviceId, affectedSettingName, CancellationToken.None);
+                Setting setting;
+                try
+                {
+                    setting = await GetSettingAsync(device.PrimaryConnectionBusDeviceId, affectedSettingName, CancellationToken.None);
+                }
+                catch (SettingNotSupportedException)
+                {
+                    // A device without the setting has nothing to announce.
+                    continue;
+                }
+
                 SettingChanged?.Invoke(setting);
             }
         }

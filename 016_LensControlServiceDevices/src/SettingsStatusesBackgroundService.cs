@@ -21,7 +21,16 @@ public sealed class SettingsStatusesBackgroundService : EventHandlingBackgroundS
     /// blocking handlers for ordering.
     /// </summary>
     private readonly ConcurrentDictionary<string, HashSet<SettingStatus>> deviceIdToStatuses = new();
-    private readonly Dictionary<DFUWarning, SettingStatus> dfuWarningToDeviceStatus;
+    // The firmware-update warnings that disable settings; the map was never built.
+    private readonly Dictionary<DFUWarning, SettingStatus> dfuWarningToDeviceStatus = new()
+    {
+        [DFUWarning.BatteryLowError] = SettingStatus.DFU_BATTERY_LOW,
+        [DFUWarning.CallInProgressError] = SettingStatus.DFU_CALL_IN_PROGRESS,
+        [DFUWarning.DeviceIncorrectState] = SettingStatus.DFU_DEVICE_INCORRECT_STATE,
+        [DFUWarning.SingleEarbudError] = SettingStatus.DFU_SINGLE_EARBUD,
+        [DFUWarning.MultipleDevicesError] = SettingStatus.DFU_MULTIPLE_DEVICES,
+        [DFUWarning.DeviceShouldBeConnectedOnlyViaUSBCable] = SettingStatus.DFU_USB_CABLE_REQUIRED,
+    };
 
     public SettingsStatusesBackgroundService(
         ILogger<SettingsStatusesBackgroundService> logger,

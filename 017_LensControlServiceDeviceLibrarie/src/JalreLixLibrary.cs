@@ -519,7 +519,7 @@ public sealed class JalreLixLibrary : IDeviceLibrary, IDeviceEnumeration, IDevic
         var configuredPath = new StringBuilder(512);
 
         CheckErrorCode(dll.get_logging_level(ref configuredLogLevel), "get log level failed");
-        CheckErrorCode(dll.get_log_output_path(configuredPath), "get log level failed");
+        CheckErrorCode(dll.get_log_output_path(configuredPath), "get log path failed");
 
         return new Log { LogLevel = configuredLogLevel, Path = configuredPath.ToString() };
     }

@@ -597,7 +597,8 @@ internal sealed class AttachedDevice : IAttachedDevice, IDevice, IDisposable
 
             subscription.Publish(new DeviceUpdatedFromProductCatalog
             {
-                DidMatchFirmwareVersionToCloud = MatchedFirmwareDetails[DeviceId],
+                // No entry means the cloud match failed, which is no match.
+                DidMatchFirmwareVersionToCloud = MatchedFirmwareDetails.GetValueOrDefault(DeviceId),
                 DeviceId = DeviceId,
                 FirmwareVersion = FirmwareVersion,
                 Pid = LensProductId,

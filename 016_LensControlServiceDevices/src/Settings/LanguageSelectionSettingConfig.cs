@@ -96,9 +96,9 @@ internal class LanguageSelectionSettingConfig : SettingConfigBase
 		if (data.SettingValue is null) return false;
 
 		var requestedLanguage = (data.SettingValue?.ToString() ?? string.Empty).ToLanguageCode();
-		// Default marks an unparsable value; it and any language outside the loaded list are
+		// Unknown marks an unparsable value (ToLanguageCode's result); it and any language outside the loaded list are
 		// refused without scheduling anything.
-		if (requestedLanguage == LanguageCode.Default || !possibleLanguages.Contains(requestedLanguage)) return false;
+		if (requestedLanguage == LanguageCode.Unknown || !possibleLanguages.Contains(requestedLanguage)) return false;
 
 		subscription.Publish(new ScheduleDfuRequested
 		{
@@ -160,7 +160,7 @@ internal class LanguageSelectionSettingConfig : SettingConfigBase
 		possibleLanguages = new List<LanguageCode>(safePossibleValues
 			.Where(v => !string.IsNullOrWhiteSpace(v))
 			.Select(v => v.ToLanguageCode())
-			.Where(l => l != LanguageCode.Default)
+			.Where(l => l != LanguageCode.Unknown)
 		).ToImmutableList();
 
 		// Writes the current value back so the device republishes the setting with the new
@@ -173,6 +173,8 @@ internal class LanguageSelectionSettingConfig : SettingConfigBase
 		var request = new DeviceSettingRequestData
 		{
 			DeviceType = device.DeviceType,
+			// The library refuses a write without the device's path.
+			Path = device.PrimaryConnectionBusDeviceId,
 			SettingName = SettingName,
 			SettingValue = currentValue.Value
 		};

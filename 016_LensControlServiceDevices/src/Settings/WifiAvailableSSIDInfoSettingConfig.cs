@@ -13,6 +13,8 @@ using LensControlService.Utilities;
 using LensControlService.Utilities.Networking;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+// Both imported namespaces declare IWifiScanner; the Wi-Fi scanner implements the Utilities one.
+using IWifiScanner = LensControlService.Utilities.Networking.IWifiScanner;
 
 /// <summary>
 /// For desk phones, the available networks come from a host scan through netsh; other devices are
