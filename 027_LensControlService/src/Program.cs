@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using LensControlService.Events;
 using LensControlService.Events.Implementation;
+using LensControlService.CloudStandIn;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.Interfaces.Configuration;
@@ -130,6 +131,12 @@ namespace LensControlService {
                     }
                     services.UseSystemEvents()
                         .UseCloudNetworkAvailability(context.Configuration);
+
+                    // The devices, over the device library; the stand-ins answer for the native
+                    // library and the cloud catalog.
+                    JalreLixStandIn.JalreLixDevicesFile.Apply(context.Configuration);
+                    services.UseCloudCatalogStandIn()
+                        .UseDevices(context.Configuration);
                 })
                 .UseSerilog((context, services, configuration) =>
                 {
