@@ -137,6 +137,10 @@ namespace LensControlService {
                     JalreLixStandIn.JalreLixDevicesFile.Apply(context.Configuration);
                     services.UseCloudCatalogStandIn()
                         .UseDevices(context.Configuration);
+
+                    // The client API that the apps connect to.
+                    services.Configure<DeviceSettingsOptions>(context.Configuration.GetSection(DeviceSettingsOptions.OptionsSection))
+                        .UseLensServiceApiSocketServer();
                 })
                 .UseSerilog((context, services, configuration) =>
                 {

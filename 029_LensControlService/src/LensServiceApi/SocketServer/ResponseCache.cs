@@ -28,9 +28,9 @@ namespace LensControlService.LensServiceApi.SocketServer
         internal Dictionary<string, DeviceSettingsMetadata> deviceSettingsMetadata = [];
         internal Dictionary<string, DfuExecutionStatus> dfuExecutionStatuses = [];
         internal Dictionary<string, DeviceDFUStatus> dfuAvailability = [];
-        internal DeviceAttached? deviceAttached;
-        internal DeviceUpdated? deviceUpdated;
-        internal DeviceDetached? deviceDetached;
+        internal Messages.DeviceAttached? deviceAttached;
+        internal Messages.DeviceUpdated? deviceUpdated;
+        internal Messages.DeviceDetached? deviceDetached;
         internal AvailableSoftwareUpdate? availableSoftwareUpdate;
         /// <summary>
         /// Starts as an empty list rather than null, unlike the single-response fields above.

@@ -1,0 +1,6 @@
+namespace LensControlService.LensServiceApi.Messages;
+
+/// <summary>
+/// A firmware version available for a device.
+/// </summary>
+public record Firmware(string Version);
