@@ -44,6 +44,7 @@ public sealed class SettingsStatusesBackgroundService : EventHandlingBackgroundS
         // Handlers are registered before any event can arrive, so a device must be attached before
         // its statuses are tracked.
         subscription.RegisterBlocking<DeviceAttached>(HandleDeviceAttached);
+        subscription.RegisterBlocking<DevicesEnumerated>(HandleDevicesEnumerated);
         subscription.RegisterBlocking<DeviceDetached>(HandleDeviceDetached);
         subscription.RegisterBlocking<DeviceDFUStatusResponse>(HandleDeviceDFUStatusResponse);
         subscription.RegisterBlocking<InCallUpdated>(HandleInCallUpdated);
@@ -54,6 +55,17 @@ public sealed class SettingsStatusesBackgroundService : EventHandlingBackgroundS
         // TryAdd keeps the existing set if the same device is reported attached twice, so its
         // statuses survive a duplicate attach.
         deviceIdToStatuses.TryAdd(deviceAttached.Properties.DeviceId, new HashSet<SettingStatus>());
+    }
+
+    /// <summary>
+    /// Devices present at start are enumerated, not attached, so they are tracked from here.
+    /// </summary>
+    private void HandleDevicesEnumerated(DevicesEnumerated devicesEnumerated)
+    {
+        foreach (var deviceData in devicesEnumerated.DevicesProperties.Where(deviceData => deviceData.Attached))
+        {
+            deviceIdToStatuses.TryAdd(deviceData.DeviceId, new HashSet<SettingStatus>());
+        }
     }
 
     private void HandleDeviceDetached(DeviceDetached deviceDetached)

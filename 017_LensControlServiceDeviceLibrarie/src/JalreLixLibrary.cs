@@ -368,7 +368,11 @@ public sealed class JalreLixLibrary : IDeviceLibrary, IDeviceEnumeration, IDevic
         catch (Exception ex)
         {
             var current = await GetSettingAsync(settingRequestData.Path, settingRequestData.SettingName, cancellationToken);
-            TriggerSettingChangedEvent(settingRequestData.Path, current);
+            // An unsupported setting reads as null; there is no current value to report then.
+            if (current is not null)
+            {
+                TriggerSettingChangedEvent(settingRequestData.Path, current);
+            }
 
             throw new InvalidOperationException($"Could not set setting {settingRequestData.SettingName}, exception: " + ex.Message, ex);
         }

@@ -30,7 +30,10 @@ public record Setting
 
     public bool AutoMode { get; init; }
 
-    public BusListSettingsMetadata? Meta { get; init; }
+    /// <summary>
+    /// Settings the service makes up itself have default metadata: shown, enabled, no type.
+    /// </summary>
+    public BusListSettingsMetadata? Meta { get; init; } = new();
 
     /// <summary>
     /// True for a placeholder without a name, such as one returned for an unsupported setting.
