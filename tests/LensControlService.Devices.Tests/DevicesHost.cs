@@ -44,7 +44,8 @@ internal sealed class DevicesHost : IAsyncDisposable
     /// Starts the devices part on the shipped devices file, changed by edit, in folder (a new one
     /// by default), and waits until its devices are enumerated.
     /// </summary>
-    public static async Task<(DevicesHost Host, DevicesEnumerated Enumerated)> StartAsync(string? folder = null, Action<JsonNode>? edit = null)
+    public static async Task<(DevicesHost Host, DevicesEnumerated Enumerated)> StartAsync(string? folder = null, Action<JsonNode>? edit = null,
+        int clientApiPort = 0)
     {
         folder ??= Directory.CreateTempSubdirectory("lcs-devices").FullName;
         var devices = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "clockwork", "devices.json")))!;
@@ -59,7 +60,13 @@ internal sealed class DevicesHost : IAsyncDisposable
         {
             ["Constants:ProgramDataPath"] = folder,
             ["Constants:ServiceProgramDataPath"] = folder,
+            ["LensServiceApi:Port"] = clientApiPort.ToString(),
         });
+        if (clientApiPort != 0)
+        {
+            builder.Services.UseLensServiceApiSocketServer();
+        }
+
         builder.Services.UseConstantsOptions(builder.Configuration)
             .Configure<ServiceOptions>(builder.Configuration.GetSection(ServiceOptions.Service))
             .AddSingleton<IBus, Bus>()
