@@ -276,7 +276,7 @@ internal class DfuScheduler : IDisposable
         // the firmware update request.
         if (!string.IsNullOrWhiteSpace(dfuData.Request.LanguageId))
         {
-            logger.LogInformation("Changing language {DeviceId} - version is {FirmwareVersion}, language ID is {LanguageId}, skipping stepped upgrades", device.DeviceId, dfuData.Request.FirmwareVersion, dfuData.LanguageId);
+            logger.LogInformation("Changing language {DeviceId} - version is {FirmwareVersion}, language ID is {LanguageId}, skipping stepped upgrades", device.DeviceId, dfuData.Request.FirmwareVersion, dfuData.Request.LanguageId);
             skipStep = true;
         }
 

@@ -6,8 +6,8 @@ using System.Threading.Tasks;
 namespace LensControlService.Utilities;
 
 /// <summary>
-/// Keeps references to background tasks so that shutdown can wait for them. The list is not locked,
-/// so it must not be used from several threads at once.
+/// Keeps references to background tasks so that shutdown can wait for them. The list is locked, as
+/// the services add to it from their handlers and tasks at once.
 /// </summary>
 public class TasksTracker
 {
@@ -42,17 +42,27 @@ public class TasksTracker
     /// </summary>
     public Task Add(Task task)
     {
-        RemoveCompleted();
-        this.tasks.Add(task);
+        lock (this.tasks)
+        {
+            RemoveCompleted();
+            this.tasks.Add(task);
+        }
+
         return task;
     }
 
     public void WaitForAllTasksToComplete(CancellationToken cancellationToken)
     {
-        RemoveCompleted();
+        Task[] running;
+        lock (this.tasks)
+        {
+            RemoveCompleted();
+            running = this.tasks.ToArray();
+        }
+
         // WaitAll throws AggregateException if any task faulted, and OperationCanceledException if
         // the token is cancelled.
-        Task.WaitAll(this.tasks.ToArray(), cancellationToken);
+        Task.WaitAll(running, cancellationToken);
     }
 
     private void RemoveCompleted()

@@ -13,6 +13,8 @@ using LensControlService.Utilities.ConfigurationOptions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+// The client API has a message of the same name; the service handles the bus event.
+using ClientRegistered = LensControlService.Events.ClientRegistered;
 
 namespace LensControlService.DfuExecution.SoftwareUpdate;
 

@@ -17,6 +17,8 @@ public record DfuStatusChanged : IEvent
     public string LensProductId { get; init; } = string.Empty;
     public string LensDeviceId { get; init; } = string.Empty;
     public List<string> SteppedVersionsList { get; init; } = [];
+    /// <summary> While InProgress, the percentage of the firmware flashed. </summary>
+    public int Progress { get; init; }
 }
 
 /// <summary>

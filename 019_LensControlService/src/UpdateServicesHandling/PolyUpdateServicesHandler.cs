@@ -13,7 +13,7 @@ public class PolyUpdateServicesHandler : IPolyUpdateServicesHandler
     /// before it is disabled.
     /// </summary>
     private const string Query = "SELECT * FROM __InstanceCreationEvent WITHIN 60 " +
-                                 "WHERE TargetInstance ISA 'Win32_Service'" +
+                                 "WHERE TargetInstance ISA 'Win32_Service' " +
                                  "AND TargetInstance.Name LIKE 'Poly%WindowsUpdateService'";
 
     /// <summary>

@@ -12,6 +12,8 @@ using Microsoft.Extensions.Options;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using LensControlService.Interfaces;
+// The client API has a message of the same name; the service handles the bus event.
+using ClientRegistered = LensControlService.Events.ClientRegistered;
 
 namespace LensControlService.DfuValidation;
 
@@ -57,7 +59,8 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
     private readonly IServiceProvider serviceProvider;
     private readonly IFirmwareVersionGetter firmwareVersionGetter;
 
-    private readonly string postponeDFUKeyName;
+    // The file the postpones are stored in, beside the Lens Desktop update's "PostponeLDUpdateData".
+    private readonly string postponeDFUKeyName = "PostponeDFUData";
     private readonly string databaseKeyDirectory;
 
     private bool ldRunning;
@@ -700,7 +703,7 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
             DfuAvailabilityDevicesData[deviceData.DeviceId] = deviceData;
 
             if (dfuCheckNeeded)
-                RunDfuCheckWorkerAsync(deviceData.DeviceId);
+                tasksTracker.Add(RunDfuCheckWorkerAsync(deviceData.DeviceId));
         }
     }
 

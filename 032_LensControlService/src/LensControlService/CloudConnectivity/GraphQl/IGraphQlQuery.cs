@@ -17,4 +17,20 @@ public interface IGraphQlQuery
     /// versions, newest first.
     /// </summary>
     Task<List<FirmwareRelease>> GetFirmwareReleasesByComponentsAsync(string lensProductId, List<DeviceComponentInput> components, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// The release a product's device should be updated to from its current version (the
+    /// recommended one when the target is empty), with the versions to step through.
+    /// </summary>
+    Task<FirmwareResponse?> GetSteppedFirmwareInfoAsync(string lensProductId, string currentVersion, string targetVersion, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// All releases of a product, newest first, and its recommended release.
+    /// </summary>
+    Task<FirmwareResponse?> GetAllFirmwareVersionsAsync(string lensProductId, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// The release of a product with this version.
+    /// </summary>
+    Task<FirmwareResponse?> GetFirmwareInfoByVersionAsync(string lensProductId, string version, CancellationToken cancellationToken);
 }

@@ -14,6 +14,8 @@ public class HardwareProduct
     public HardwareProductMetadata? Metadata { get; set; }
     public ProductImages ProductImages { get; set; } = new();
     public HardwareModel HardwareModel { get; set; } = new();
+    public SoftwareReleases? SoftwareReleases { get; set; }
+    public ProductSoftware? AvailableProductSoftware { get; set; }
 }
 
 public class HardwareProductMetadata
