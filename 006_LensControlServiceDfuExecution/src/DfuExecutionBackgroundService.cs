@@ -362,11 +362,9 @@ public sealed class DfuExecutionBackgroundService : EventHandlingBackgroundServi
 
     private void HandleCancelDfu(DfuCancellationRequested obj)
     {
-        // Cancelling an unknown or finished request id does nothing.
-        if (this.requestIdFirmwareDownloadCancellationTokenPairs.TryGetValue(obj.DfuRequestId, out var cancellationTokenSource))
-        {
-            cancellationTokenSource.Cancel();
-        }
+        // Cancelling an unknown or finished request id does nothing. The scheduler holds the
+        // tokens of the requests; the map above is never filled.
+        this.dfuScheduler.Cancel(obj.DfuRequestId);
     }
 
     public void HandleDevicesEnumerated(DevicesEnumerated devicesEnumerated)
@@ -483,12 +481,13 @@ public sealed class DfuExecutionBackgroundService : EventHandlingBackgroundServi
         }
 
         // The values saved and published come from the updater, not the request. After a rejected
-        // request they still describe the settings actually in effect.
+        // request they still describe the settings actually in effect. CheckInterval is written
+        // in seconds, the form it is read in.
         this.database.Save(new DfuAutomaticUpdateSettingsChangeRequested
                           {
                               StartTime = this.automaticFirmwareUpdater.StartTime.ToString(),
                               EndTime = this.automaticFirmwareUpdater.EndTime.ToString(),
-                              CheckInterval = this.automaticFirmwareUpdater.CheckInterval.ToString(),
+                              CheckInterval = this.automaticFirmwareUpdater.CheckInterval.TotalSeconds.ToString(),
                               DisableMTRUpdate = this.automaticFirmwareUpdater.DisableUpdate,
                           }, DfuAutomaticUpdateSettingsFileName,
                           this.constantsOptions.DfuProgramDataPath);
@@ -497,7 +496,7 @@ public sealed class DfuExecutionBackgroundService : EventHandlingBackgroundServi
                                  {
                                      StartTime = this.automaticFirmwareUpdater.StartTime.ToString(),
                                      EndTime = this.automaticFirmwareUpdater.EndTime.ToString(),
-                                     CheckInterval = this.automaticFirmwareUpdater.CheckInterval.ToString(),
+                                     CheckInterval = this.automaticFirmwareUpdater.CheckInterval.TotalSeconds.ToString(),
                                      DisableMTRUpdate = this.automaticFirmwareUpdater.DisableUpdate
                                  });
 
@@ -507,7 +506,7 @@ public sealed class DfuExecutionBackgroundService : EventHandlingBackgroundServi
                                      {
                                          StartTime = this.automaticFirmwareUpdater.StartTime.ToString(),
                                          EndTime = this.automaticFirmwareUpdater.EndTime.ToString(),
-                                         CheckInterval = this.automaticFirmwareUpdater.CheckInterval.ToString(),
+                                         CheckInterval = this.automaticFirmwareUpdater.CheckInterval.TotalSeconds.ToString(),
                                          DisableSoftwareUpdate = this.automaticFirmwareUpdater.DisableUpdate
                                      });
         }

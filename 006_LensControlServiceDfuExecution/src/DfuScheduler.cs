@@ -163,12 +163,14 @@ internal class DfuScheduler : IDisposable
         // The request must be stored before ExecuteDfu, which looks it up by device id with First
         // and would throw if it were missing.
         dfuRequestIdToDfuData[dfuRequest.Id] = dfuData;
-        // A device already in DfuMode or FirmwareUpdating starts at once; any other state waits
-        // for AddDevice to report entry into DFU mode.
-        if (device.State != DeviceState.DfuMode && device.State != DeviceState.FirmwareUpdating)
+        // A device already in DfuMode or FirmwareUpdating (the devices part's Dfu) starts at once;
+        // any other state waits for AddDevice to report entry into DFU mode, which the devices
+        // part makes on Preparing.
+        if (device.State != DeviceState.DfuMode && device.State != DeviceState.FirmwareUpdating && device.State != DeviceState.Dfu)
         {
             dfuData.StatusChange = published with { ScheduleStatus = DfuStatus.Scheduled, LensProductId = device.LensProductId, LensDeviceId = device.LensDeviceId, SteppedVersionsList = dfuRequest.SteppedVersionsList };
             PublishDfuStatusChanged(dfuData.StatusChange);
+            PublishDfuStatusChanged(dfuData.StatusChange with { ScheduleStatus = DfuStatus.Preparing });
         }
         else
         {
@@ -312,8 +314,14 @@ internal class DfuScheduler : IDisposable
 
     private bool DeviceEnteredDfuMode(DeviceState? previousState, DeviceState currentState)
     {
-        // Only BootMode or ApplicationUpdateMode to DfuMode counts as entering DFU mode.
+        // Only BootMode or ApplicationUpdateMode to DfuMode counts as entering DFU mode; the devices
+        // part names these PreparingToDfu and Dfu.
         if (previousState.HasValue && (previousState.Value == DeviceState.BootMode || previousState.Value == DeviceState.ApplicationUpdateMode) && currentState == DeviceState.DfuMode)
+        {
+            return true;
+        }
+
+        if (previousState == DeviceState.PreparingToDfu && currentState == DeviceState.Dfu)
         {
             return true;
         }

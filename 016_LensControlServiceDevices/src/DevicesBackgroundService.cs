@@ -320,6 +320,9 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
             case DfuStatus.Success:
             case DfuStatus.DeviceIsAlreadyUpdated:
             case DfuStatus.Failed:
+            // The DFU execution ends a DFU with Executed, Failed or Canceled.
+            case DfuStatus.Executed:
+            case DfuStatus.Canceled:
                 HandleReleasingDevice(device, dfuStatusChanged);
                 processed = true;
                 break;

@@ -38,6 +38,11 @@ public record AvailableSoftwareUpdate() : LensClientApiMessage
   public string AvailableVersion { get; init; } = default!;
 
   /// <summary>
+  /// Gets the installed version of the component
+  /// </summary>
+  public string CurrentVersion { get; init; } = string.Empty;
+
+  /// <summary>
   /// Gets available component
   /// </summary>
   public string Component { get; init; } = string.Empty;

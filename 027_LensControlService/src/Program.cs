@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using LensControlService.Events;
 using LensControlService.Events.Implementation;
 using LensControlService.CloudStandIn;
+using LensControlService.InstallerStandIn;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.Interfaces.Configuration;
@@ -141,6 +142,19 @@ namespace LensControlService {
                     // The client API that the apps connect to.
                     services.Configure<DeviceSettingsOptions>(context.Configuration.GetSection(DeviceSettingsOptions.OptionsSection))
                         .UseLensServiceApiSocketServer();
+
+                    // Firmware and software updates: DFU execution, the Lens Desktop software update and
+                    // DFU availability; the stand-ins install Lens Desktop and feed the cloud's update
+                    // policies. The vendor's update services are disabled on Windows only.
+                    services.Configure<DfuOptions>(context.Configuration.GetSection("Dfu"))
+                        .UseDfuExecution()
+                        .UseDfuValidation()
+                        .UseLensDesktopInstallerStandIn()
+                        .UseCloudPolicyStandIn();
+                    if (isWindows)
+                    {
+                        services.UsePolyUpdateServiceHandler();
+                    }
                 })
                 .UseSerilog((context, services, configuration) =>
                 {

@@ -32,12 +32,16 @@ public static class JalreLixDevicesFile
         }
     }
 
-    /// <summary> The stand-in reads the file named here when its context is next initialized. </summary>
+    /// <summary>
+    /// The stand-in reads the file named here when its context is next initialized; the processes
+    /// the service starts (the DFU executor stand-in) get it too.
+    /// </summary>
     public static void Use(string devicesFile)
     {
         if (!OperatingSystem.IsWindows())
         {
             SetEnvironmentVariable(EnvironmentVariable, devicesFile, 1);
+            Environment.SetEnvironmentVariable(EnvironmentVariable, devicesFile);
         }
     }
 }

@@ -399,7 +399,11 @@ static void carry_over(device *old, device *d)
     d->handle = old->handle;
     d->aers = old->aers;
     old->aers = NULL;
-    if (!same_device_data(old->file, d->file)) push(device_json(d, "DEVICE_UPDATED", 1));
+    /* A changed firmware version is a flashed device (see stubs/DfuExecutor): it restarts. */
+    if (strcmp(str(old->file, "FirmwareVersion"), str(d->file, "FirmwareVersion"))) {
+        push(device_json(old, "DEVICE_DETACHED", 1));
+        push(device_json(d, "DEVICE_ATTACHED", 1));
+    } else if (!same_device_data(old->file, d->file)) push(device_json(d, "DEVICE_UPDATED", 1));
     cJSON_ArrayForEach(s, d->settings) {
         const cJSON *current = find_named(old->settings, str(s, "Name"));
         const cJSON *was = find_named(old_file_settings, str(s, "Name"));

@@ -131,7 +131,8 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
             silentUpdateBlockingState.SetDeviceDfuInProgress(true);
             logger.LogInformation("Device DFU started for device {DeviceId}. Software updates will be postponed until completion", status.DeviceId);
         }
-        else if (status.ScheduleStatus is DfuStatus.Done or DfuStatus.Error or DfuStatus.Stopped)
+        // The DFU execution ends a device DFU with Executed, Failed or Canceled.
+        else if (status.ScheduleStatus is DfuStatus.Done or DfuStatus.Error or DfuStatus.Stopped or DfuStatus.Executed or DfuStatus.Failed or DfuStatus.Canceled)
         {
             silentUpdateBlockingState.SetDeviceDfuInProgress(false);
             logger.LogInformation("Device DFU completed for device {DeviceId} with status {Status}. Software updates can now proceed", status.DeviceId, status.ScheduleStatus);
@@ -779,14 +780,14 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
         try
         {
             // Status events are published here instead of inside ExecuteUpdateIfNewer, which
-            // avoids sending them twice.
-            await ExecuteUpdateIfNewer(request.Component, request.TargetVersion, false, false);
+            // avoids sending them twice. That method catches its own errors and returns false.
+            var success = await ExecuteUpdateIfNewer(request.Component, request.TargetVersion, false, false);
                 
             subscription.Publish(new LensDesktopUpdateStatusEvent
             {
                 UpdateInProgress = false,
                 Version = request.TargetVersion,
-                Success = true
+                Success = success
             });
         }
         catch (Exception exception)

@@ -14,4 +14,7 @@ public record DfuExecutionStatus : LensClientApiMessage
   public DfuStatus Status { get; init; }
   public DfuFailedToStartEvents? FailedToStartStatus { get; init; }
   public string FirmwareVersion { get; init; } = string.Empty;
+  public DownloadStatus DfuFileDownloadStatus { get; init; }
+  /// <summary> While InProgress, the percentage of the firmware flashed. </summary>
+  public int Progress { get; init; }
 }

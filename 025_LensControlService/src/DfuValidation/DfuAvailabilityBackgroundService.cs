@@ -625,8 +625,8 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
             changed.DeviceId, changed.ScheduleStatus);
 
         // On success the postpone state is cleared, so a later release starts a fresh postpone
-        // count.
-        if (changed.ScheduleStatus == DfuStatus.Successful)
+        // count. The DFU execution reports a device DFU's success as Executed.
+        if (changed.ScheduleStatus is DfuStatus.Successful or DfuStatus.Executed)
         {
             // DFU succeeded - clear the postpone status
             logger.LogInformation("[{DeviceId}] DFU succeeded - clearing postpone status", changed.DeviceId);

@@ -10,6 +10,7 @@ using LensControlService.Interfaces.Version;
 using LensControlService.JsonMessageClient;
 using LensControlService.Events.Devices;
 using LensControlService.Events.Devices.Settings;
+using LensControlService.Interfaces.MessagingAbstractions.ServiceToService;
 using LensControlService.LensServiceApi.Messages;
 using LensControlService.LensServiceApi.Messages.Dfu;
 using LensControlService.Utilities;
@@ -105,6 +106,71 @@ public sealed class SocketServerBackgroundService : EventHandlingBackgroundServi
         Report<DeviceLibraryLogRetrieved>(log => new DeviceLibraryLogConfiguration { Path = log.Path, LogLevel = log.LogLevel },
             message => responseCache.deviceLibraryLog = (DeviceLibraryLogConfiguration)message);
         Report<ErrorOccurredEvent>(error => new ErrorOccurred { Source = error.Source, Code = error.Code, Message = error.Message });
+
+        // Firmware and software updates.
+        HandleRequest<ScheduleDfu>(request => new ScheduleDfuRequested
+        {
+            Id = Guid.NewGuid(),
+            DeviceId = request.DeviceId,
+            DfuType = request.DfuType,
+            FirmwareVersion = request.FirmwareVersion,
+            FirmwareUrl = request.FirmwareUrl,
+            LanguageId = request.LanguageId,
+            IsTimeToExecuteDfu = true,
+        });
+        HandleRequest<CancelDfu>(request => new DfuCancellationRequested { DfuRequestId = request.DfuRequestId });
+        HandleRequest<GetAvailableNewerDFU>(request => new GetAvailableNewerDFURequest { DeviceId = request.DeviceId });
+        HandleRequest<PostponeDFU>(request => new PostponeDFURequested { DeviceId = request.DeviceId });
+        HandleRequest<AvailableDeviceFirmware>(request => new GetAvailableDeviceFirmwareRequested { Request = request });
+        HandleRequest<DfuAutomaticUpdateSettings>(request => new DfuAutomaticUpdateSettingsChangeRequested
+        {
+            StartTime = request.StartTime,
+            EndTime = request.EndTime,
+            CheckInterval = request.CheckInterval,
+            DisableMTRUpdate = request.DisableMTRUpdate,
+        });
+        HandleRequest<AvailableSoftwareUpdate>(request => new AvailableSoftwareUpdateCheckRequested { Component = request.Component });
+        HandleRequest<SoftwareUpdateExecution>(request => new SoftwareUpdateExecutionRequested { Component = request.Component, TargetVersion = request.TargetVersion });
+        HandleRequest<PostponeSoftwareUpdate>(request => new PostponeSoftwareUpdateRequested { Component = request.Component });
+        Report<DfuStatusChanged>(status => new DfuExecutionStatus
+        {
+            DfuRequestId = status.DfuRequestId,
+            DeviceId = status.DeviceId,
+            Status = status.ScheduleStatus,
+            FailedToStartStatus = status.FailedToStartStatus,
+            FirmwareVersion = status.FirmwareVersion,
+            DfuFileDownloadStatus = status.DfuFileDownloadStatus,
+            Progress = status.Progress,
+        }, message => responseCache.dfuExecutionStatuses[((DfuExecutionStatus)message).DeviceId] = (DfuExecutionStatus)message);
+        Report<DeviceDFUStatusResponse>(status => new DeviceDFUStatus
+        {
+            DeviceId = status.DeviceId,
+            Version = status.Version,
+            ReleaseNoteUrl = status.ReleaseNoteUrl,
+            Statuses = status.Statuses,
+        }, message => responseCache.dfuAvailability[((DeviceDFUStatus)message).DeviceId] = (DeviceDFUStatus)message);
+        Report<GetAvailableDeviceFirmwareResponse>(response => response.Response,
+            message => responseCache.firmwareListForDevice = (AvailableDeviceFirmware)message);
+        Report<DfuAutomaticUpdateSettingsChanged>(settings => new DfuAutomaticUpdateSettings
+        {
+            StartTime = settings.StartTime,
+            EndTime = settings.EndTime,
+            CheckInterval = settings.CheckInterval,
+            DisableMTRUpdate = settings.DisableMTRUpdate,
+        }, message => responseCache.dfuAutomaticUpdate = (DfuAutomaticUpdateSettings)message);
+        Report<NewestSoftwareVersionRetrieved>(newest => new AvailableSoftwareUpdate
+        {
+            AvailableVersion = newest.AvailableVersion ?? string.Empty,
+            CurrentVersion = newest.CurrentVersion,
+            Component = newest.Component,
+            Statuses = newest.Statuses,
+        }, message => responseCache.availableSoftwareUpdate = (AvailableSoftwareUpdate)message);
+        Report<LensDesktopUpdateStatusEvent>(update => new SoftwareUpdateExecutionStatus
+        {
+            Version = update.Version,
+            Status = update.UpdateInProgress ? SoftwareUpdateStatus.InProgress : update.Success ? SoftwareUpdateStatus.Success : SoftwareUpdateStatus.Error,
+        });
+        Report<SoftwareUpdateExecutionStatusChanged>(update => new SoftwareUpdateExecutionStatus { Component = update.Component, Status = update.Status });
     }
 
     protected override Task InitializeAsync(CancellationToken gracefulShutdownToken)
@@ -188,6 +254,8 @@ public sealed class SocketServerBackgroundService : EventHandlingBackgroundServi
                 responseCache.deviceLibraryVersion, responseCache.deviceList, responseCache.deviceLibraryLog,
                 responseCache.deviceSettingsList, responseCache.deviceSetting, responseCache.softphonesList,
                 .. responseCache.softphoneStatuses, .. responseCache.deviceSettingsMetadata.Values,
+                responseCache.dfuAutomaticUpdate, responseCache.firmwareListForDevice, responseCache.availableSoftwareUpdate,
+                .. responseCache.dfuAvailability.Values, .. responseCache.dfuExecutionStatuses.Values,
             ];
         }
 
