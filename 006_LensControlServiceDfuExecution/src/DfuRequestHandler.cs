@@ -14,14 +14,12 @@ namespace LensControlService.DfuExecution;
 /// Runs one DFU of a device that is in DFU mode: resolves the firmware (the request's archive, the
 /// version it names, the newest release, or for a language change the installed version), downloads
 /// it into the DFU folder, and flashes it with the executor bundled for the device's DFU protocol.
-/// A new firmware restarts the device, so the DFU ends when the device attaches again. Progress is
-/// published as DfuStatusChanged: FirmwareDownload, InProgress (with the executor's percentage),
-/// WaitingForReconnection, then Executed, Failed or Canceled, which is also the returned status.
+/// Progress is published as DfuStatusChanged: FirmwareDownload, InProgress (with the executor's
+/// percentage), then Executed, Failed or Canceled, which is also the returned status. On Executed
+/// the devices part releases the device, which restarts and attaches again with the new firmware.
 /// </summary>
 internal sealed class DfuRequestHandler
 {
-    private static readonly TimeSpan ReconnectionTimeout = TimeSpan.FromMinutes(2);
-
     private readonly IServiceProvider serviceProvider;
     private readonly ISubscription subscription;
     private readonly DfuData dfuData;
@@ -47,21 +45,6 @@ internal sealed class DfuRequestHandler
         var token = this.cancellation.Token;
         var isLanguageChange = !string.IsNullOrWhiteSpace(request.LanguageId);
 
-        // The device's attach after its restart is watched from the start, as it can come before
-        // the executor has exited.
-        var reconnected = new TaskCompletionSource<DeviceData>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var flashing = false;
-        using var watch = this.serviceProvider.GetRequiredService<IBus>().Subscribe($"{nameof(DfuRequestHandler)} {device.DeviceId}");
-        watch.RegisterNonBlocking<DeviceAttached>(attached =>
-        {
-            if (Volatile.Read(ref flashing) && string.Equals(attached.Properties.DeviceId, device.DeviceId, StringComparison.OrdinalIgnoreCase))
-            {
-                reconnected.TrySetResult(attached.Properties);
-            }
-
-            return Task.CompletedTask;
-        });
-
         try
         {
             var firmware = await this.ResolveFirmwareAsync(request, device);
@@ -86,7 +69,6 @@ internal sealed class DfuRequestHandler
             }
 
             this.Publish(DfuStatus.InProgress, DownloadStatus.Downloaded);
-            Volatile.Write(ref flashing, true);
             var results = await this.RunExecutorAsync(executor, firmwareFile, request.LanguageId, token);
             if (results.exitCode != 0)
             {
@@ -94,15 +76,8 @@ internal sealed class DfuRequestHandler
                 return this.Publish(DfuStatus.Failed, DownloadStatus.Downloaded);
             }
 
-            var reportedVersion = device.FirmwareVersion;
-            if (!isLanguageChange)
-            {
-                this.Publish(DfuStatus.WaitingForReconnection, DownloadStatus.Downloaded);
-                reportedVersion = (await reconnected.Task.WaitAsync(ReconnectionTimeout, token)).FirmwareVersion;
-            }
-
-            this.logger.LogInformation("[{DeviceId}] DFU done, the device reports firmware {Version}", device.DeviceId, reportedVersion);
-            return this.Publish(DfuStatus.Executed, DownloadStatus.Downloaded, version: reportedVersion);
+            this.logger.LogInformation("[{DeviceId}] DFU done, firmware {Version} flashed", device.DeviceId, firmware.Version);
+            return this.Publish(DfuStatus.Executed, DownloadStatus.Downloaded, progress: 100);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {

@@ -284,9 +284,10 @@ internal class DfuScheduler : IDisposable
 
         dfuData.StatusChange = dfuData.StatusChange with { ScheduleStatus = DfuStatus.Executing, LensProductId = device.LensProductId, LensDeviceId = device.LensDeviceId };
         // An explicit FirmwareUrl in the request always takes precedence over the archive URL from
-        // the firmware update request.
+        // the firmware update request, which is only the archive of that request's version.
         if (string.IsNullOrEmpty(dfuData.Request.FirmwareUrl) && !skipStep &&
-            DeviceIdToFirmwareUpdateDataPairs.TryGetValue(device.DeviceId, out var firmwareInfo))
+            DeviceIdToFirmwareUpdateDataPairs.TryGetValue(device.DeviceId, out var firmwareInfo) &&
+            (string.IsNullOrEmpty(dfuData.Request.FirmwareVersion) || dfuData.Request.FirmwareVersion == firmwareInfo.Version))
         {
             dfuData.Request.FirmwareUrl = firmwareInfo.ArchiveUrl;
         }

@@ -23,6 +23,7 @@
 #define EXPORT __attribute__((visibility("default")))
 #define LIBRARY_VERSION "1.0.0-standin"
 #define POLL_MS 500
+#define RESTART_POLLS 3
 
 /* Result codes, in the order of the C# enum JalreLixDllResult. */
 enum {
@@ -45,6 +46,7 @@ typedef struct device {
     cJSON *file;     /* the device's entry as read from the file (settings normalised) */
     cJSON *settings; /* the settings with their current values */
     cJSON *aers;     /* the AERS settings last sent for this device */
+    int restart;     /* polls until a restarting device attaches again */
 } device;
 
 typedef struct note {
@@ -399,11 +401,12 @@ static void carry_over(device *old, device *d)
     d->handle = old->handle;
     d->aers = old->aers;
     old->aers = NULL;
-    /* A changed firmware version is a flashed device (see stubs/DfuExecutor): it restarts. */
+    d->restart = old->restart;
+    /* A changed firmware version is a flashed device (see stubs/DfuExecutor): it restarts, and attaches again later. */
     if (strcmp(str(old->file, "FirmwareVersion"), str(d->file, "FirmwareVersion"))) {
         push(device_json(old, "DEVICE_DETACHED", 1));
-        push(device_json(d, "DEVICE_ATTACHED", 1));
-    } else if (!same_device_data(old->file, d->file)) push(device_json(d, "DEVICE_UPDATED", 1));
+        d->restart = RESTART_POLLS;
+    } else if (!d->restart && !same_device_data(old->file, d->file)) push(device_json(d, "DEVICE_UPDATED", 1));
     cJSON_ArrayForEach(s, d->settings) {
         const cJSON *current = find_named(old->settings, str(s, "Name"));
         const cJSON *was = find_named(old_file_settings, str(s, "Name"));
@@ -467,6 +470,8 @@ static void *watch(void *unused)
         if (running && pthread_cond_timedwait(&wake, &lock, &next) == ETIMEDOUT) {
             file_stamp(stamp, sizeof stamp);
             if (strcmp(stamp, seen)) reload();
+            for (device *d = devices; d; d = d->next)
+                if (d->restart && !--d->restart) push(device_json(d, "DEVICE_ATTACHED", 1));
             clock_gettime(CLOCK_REALTIME, &next);
             next.tv_nsec += POLL_MS * 1000000L;
             next.tv_sec += next.tv_nsec / 1000000000L;
