@@ -504,7 +504,7 @@ public sealed class DeviceLanguagesBackgroundService : EventHandlingBackgroundSe
             ? [.. downloadState.LanguageIds!
                 .Where(id => id != LanguageCode.None)
                 .Select(id => id.ToLanguageString())]
-            : downloadState.CurrentValue == LanguageCode.None ? [] : [downloadState.CurrentValue.ToString()];
+            : downloadState.CurrentValue == LanguageCode.None ? [] : [downloadState.CurrentValue.ToLanguageString()];
 
     private void LogLanguageDownload(DeviceLanguageDownloadState download)
     {

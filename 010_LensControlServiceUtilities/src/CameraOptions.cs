@@ -28,14 +28,14 @@ public static class CameraTrackingMode
             };
 
     /// <summary>
-    /// This is not the inverse of the map above; for example "group" becomes "Group" here, not
-    /// "Group Framing". Keys are case-sensitive.
+    /// Not quite the inverse of the map above: "gallery" becomes "Gallery" only. Keys are
+    /// case-sensitive.
     /// </summary>
     public static readonly Dictionary<string, string> TrackingModeMapUiToCameraValues = new()
     {
         { "off", "Off" },
-        { "group", "Group" },
-        { "speaker", "Speaker" },
+        { "group", "Group Framing" },
+        { "speaker", "Speaker Framing" },
         { "gallery", "Gallery" },
         { "conversation", "Conversation" },
         { "presenter", "Presenter" },

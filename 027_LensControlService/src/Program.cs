@@ -141,6 +141,15 @@ namespace LensControlService {
                     // The client API that the apps connect to.
                     services.Configure<DeviceSettingsOptions>(context.Configuration.GetSection(DeviceSettingsOptions.OptionsSection))
                         .UseLensServiceApiSocketServer();
+
+                    // Device languages, cloud settings policies (delivered by the cloud stand-in), the
+                    // in-call state and the call events.
+                    services.AddSingleton<DeviceLanguages.Helpers.ILanguagesProvider, DeviceLanguages.Helpers.LanguagesProvider>()
+                        .AddHostedService<DeviceLanguages.DeviceLanguagesBackgroundService>()
+                        .UseDeviceSettingsPolicies()
+                        .UseCloudPolicyStandIn()
+                        .UseInCallStateEvents()
+                        .UseCallEvents();
                 })
                 .UseSerilog((context, services, configuration) =>
                 {

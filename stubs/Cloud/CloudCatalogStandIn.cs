@@ -7,6 +7,7 @@ using LensControlService.CloudConnectivity.GraphQl.DataModel;
 using LensControlService.Devices;
 using LensControlService.Interfaces.Version;
 using LensControlService.Utilities;
+using LensControlService.Utilities.Device;
 
 namespace LensControlService.CloudStandIn;
 
@@ -31,6 +32,29 @@ public sealed class CloudCatalogStandIn : IGraphQlQuery, IHardwareProductDataPro
     {
         var product = catalog.Value.Products.FirstOrDefault(p => string.Equals(p.HardwareProduct.Name, productName, StringComparison.OrdinalIgnoreCase));
         return Task.FromResult(product is null ? null : new ProductCatalogResponse { HardwareProduct = product.HardwareProduct });
+    }
+
+    /// <summary>
+    /// The languages of a product's firmware version, from the data file's Languages section, as
+    /// the components of one release's rules document.
+    /// </summary>
+    public Task<FirmwareMetadataRulesResponse?> GetMetadataRulesJsonDocumentForFirmwareVersionAsync(string lensProductId, string firmwareVersion, CancellationToken cancellationToken)
+    {
+        var languages = catalog.Value.Languages.FirstOrDefault(l =>
+            string.Equals(l.LensProductId, lensProductId, StringComparison.OrdinalIgnoreCase) && l.FirmwareVersion == firmwareVersion);
+        return Task.FromResult(languages is null ? null : new FirmwareMetadataRulesResponse
+        {
+            HardwareProduct = new()
+            {
+                SoftwareReleases = new()
+                {
+                    Edges = [new() { Node = new() { ProductBuild = new() { Rules = new() { Document = new()
+                    {
+                        Components = [.. languages.LanguageIds.Select(id => new FirmwareMetadataRulesResponse.RulesComponent { LanguageId = id })],
+                    } } } } }],
+                },
+            },
+        });
     }
 
     public Task<List<FirmwareRelease>> GetFirmwareReleasesByComponentsAsync(string lensProductId, List<DeviceComponentInput> components, CancellationToken cancellationToken)
@@ -70,7 +94,15 @@ public sealed class CloudCatalogStandIn : IGraphQlQuery, IHardwareProductDataPro
 
     private sealed class CatalogData
     {
+        public List<CatalogLanguages> Languages { get; set; } = [];
         public List<CatalogProduct> Products { get; set; } = [];
+    }
+
+    private sealed class CatalogLanguages
+    {
+        public string LensProductId { get; set; } = string.Empty;
+        public string FirmwareVersion { get; set; } = string.Empty;
+        public List<LanguageCode> LanguageIds { get; set; } = [];
     }
 
     private sealed class CatalogProduct

@@ -22,10 +22,9 @@ public sealed class InCallStateBackgroundService : EventHandlingBackgroundServic
     private readonly ConcurrentDictionary<string, DeviceData> devices;
 
     /// <summary>
-    /// A default struct or null value matters here: the first comparison treats "not in call" as
-    /// already published.
+    /// Starts as "not in call", so the first comparison treats "not in call" as already published.
     /// </summary>
-    private InCallUpdated lastEventPublished;
+    private InCallUpdated lastEventPublished = new() { IsInCall = false };
 
     public InCallStateBackgroundService(ILogger<InCallStateBackgroundService> logger, IBus eventBus) : base(logger, "InCallStateBackgroundService", eventBus)
     {

@@ -83,6 +83,13 @@ public sealed class SocketServerBackgroundService : EventHandlingBackgroundServi
         HandleRequest<SoftphoneStatus>((_, status) => Forward(status, () =>
             responseCache.softphoneStatuses = [.. responseCache.softphoneStatuses.Where(s => s.Id != status.Id), status]));
         HandleRequest<SoftphoneControl>((_, control) => Forward(control, () => SetSoftphoneEnabled(control.Id, control.Enabled)));
+        HandleRequest<Messages.Api.InCall>(inCall => new SoftphoneInCallUpdated { InCall = inCall.IsInCall });
+        HandleRequest<Messages.Api.CallEvent>(callEvent => new Events.Events.CallControl.CallEventReceived
+        {
+            CallId = callEvent.CallEventInfo.CallId,
+            DeviceId = callEvent.CallEventInfo.DeviceId,
+            Name = callEvent.CallEventInfo.Name,
+        });
 
         Report<DevicesEnumerated>(enumerated => new DeviceList { Devices = [.. enumerated.DevicesProperties.Select(ToDevice)] },
             list => responseCache.deviceList = (DeviceList)list);

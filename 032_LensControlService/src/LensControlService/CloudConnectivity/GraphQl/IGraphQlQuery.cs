@@ -13,6 +13,12 @@ public interface IGraphQlQuery
     Task<ProductCatalogResponse?> GetDeviceCatalogDataAsync(string productName, CancellationToken cancellationToken);
 
     /// <summary>
+    /// The rules document of a product's firmware version (its components and their languages),
+    /// or null when the catalog has no such firmware.
+    /// </summary>
+    Task<FirmwareMetadataRulesResponse?> GetMetadataRulesJsonDocumentForFirmwareVersionAsync(string lensProductId, string firmwareVersion, CancellationToken cancellationToken);
+
+    /// <summary>
     /// The firmware releases of a product that contain at least one of the given component
     /// versions, newest first.
     /// </summary>
