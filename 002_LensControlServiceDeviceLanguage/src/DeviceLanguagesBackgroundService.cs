@@ -76,6 +76,10 @@ public sealed class DeviceLanguagesBackgroundService : EventHandlingBackgroundSe
         subscription.RegisterBlocking<LoadLanguages>(HandleLanguagesRequested);
         subscription.RegisterBlocking<LanguagesReadRequested>(HandleLanguagesRequested);
         subscription.RegisterBlocking<DeviceAttached>(HandleDeviceAttached);
+        // Devices present at start are enumerated, not attached; their choices may have been
+        // looked up before the device was ready to take them.
+        subscription.RegisterBlocking<DevicesEnumerated>(enumerated =>
+            enumerated.DevicesProperties.Where(device => device.Attached).ToList().ForEach(device => HandleDeviceAttached(new DeviceAttached { Properties = device })));
     }
 
     private void HandleDeviceAttached(DeviceAttached attached)

@@ -1,35 +1,43 @@
 // A stand-in for the vendor's cloud policy feed, which can't be reached here (and whose link is not
 // in the first commit): it delivers the policies of the data file's Policies section
-// (cloud-catalog.json, or the file named by CloudCatalog:DataFile) once the devices are enumerated,
-// as the cloud link would deliver the policies it receives.
+// (cloud-catalog.json, or the file named by CloudCatalog:DataFile), each once, when a device it is
+// for (by Lens device id) is first seen, as the cloud link would deliver the policies it receives.
 using System.Text.Json.Nodes;
 using LensControlService.Events;
+using LensControlService.Utilities;
 
 namespace LensControlService.CloudStandIn;
 
 public sealed class CloudPolicyStandIn : EventHandlingBackgroundService
 {
-    private readonly string dataFile;
-    private int delivered;
+    private readonly Lazy<List<JsonNode>> policies;
+    private readonly HashSet<JsonNode> delivered = [];
 
     public CloudPolicyStandIn(ILogger<CloudPolicyStandIn> logger, IBus eventBus, IConfiguration configuration)
         : base(logger, nameof(CloudPolicyStandIn), eventBus)
     {
-        dataFile = Path.Combine(AppContext.BaseDirectory, configuration[CloudCatalogStandIn.DataFileSetting] ?? "cloud-catalog.json");
-        subscription.RegisterBlocking<DevicesEnumerated>(_ => DeliverPolicy());
+        var dataFile = Path.Combine(AppContext.BaseDirectory, configuration[CloudCatalogStandIn.DataFileSetting] ?? "cloud-catalog.json");
+        policies = new(() => File.Exists(dataFile)
+            ? [.. JsonNode.Parse(File.ReadAllText(dataFile))?["Policies"]?.AsArray().OfType<JsonNode>() ?? []]
+            : []);
+        subscription.RegisterBlocking<DeviceAttached>(attached => DeliverPolicies(attached.Properties))
+            .RegisterBlocking<DeviceUpdated>(updated => DeliverPolicies(updated.Properties))
+            .RegisterBlocking<DevicesEnumerated>(enumerated => enumerated.DevicesProperties.ToList().ForEach(DeliverPolicies));
     }
 
-    private void DeliverPolicy()
+    private void DeliverPolicies(DeviceData device)
     {
-        if (Interlocked.Exchange(ref delivered, 1) == 1 || !File.Exists(dataFile))
+        if (string.IsNullOrEmpty(device.LensDeviceId))
         {
             return;
         }
 
-        foreach (var policy in JsonNode.Parse(File.ReadAllText(dataFile))?["Policies"]?.AsArray() ?? [])
+        foreach (var policy in policies.Value.Where(policy => !delivered.Contains(policy)
+            && (policy["Input"]?["DeviceIds"]?.AsArray() ?? []).Any(id => string.Equals((string?)id, device.LensDeviceId, StringComparison.OrdinalIgnoreCase))))
         {
-            logger.LogInformation("Delivering a cloud policy of {DataFile}", dataFile);
-            subscription.Publish(new DevicePolicyUpdateReceived { Policy = policy!.ToJsonString() });
+            delivered.Add(policy);
+            logger.LogInformation("[{DeviceId}] Delivering a cloud policy", device.DeviceId);
+            subscription.Publish(new DevicePolicyUpdateReceived { Policy = policy.ToJsonString() });
         }
     }
 }

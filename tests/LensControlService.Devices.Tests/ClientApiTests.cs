@@ -19,7 +19,7 @@ using DeviceState = LensServiceApi.Messages.DeviceState;
 /// </summary>
 public class ClientApiTests
 {
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -28,7 +28,7 @@ public class ClientApiTests
         return port;
     }
 
-    private sealed class Inbox
+    internal sealed class Inbox
     {
         private readonly ConcurrentQueue<JsonMessage> messages = new();
 
@@ -50,7 +50,7 @@ public class ClientApiTests
         }
     }
 
-    private static WebSocketMessageClient Connect(int port, Inbox inbox)
+    internal static WebSocketMessageClient Connect(int port, Inbox inbox)
     {
         var configuration = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { [WebSocketMessageClient.PortSetting] = port.ToString() })

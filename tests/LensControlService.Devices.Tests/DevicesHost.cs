@@ -42,10 +42,10 @@ internal sealed class DevicesHost : IAsyncDisposable
 
     /// <summary>
     /// Starts the devices part on the shipped devices file, changed by edit, in folder (a new one
-    /// by default), and waits until its devices are enumerated.
+    /// by default), with the services added by services, and waits until its devices are enumerated.
     /// </summary>
     public static async Task<(DevicesHost Host, DevicesEnumerated Enumerated)> StartAsync(string? folder = null, Action<JsonNode>? edit = null,
-        int clientApiPort = 0)
+        int clientApiPort = 0, Action<IServiceCollection>? services = null)
     {
         folder ??= Directory.CreateTempSubdirectory("lcs-devices").FullName;
         var devices = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "clockwork", "devices.json")))!;
@@ -76,6 +76,7 @@ internal sealed class DevicesHost : IAsyncDisposable
             .UseObjectDatabase()
             .UseCloudCatalogStandIn()
             .UseDevices(builder.Configuration);
+        services?.Invoke(builder.Services);
 
         var devicesHost = new DevicesHost(folder, builder.Build());
         var enumerated = devicesHost.WaitFor<DevicesEnumerated>();
