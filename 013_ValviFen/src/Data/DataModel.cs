@@ -20,8 +20,9 @@ public class DataModel
     public DataModel(ILogger<DataModel> logger, IResourcesManager resourcesManager)
     {
         Logger = logger;
-        // The image path is set once, when the model is created.
-        Device!.PathToImage = resourcesManager.GetDeviceImageFilePath();
+        // The image path is set once, when the model is created, from the device id on the command
+        // line (the device's PID).
+        Device!.PathToImage = resourcesManager.GetDeviceImageFilePath(MauiProgram.BluetoothDeviceId);
     }
 
     public void Updated()

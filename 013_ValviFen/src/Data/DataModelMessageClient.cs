@@ -46,7 +46,7 @@ public class DataModelMessageClient(DataModel model, IMessageClient<JsonMessage>
             // registered below.
             _ = registerClient.SubscribeTo<ClientRegistered>();
 
-            messageClient.Send(registerClient, receipt: false);
+            messageClient.Send(registerClient, registerClient: false);
             // Waits the configured time for ClientRegistered before checking the flag.
             await Task.Delay(TimeSpan.FromSeconds(timeForAppToRegisterInSeconds));
 

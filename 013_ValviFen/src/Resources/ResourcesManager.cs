@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using Microsoft.Extensions.Logging;
 using LensControlService.Utilities.Wrappers;
+using IFileSystem = LensControlService.Interfaces.IFileSystem;
 
 namespace ValviFen.Resources
 {

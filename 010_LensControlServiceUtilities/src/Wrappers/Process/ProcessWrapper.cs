@@ -1,0 +1,39 @@
+using System.Diagnostics;
+
+namespace LensControlService.Utilities.Wrappers.Process;
+
+/// <summary>
+/// IProcess over a new System.Diagnostics.Process.
+/// </summary>
+public sealed class ProcessWrapper : IProcess
+{
+    public System.Diagnostics.Process SystemProcess { get; } = new();
+    public ProcessStartInfo StartInfo => SystemProcess.StartInfo;
+    public bool EnableRaisingEvents { get => SystemProcess.EnableRaisingEvents; set => SystemProcess.EnableRaisingEvents = value; }
+    public int ExitCode => SystemProcess.ExitCode;
+    public int PID => SystemProcess.Id;
+    public IntPtr MainWindowHandle => SystemProcess.MainWindowHandle;
+    public string MainWindowTitle => SystemProcess.MainWindowTitle;
+    public string ProcessName => SystemProcess.ProcessName;
+    public int SessionId => SystemProcess.SessionId;
+
+    public event DataReceivedEventHandler OutputDataReceived
+    {
+        add => SystemProcess.OutputDataReceived += value;
+        remove => SystemProcess.OutputDataReceived -= value;
+    }
+
+    public event DataReceivedEventHandler ErrorDataReceived
+    {
+        add => SystemProcess.ErrorDataReceived += value;
+        remove => SystemProcess.ErrorDataReceived -= value;
+    }
+
+    public bool Start() => SystemProcess.Start();
+    public void BeginOutputReadLine() => SystemProcess.BeginOutputReadLine();
+    public void BeginErrorReadLine() => SystemProcess.BeginErrorReadLine();
+    public Task WaitForExitAsync() => SystemProcess.WaitForExitAsync();
+    public Task WaitForExitAsync(CancellationToken cancellationToken) => SystemProcess.WaitForExitAsync(cancellationToken);
+    public void Close() => SystemProcess.Close();
+    public void Kill() => SystemProcess.Kill();
+}
