@@ -37,7 +37,9 @@ namespace ValviFen.Pages
         [Inject]
         private IDeviceWatcherService? DeviceWatcherService { get; set; }
 
-        private LensControlService.Utilities.PairingResultStatus pairingResult = LensControlService.Utilities.PairingResultStatus.NotTried;
+        // In progress from the first render: pairing starts as the page initializes, and PairingComponent
+        // draws the loading overlay for InProgress only.
+        private LensControlService.Utilities.PairingResultStatus pairingResult = LensControlService.Utilities.PairingResultStatus.InProgress;
 
         protected override async Task OnInitializedAsync()
         {
@@ -79,8 +81,9 @@ namespace ValviFen.Pages
                 // Any exception is reported as ConnectError, which takes the failure route below.
                 pairingResult = LensControlService.Utilities.PairingResultStatus.ConnectError;
             }
-            // Restarts the app timeout once pairing finishes, successful or not.
+            // Restarts the app timeout and the paused watcher once pairing finishes, successful or not.
             ApplicationTimer?.Reset();
+            DeviceWatcherService?.StartWatcher(DataModel.Device.MacAddress, DataModel.Device.PairingType);
 
             if (Logger.IsEnabled(LogLevel.Debug))
             {
@@ -92,6 +95,8 @@ namespace ValviFen.Pages
                 pairingResult == LensControlService.Utilities.PairingResultStatus.Paired)
             {
                 DataModel.Device.Attached = true;
+                // PairingComponent draws the success overlay for Successful, not for Paired.
+                pairingResult = LensControlService.Utilities.PairingResultStatus.Successful;
                 OnModelUpdated();
                 // Short pause so the attached state renders before the forced navigation reloads
                 // the page.
@@ -99,9 +104,9 @@ namespace ValviFen.Pages
                 NavigationManager.NavigateTo("/SuccessfulPairing", true);
             }
 
-            // Results outside both groups leave the user on this page with no navigation.
-            if (pairingResult == LensControlService.Utilities.PairingResultStatus.ConnectError ||
-                pairingResult == LensControlService.Utilities.PairingResultStatus.ConnectionFailed)
+            // Every other result fails: the mapper's NotPaired, AlreadyPaired, ConnectionSlow and Failed as well as
+            // ConnectError and ConnectionFailed.
+            else
             {
                 DataModel.Device.Attached = false;
                 // A blank FirstTry routes with /true, anything else with /false, so the failure
@@ -128,8 +133,8 @@ namespace ValviFen.Pages
 
         public void Dispose()
         {
-            // Only OnUpdated is detached; the ServiceDisconnected subscription stays on DataModel.
             DataModel.OnUpdated -= OnModelUpdated;
+            DataModel.ServiceDisconnected -= OnServiceDisconnected;
         }
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)

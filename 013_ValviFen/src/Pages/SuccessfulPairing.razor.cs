@@ -99,7 +99,7 @@ public class SuccessfulPairing : ComponentBase, IDisposable
 
     public void Dispose()
     {
-        // Only OnUpdated is detached here; ServiceDisconnected keeps a reference to this page.
         DataModel.OnUpdated -= OnModelUpdated;
+        DataModel.ServiceDisconnected -= OnServiceDisconnected;
     }
 }
