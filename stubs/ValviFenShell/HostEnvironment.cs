@@ -9,6 +9,7 @@ public sealed class HostEnvironment(IHostApplicationLifetime lifetime) : IEnviro
     public void Exit(int exitCode)
     {
         Environment.ExitCode = exitCode;
-        lifetime.StopApplication();
+        // Off the caller's thread: a page's event handler calls this, and the host waits for the page on stopping.
+        _ = Task.Run(lifetime.StopApplication);
     }
 }

@@ -54,14 +54,16 @@ public static class MauiProgram
     public static WebApplication CreateMauiApp(string[] hostArgs)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = hostArgs, ContentRootPath = AppContext.BaseDirectory });
+        // The framework's scripts (_framework/blazor.web.js) are static web assets of the build.
+        builder.WebHost.UseStaticWebAssets();
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         builder.Services.AddValviFen();
         // Exiting the app stops the host; an open page must not hold it long.
         builder.Services.Configure<HostOptions>(options => options.ShutdownTimeout = TimeSpan.FromSeconds(2));
 
         var app = builder.Build();
-        app.UseStaticFiles();
         app.UseAntiforgery();
+        app.MapStaticAssets();
         app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
         app.Lifetime.ApplicationStarted.Register(() => Start(app.Services));
         return app;
