@@ -62,7 +62,7 @@ public class TeamsApi : ITeamsApi
         // Blocks the calling thread for 200 ms before every command.
         Task.Delay(200).Wait();
         
-        InternalCommand internalCommand = InternalCommand.Unknown;
+        InternalCommand internalCommand = InternalCommand.Invalid;
 
         switch (command)
         {
@@ -70,14 +70,14 @@ public class TeamsApi : ITeamsApi
             case TeamsCommand.ExclusiveDec: internalCommand = InternalCommand.ExclusiveDec; break;
             case TeamsCommand.ExclusiveClear: internalCommand = InternalCommand.ExclusiveClear; break;
             // Hook terms map to phone actions: HookOff answers and HookOn hangs up.
-            case TeamsCommand.HookOff: internalCommand = InternalCommand.AnswerPhone; break;
-            case TeamsCommand.HookOn: internalCommand = InternalCommand.HangupPhone; break;
-            case TeamsCommand.Flash: internalCommand = InternalCommand.Flash; break;
-            case TeamsCommand.Reject: internalCommand = InternalCommand.RejectPhone; break;
+            case TeamsCommand.HookOff: internalCommand = InternalCommand.MocHookOff; break;
+            case TeamsCommand.HookOn: internalCommand = InternalCommand.MocHookOn; break;
+            case TeamsCommand.Flash: internalCommand = InternalCommand.MocFlash; break;
+            case TeamsCommand.Reject: internalCommand = InternalCommand.Hid2Reject; break;
         }
 
-        // Commands with no mapping stay Unknown and are dropped without any error.
-        if (internalCommand != InternalCommand.Unknown)
+        // Commands with no mapping stay Invalid and are dropped without any error.
+        if (internalCommand != InternalCommand.Invalid)
             CallControlSDK.CallControl.SendInternalCommand(internalCommand);
     }
 
@@ -87,18 +87,18 @@ public class TeamsApi : ITeamsApi
 
         switch (internalEvent)
         {
-            case InternalEvent.ExclusiveOn: eventToRaise = TeamsEvent.ExclusiveOn; break;
-            case InternalEvent.ExclusiveOff: eventToRaise = TeamsEvent.ExclusiveOff; break;
-            // Reverse of the command mapping. RemoteMute and RemoteUnmute become MuteOn and
+            case InternalEvent.ExclusiveEnabled: eventToRaise = TeamsEvent.ExclusiveOn; break;
+            case InternalEvent.ExclusiveDisabled: eventToRaise = TeamsEvent.ExclusiveOff; break;
+            // Reverse of the command mapping. MirrorMuteOn and MirrorMuteOff become MuteOn and
             // MuteOff.
-            case InternalEvent.AnswerPhone: eventToRaise = TeamsEvent.HookOff; break;
-            case InternalEvent.HangupPhone: eventToRaise = TeamsEvent.HookOn; break;
-            case InternalEvent.Ring: eventToRaise = TeamsEvent.RingOn; break;
-            case InternalEvent.StopRing: eventToRaise = TeamsEvent.RingOff; break;
-            case InternalEvent.Hold: eventToRaise = TeamsEvent.HoldOn; break;
-            case InternalEvent.Resume: eventToRaise = TeamsEvent.HoldOff; break;
-            case InternalEvent.RemoteMute: eventToRaise = TeamsEvent.MuteOn; break;
-            case InternalEvent.RemoteUnmute: eventToRaise = TeamsEvent.MuteOff; break;
+            case InternalEvent.MirrorHookOff: eventToRaise = TeamsEvent.HookOff; break;
+            case InternalEvent.MirrorHookOn: eventToRaise = TeamsEvent.HookOn; break;
+            case InternalEvent.MirrorRingOn: eventToRaise = TeamsEvent.RingOn; break;
+            case InternalEvent.MirrorRingOff: eventToRaise = TeamsEvent.RingOff; break;
+            case InternalEvent.MirrorHoldOn: eventToRaise = TeamsEvent.HoldOn; break;
+            case InternalEvent.MirrorHoldOff: eventToRaise = TeamsEvent.HoldOff; break;
+            case InternalEvent.MirrorMuteOn: eventToRaise = TeamsEvent.MuteOn; break;
+            case InternalEvent.MirrorMuteOff: eventToRaise = TeamsEvent.MuteOff; break;
         }
 
         // SDK events with no mapping are dropped and never raised.

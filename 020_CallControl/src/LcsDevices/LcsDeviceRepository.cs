@@ -108,7 +108,7 @@ public sealed class LcsDeviceRepository : ILcsDeviceRepository
 
                 // A snapshot entry is kept only if it is attached, in StateActive and supported.
                 // Add and update skip the Attached check.
-                if (attached && deviceState == DeviceState.StateActive && IsSupportedDevice(item))
+                if (attached && deviceState == DeviceState.Online && IsSupportedDevice(item))
                 {
                     serviceDeviceList.Add(item);
 
@@ -160,7 +160,7 @@ public sealed class LcsDeviceRepository : ILcsDeviceRepository
                     device.DeviceId);
             }
 
-            if (deviceState == DeviceState.StateActive)
+            if (deviceState == DeviceState.Online)
             {
                 if (IsSupportedDevice(device))
                 {
@@ -220,7 +220,7 @@ public sealed class LcsDeviceRepository : ILcsDeviceRepository
                     device.DeviceId);
             }
 
-            if (deviceState == DeviceState.StateActive)
+            if (deviceState == DeviceState.Online)
             {
                 if (IsSupportedDevice(device))
                 {

@@ -22,7 +22,7 @@ public sealed class SoftphoneProcessWatcher : ISoftphoneProcessWatcher, IDisposa
     /// </summary>
     private readonly Dictionary<string, SoftphoneProcessType> processNameToType = new(StringComparer.OrdinalIgnoreCase)
     {
-        { "OneXAgentUI", SoftphoneProcessType.AvayaOneX },
+        { "OneXAgentUI", SoftphoneProcessType.AvayaOneXAgent },
         { "Zoom", SoftphoneProcessType.Zoom },
         { "zoom.us", SoftphoneProcessType.Zoom },
         { "ms-teams", SoftphoneProcessType.Teams },
@@ -95,7 +95,7 @@ public sealed class SoftphoneProcessWatcher : ISoftphoneProcessWatcher, IDisposa
     private void OnProcessStartedEvent(string processName)
     {
         var processType = GetSoftphoneProcessType(processName);
-        if (processType == SoftphoneProcessType.Undefined)
+        if (processType == SoftphoneProcessType.Unknown)
             return;
 
         bool shouldNotify = false;
@@ -120,7 +120,7 @@ public sealed class SoftphoneProcessWatcher : ISoftphoneProcessWatcher, IDisposa
     private void OnProcessStoppedEvent(string processName)
     {
         var processType = GetSoftphoneProcessType(processName);
-        if (processType == SoftphoneProcessType.Undefined)
+        if (processType == SoftphoneProcessType.Unknown)
             return;
 
         bool shouldNotify = false;
@@ -184,12 +184,12 @@ public sealed class SoftphoneProcessWatcher : ISoftphoneProcessWatcher, IDisposa
     private SoftphoneProcessType GetSoftphoneProcessType(string softphoneProcessName)
     {
         if (string.IsNullOrEmpty(softphoneProcessName))
-            return SoftphoneProcessType.Undefined;
+            return SoftphoneProcessType.Unknown;
 
         if (processNameToType.TryGetValue(softphoneProcessName, out var type))
             return type;
 
-        return SoftphoneProcessType.Undefined;
+        return SoftphoneProcessType.Unknown;
     }
 
     public void Dispose()

@@ -491,12 +491,12 @@ namespace CallControl.CallControlApp
                 return DeviceConnectionType.Bluetooth;
 
             if (!string.IsNullOrEmpty(deviceSerialNumber))
-                return DeviceConnectionType.Wired;
+                return DeviceConnectionType.Usb;
 
 
             // If device hasn't set any serial or BT address,
             // the connection type is considered not supported.
-            return DeviceConnectionType.NotSupported;
+            return DeviceConnectionType.Unknown;
         }
 
         public void Dispose()

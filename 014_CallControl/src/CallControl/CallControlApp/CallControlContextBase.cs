@@ -500,7 +500,7 @@ namespace CallControl.CallControlApp
                 }
                 // Presence is checked by SystemName only (connection type Any). A device that is
                 // still listed but matches only by serial number counts as gone.
-                var lcsDevicePresentInDeviceList = FetchCorrespondingLcsDevice(activeDevice.DeviceName, activeDevice.DeviceId, connectionType: SupportedDeviceConnectionType.Any) != null;
+                var lcsDevicePresentInDeviceList = FetchCorrespondingLcsDevice(activeDevice.DeviceName, activeDevice.DeviceId, connectionType: SupportedDeviceConnectionType.All) != null;
                 if (!lcsDevicePresentInDeviceList)
                 {
                     logger.LogInformation($"DeactivateDisconnectedPluginDevices(): Active device {{deviceName}} for plugin {{pluginGuid}} is no longer connected. Resetting active device.", activeDevice.DeviceName, pluginGuid);
@@ -527,7 +527,7 @@ namespace CallControl.CallControlApp
                 // PluginGuid.TEAMS is restricted to devices with an Audio connection. Every other
                 // plugin accepts the first online, attached device that has a SystemName.
                 SetDefaultLcsDeviceActive(pluginGuid, pluginGuid == PluginGuid.TEAMS ?
-                    SupportedDeviceConnectionType.Audio : SupportedDeviceConnectionType.Any);
+                    SupportedDeviceConnectionType.USB : SupportedDeviceConnectionType.All);
             });
         }
 
@@ -729,7 +729,7 @@ namespace CallControl.CallControlApp
         /// <param name="deviceId">Device id, matched against the serial number of audio devices.</param>
         /// <param name="connectionType">Type of device connectivity to look for: Audio, Bluetooth or any.</param>
         /// <returns>Matching LCS device, or null.</returns>
-        private Device? FetchCorrespondingLcsDevice(string deviceName, string deviceId, SupportedDeviceConnectionType connectionType = SupportedDeviceConnectionType.Any)
+        private Device? FetchCorrespondingLcsDevice(string deviceName, string deviceId, SupportedDeviceConnectionType connectionType = SupportedDeviceConnectionType.All)
         {
             var lcsDevices = lcsDeviceRepository.GetDevices();
             // With an empty list nothing can match, so callers treat this the same as a device
@@ -751,7 +751,7 @@ namespace CallControl.CallControlApp
                         string.Equals(lcsDevice.SystemName, deviceName, StringComparison.OrdinalIgnoreCase));
                 return lcsBluetoothDevice;
             }
-            else if (connectionType == SupportedDeviceConnectionType.Audio)
+            else if (connectionType == SupportedDeviceConnectionType.USB)
             {
                 // For Audio, either the SystemName or the serial number may match. The comparisons
                 // ignore case, and empty serials or names never match.
@@ -812,7 +812,7 @@ namespace CallControl.CallControlApp
             // Only an Audio-connected LCS device matched by SystemName or serial number is spread
             // to all plugins. Other selections return false, and the caller limits them to the
             // selecting plugin.
-            var lcsDevice = FetchCorrespondingLcsDevice(deviceName, deviceId, SupportedDeviceConnectionType.Audio);
+            var lcsDevice = FetchCorrespondingLcsDevice(deviceName, deviceId, SupportedDeviceConnectionType.USB);
             if (lcsDevice == null)
             {
                 return false;
@@ -1467,7 +1467,7 @@ namespace CallControl.CallControlApp
                             (!lcsDevice.ConnectionDetails.Any(cd => cd.Type == DeviceConnection.Audio))
                             && !string.IsNullOrEmpty(lcsDevice.BluetoothAddress)); 
                 }
-                else if (connectionType == SupportedDeviceConnectionType.Audio)
+                else if (connectionType == SupportedDeviceConnectionType.USB)
                 {
                     firstLcsDeviceInLcsList = lcsDevices.FirstOrDefault(
                         lcsDevice => lcsDevice.State == DeviceState.Online && lcsDevice.Attached &&

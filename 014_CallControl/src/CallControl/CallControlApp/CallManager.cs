@@ -12,8 +12,8 @@ using System.Collections.Concurrent;
 namespace CallControl.CallControlApp;
 
 public class CallManager(
-    [FromKeyedServices(ICallControlProvider.ProviderType.kBluetooth)] ICallControlProvider btCcProvider,
-    [FromKeyedServices(ICallControlProvider.ProviderType.kUsb)] ICallControlProvider usbCcProvider,
+    [FromKeyedServices(ICallControlProvider.ProviderType.Bluetooth)] ICallControlProvider btCcProvider,
+    [FromKeyedServices(ICallControlProvider.ProviderType.Usb)] ICallControlProvider usbCcProvider,
     ILoggerFactory loggerFactory
 ) : ICallManager, ICallEventHandler, ICallStateController, ICallStateListener, ISoftphoneRequestDispatcher
 {
@@ -86,7 +86,7 @@ public class CallManager(
             }
 
             // Return corresponding call control service
-            if (specifiedDevice.GetConnectionType() == DeviceConnectionType.kBluetooth)
+            if (specifiedDevice.GetConnectionType() == DeviceConnectionType.Bluetooth)
             {
                 if (logger.IsEnabled(LogLevel.Information))
                 {
@@ -95,7 +95,7 @@ public class CallManager(
 
                 return bluetoothCallControlProvider;
             }
-            else if (specifiedDevice.GetConnectionType() == DeviceConnectionType.kUsb)
+            else if (specifiedDevice.GetConnectionType() == DeviceConnectionType.Usb)
             {
                 if (logger.IsEnabled(LogLevel.Information))
                 {
@@ -291,7 +291,7 @@ public class CallManager(
             }
 
             // Any other state is only logged as a warning. The call is still ended and replaced.
-            if (callList.Last().State != CallState.kConnecting && callList.Last().State != CallState.kActive && callList.Last().State != CallState.kActiveOthersHeld)
+            if (callList.Last().State != CallState.Outgoing && callList.Last().State != CallState.Active && callList.Last().State != CallState.ActiveOthersHeld)
             {
                 logger.LogWarning("OnEndCallAndCreateOutgoingCall() Unexpected call state for ending a meeting: {@callPairCurrentCallState}", callList.Last().State);
             }
@@ -622,7 +622,7 @@ public class CallManager(
                 }
 
                 // Identify device type and disconnect accordingly
-                if (device.GetConnectionType() == DeviceConnectionType.kUsb)
+                if (device.GetConnectionType() == DeviceConnectionType.Usb)
                 {
                     if (logger.IsEnabled(LogLevel.Information))
                     {
@@ -695,7 +695,7 @@ public class CallManager(
                 }
 
                 // Identify device type and connect accordingly
-                if (device.GetConnectionType() == DeviceConnectionType.kUsb)
+                if (device.GetConnectionType() == DeviceConnectionType.Usb)
                 {
                     if (logger.IsEnabled(LogLevel.Information))
                     {

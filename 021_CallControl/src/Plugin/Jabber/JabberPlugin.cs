@@ -560,7 +560,7 @@ namespace CallControl.Plugin.Jabber
                 }
             }
             
-            OnActiveDeviceRequested(SupportedDeviceConnectionType.Bradcom);
+            OnActiveDeviceRequested(SupportedDeviceConnectionType.All);
         }
 
         private void HandleJabberCallEvent(JabberMessage jabberMessage)

@@ -56,14 +56,14 @@ namespace CallControl.CallControlProvider
         {
             string uuid = callId.ToString();
 
-            return new VoipCall(callController!, pluginId, callId, contactName, CallType.Incoming, loggerFactory.CreateLogger<VoipCall>());
+            return new VoipCall(callController!, pluginId, callId, contactName, CallType.IncomingCall, loggerFactory.CreateLogger<VoipCall>());
         }
 
         public ICall CreateOutgoingCall(Guid pluginId, Guid callId, string contactName)
         {
             string uuid = callId.ToString();
 
-            return new VoipCall(callController!, pluginId, callId, contactName, CallType.Outgoing, loggerFactory.CreateLogger<VoipCall>());
+            return new VoipCall(callController!, pluginId, callId, contactName, CallType.OutgoingCall, loggerFactory.CreateLogger<VoipCall>());
         }
 
         /// <summary>

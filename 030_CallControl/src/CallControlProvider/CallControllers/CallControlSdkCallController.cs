@@ -106,7 +106,7 @@ namespace CallControlProvider.CallControllers
                     this.exclusiveModeEvent.Reset();
                     this.internalEventHandlerDelegate = new InternalEventHandlerDelegate(this.OnInternalSdkEvent);
                     CallControlSDK.CallControl.RegisterInternalEventHandler(this.internalEventHandlerDelegate);
-                    CallControlSDK.CallControl.SendInternalCommand(InternalCommand.InternalCommand_ConnectExclusiveMode);
+                    CallControlSDK.CallControl.SendInternalCommand(InternalCommand.ExclusiveInc);
 
                     this.exclusiveModeEvent.WaitOne(TimeSpan.FromSeconds(EXCLUSIVE_MODE_EVENT_TIMEOUT_SECONDS));
                 }
@@ -123,13 +123,13 @@ namespace CallControlProvider.CallControllers
                 }
 
                 // Disable active call controls if still showing
-                CallControlSDK.CallControl.SetCallState(CallState.CallState_Idle);
+                CallControlSDK.CallControl.SetCallState(CallState.Idle);
                 CallControlSDK.CallControl.RegisterEventHandler(null);
                 this.eventHandlerDelegate = null;
 
                 // Disable exclusive mode channel
                 this.exclusiveModeEvent.Reset();
-                CallControlSDK.CallControl.SendInternalCommand(InternalCommand.InternalCommand_DisconnectExclusiveMode);
+                CallControlSDK.CallControl.SendInternalCommand(InternalCommand.ExclusiveDec);
                 this.exclusiveModeEvent.WaitOne(TimeSpan.FromSeconds(EXCLUSIVE_MODE_EVENT_TIMEOUT_SECONDS));
                 CallControlSDK.CallControl.RegisterInternalEventHandler(null);
                 this.internalEventHandlerDelegate = null;
@@ -144,37 +144,37 @@ namespace CallControlProvider.CallControllers
         /// </summary>
         public void Active()
         {
-            var sent = CallControlSDK.CallControl.SetCallState(CallState.CallState_Active);
+            var sent = CallControlSDK.CallControl.SetCallState(CallState.Active);
         }
 
         public void ActiveAndHeld()
         {
-            var sent = CallControlSDK.CallControl.SetCallState(CallState.CallState_InactiveAndHeld);
+            var sent = CallControlSDK.CallControl.SetCallState(CallState.ActiveAndHeld);
         }
 
         public void ActiveAndIncoming()
         {
-            var sent = CallControlSDK.CallControl.SetCallState(CallState.CallState_ActiveAndIncoming);
+            var sent = CallControlSDK.CallControl.SetCallState(CallState.ActiveAndIncoming);
         }
 
         public void Held()
         {
-            var sent = CallControlSDK.CallControl.SetCallState(CallState.CallState_Held);
+            var sent = CallControlSDK.CallControl.SetCallState(CallState.Held);
         }
 
         public void Idle()
         {
-            var sent = CallControlSDK.CallControl.SetCallState(CallState.CallState_Idle);
+            var sent = CallControlSDK.CallControl.SetCallState(CallState.Idle);
         }
 
         public void Incoming()
         {
-            var sent = CallControlSDK.CallControl.SetCallState(CallState.CallState_Incoming);
+            var sent = CallControlSDK.CallControl.SetCallState(CallState.Incoming);
         }
 
         public void Outgoing()
         {
-            var sent = CallControlSDK.CallControl.SetCallState(CallState.CallState_Outgoing);
+            var sent = CallControlSDK.CallControl.SetCallState(CallState.Outgoing);
         }
 
         public void Muted()
@@ -197,55 +197,55 @@ namespace CallControlProvider.CallControllers
 
             switch (sdkEvent)
             {
-                case SdkEvent.SdkEvent_ConnectionSucceeded:
+                case SdkEvent.ConnectSuccess:
                     // Signaled before subscribers run so a waiting connect is released even if a
                     // subscriber throws.
                     this.deviceLifecycleEvent.Set();
                     this.ControllerConnectionSucceeded?.Invoke();
                     break;
 
-                case SdkEvent.SdkEvent_ConnectionFailed:
+                case SdkEvent.ConnectFailed:
                     this.deviceLifecycleEvent.Set();
                     this.ControllerConnectionFailed?.Invoke();
                     break;
 
-                case SdkEvent.SdkEvent_Disconnect:
+                case SdkEvent.Disconnect:
                     this.Disconnect?.Invoke();
                     break;
 
-                case SdkEvent.SdkEvent_Answer:
+                case SdkEvent.Answer:
                     this.Answer?.Invoke();
                     break;
 
-                case SdkEvent.SdkEvent_Reject:
+                case SdkEvent.Reject:
                     this.Reject?.Invoke();
                     break;
 
-                case SdkEvent.SdkEvent_Hold:
+                case SdkEvent.Hold:
                     this.Hold?.Invoke();
                     break;
 
-                case SdkEvent.SdkEvent_Resume:
+                case SdkEvent.Resume:
                     this.Resume?.Invoke();
                     break;
 
-                case SdkEvent.SdkEvent_Redial:
+                case SdkEvent.Redial:
                     this.Redial?.Invoke();
                     break;
 
-                case SdkEvent.SdkEvent_Flash:
+                case SdkEvent.Flash:
                     this.Flash?.Invoke();
                     break;
 
-                case SdkEvent.SdkEvent_MuteMicrophone:
+                case SdkEvent.Mute:
                     this.Mute?.Invoke();
                     break;
 
-                case SdkEvent.SdkEvent_UnmuteMicrophone:
+                case SdkEvent.Unmute:
                     this.Unmute?.Invoke();
                     break;
 
-                case SdkEvent.SdkEvent_EndCall:
+                case SdkEvent.Terminate:
                     this.Terminate?.Invoke();
                     break;
             }
@@ -259,16 +259,16 @@ namespace CallControlProvider.CallControllers
         {
             switch (internalEvent)
             {
-                case InternalEvent.InternalEvent_ConnectedExclusiveMode:
-                case InternalEvent.InternalEvent_DisconnectedExclusiveMode:
+                case InternalEvent.ExclusiveEnabled:
+                case InternalEvent.ExclusiveDisabled:
                     this.exclusiveModeEvent.Set();
                     break;
 
-                case InternalEvent.InternalEvent_VolumeUp:
+                case InternalEvent.HID2VolumeUp:
                     this.currentDevice?.VolumeUp();
                     break;
 
-                case InternalEvent.InternalEvent_VolumeDown:
+                case InternalEvent.HID2VolumeDown:
                     this.currentDevice?.VolumeDown();
                     break;
 
@@ -280,7 +280,7 @@ namespace CallControlProvider.CallControllers
 
         /// <summary>
         /// Always sends active first, then the target state; Outgoing maps to active and
-        /// ActiveAndHeldAndIncoming to the inactive-and-held device state. Unlisted states end
+        /// ActiveOthersHeld to the active-and-held device state. Unlisted states end
         /// idle.
         /// </summary>
         public void MakeTransitionToState(CallControl.CallControlProvider.CallState state)
@@ -288,13 +288,12 @@ namespace CallControlProvider.CallControllers
             this.Active();
             switch (state)
             {
-                case CallControl.CallControlProvider.CallState.Terminated:
-                case CallControl.CallControlProvider.CallState.Idle:
-                case CallControl.CallControlProvider.CallState.InactiveAndReleased:
+                case CallControl.CallControlProvider.CallState.Ended:
+                case CallControl.CallControlProvider.CallState.Unknown:
                     this.Idle();
                     break;
-                case CallControl.CallControlProvider.CallState.Held:
-                case CallControl.CallControlProvider.CallState.HeldPrivate:
+                case CallControl.CallControlProvider.CallState.OnHold:
+                case CallControl.CallControlProvider.CallState.OnHoldOthersHeld:
                     this.Held();
                     break;
                 case CallControl.CallControlProvider.CallState.Active:
@@ -306,7 +305,7 @@ namespace CallControlProvider.CallControllers
                 case CallControl.CallControlProvider.CallState.ActiveAndIncoming:
                     this.ActiveAndIncoming();
                     break;
-                case CallControl.CallControlProvider.CallState.ActiveAndHeldAndIncoming:
+                case CallControl.CallControlProvider.CallState.ActiveOthersHeld:
                     this.ActiveAndHeld();
                     break;
                 case CallControl.CallControlProvider.CallState.Outgoing:
