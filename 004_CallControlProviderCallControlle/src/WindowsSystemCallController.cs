@@ -95,7 +95,7 @@ namespace CallControlProvider.CallControllers
             lock (syncLock)
             {
                 VoipPhoneCall? voipPhoneCall;
-                if (call.Type == CallType.Inbound)
+                if (call.Type == CallType.IncomingCall)
                 {
                     // The call id is used for contact name, number and image fields. Inbound calls
                     // ring for up to 60 seconds before the system gives up.
@@ -139,7 +139,7 @@ namespace CallControlProvider.CallControllers
                 // The new control starts in Ringing for inbound and Outgoing otherwise.
                 // MakeTransitionToState relies on Ringing to send an accept before marking active.
                 deviceControl = new DeviceControl(voipPhoneCall);
-                deviceControl.deviceState = call.Type == CallType.Inbound ? CallState.Ringing : CallState.Outgoing;
+                deviceControl.deviceState = call.Type == CallType.IncomingCall ? CallState.Ringing : CallState.Outgoing;
             }
         }
 
@@ -358,7 +358,7 @@ namespace CallControlProvider.CallControllers
                 logger.LogInformation("Active() - Current state: {1}.", deviceControl.deviceState);
                 if (deviceControl.deviceState != CallState.Active)
                 {
-                    MakeTransitionToState(CallControl.CallControlProvider.CallState.Connected);
+                    MakeTransitionToState(CallControl.CallControlProvider.CallState.Active);
                 }
             }
         }
@@ -378,7 +378,7 @@ namespace CallControlProvider.CallControllers
                 if (deviceControl.deviceState != CallState.Active)
                 {
                     // Just make the current call active.
-                    MakeTransitionToState(CallControl.CallControlProvider.CallState.Connected);
+                    MakeTransitionToState(CallControl.CallControlProvider.CallState.Active);
                 }
             }
         }
@@ -414,7 +414,7 @@ namespace CallControlProvider.CallControllers
                 logger.LogInformation("Held() - Current state: {0}.", deviceControl.deviceState);
                 if (deviceControl.deviceState != CallState.Held)
                 {
-                    MakeTransitionToState(CallControl.CallControlProvider.CallState.Hold);
+                    MakeTransitionToState(CallControl.CallControlProvider.CallState.OnHold);
                 }
             }
         }
@@ -523,21 +523,19 @@ namespace CallControlProvider.CallControllers
                 logger.LogInformation("MakeTransitionToState() - Current device state: {0}.", deviceControl.deviceState);
                 switch (newState)
                 {
-                    case CallControl.CallControlProvider.CallState.Ringing:
-                    case CallControl.CallControlProvider.CallState.Dialing:
+                    case CallControl.CallControlProvider.CallState.Incoming:
+                    case CallControl.CallControlProvider.CallState.Outgoing:
                         // Idle() takes syncLock again. This works because C# monitors are
                         // re-entrant on the same thread.
                         Idle();
                         break;
-                    case CallControl.CallControlProvider.CallState.Hold:
-                    case CallControl.CallControlProvider.CallState.HeldPrivate:
+                    case CallControl.CallControlProvider.CallState.OnHold:
+                    case CallControl.CallControlProvider.CallState.OnHoldOthersHeld:
                         deviceControl.NotifyCallHeld();
                         break;
-                    case CallControl.CallControlProvider.CallState.Connected:
-                    case CallControl.CallControlProvider.CallState.Held:
-                    case CallControl.CallControlProvider.CallState.Remote:
-                    case CallControl.CallControlProvider.CallState.Group:
-                    case CallControl.CallControlProvider.CallState.Transfer:
+                    case CallControl.CallControlProvider.CallState.Active:
+                    case CallControl.CallControlProvider.CallState.ActiveOthersHeld:
+                    case CallControl.CallControlProvider.CallState.ActiveAndIncoming:
                         // These states need nothing beyond the active notification sent above.
                         break;
                     default:
