@@ -3,7 +3,9 @@
 // (microphone, with endpoint mute) and the default render endpoint (with volume), named by the environment variable
 // CALLCONTROL_AUDIO_ENDPOINT (default "Valnenex Headset H20", the headset of the device library's stand-in). Only
 // the members the call-control app calls are here; mute and volume changes raise the endpoint's volume
-// notification on another thread, as Windows does.
+// notification on another thread, as Windows does. The capture endpoint is the simulated headset's microphone: when
+// its mute changes the headset follows and reports it through the headset SDK's stand-in, by adding the press to
+// that stand-in's buttons file ($CALL_CONTROL_SDK_DIR/buttons, default /tmp/call_control_sdk/buttons).
 using NAudio.CoreAudioApi.Interfaces;
 
 namespace NAudio.CoreAudioApi
@@ -65,7 +67,13 @@ namespace NAudio.CoreAudioApi
         public bool Muted
         {
             get { lock (stateLock) return muted; }
-            set => Update(() => { var changed = muted != value; muted = value; return changed; });
+            set
+            {
+                if (Update(() => { var changed = muted != value; muted = value; return changed; }) && this == Capture)
+                {
+                    HeadsetFollowsMute(value);
+                }
+            }
         }
 
         public float Level
@@ -76,14 +84,14 @@ namespace NAudio.CoreAudioApi
 
         public float Scalar => (Level - MinDecibels) / (MaxDecibels - MinDecibels);
 
-        private void Update(Func<bool> change)
+        private bool Update(Func<bool> change)
         {
             AudioVolumeNotificationData data;
             lock (stateLock)
             {
                 if (!change())
                 {
-                    return;
+                    return false;
                 }
                 data = new AudioVolumeNotificationData(Guid.Empty, muted, (level - MinDecibels) / (MaxDecibels - MinDecibels));
             }
@@ -91,6 +99,20 @@ namespace NAudio.CoreAudioApi
             if (handlers != null)
             {
                 ThreadPool.QueueUserWorkItem(_ => handlers(data));
+            }
+            return true;
+        }
+
+        private static void HeadsetFollowsMute(bool mute)
+        {
+            var sdkDirectory = Environment.GetEnvironmentVariable("CALL_CONTROL_SDK_DIR") is { Length: > 0 } dir ? dir : "/tmp/call_control_sdk";
+            try
+            {
+                File.AppendAllText(Path.Combine(sdkDirectory, "buttons"), mute ? "mute\n" : "unmute\n");
+            }
+            catch (IOException)
+            {
+                // No headset SDK directory: no headset is connected to follow the endpoint.
             }
         }
     }

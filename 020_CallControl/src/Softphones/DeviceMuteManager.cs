@@ -145,11 +145,9 @@ public class DeviceMuteManager : IDeviceMuteManager, IDisposable, IActiveDeviceL
             if (currentActiveDevice != null)
             {
                 currentActiveDevice.SetDeactivated();
-                // The map is keyed by interface friendly name but looked up here by
-                // GetFriendlyName, so the entry is removed only when both names match.
-                if (devicePluginMap.ContainsKey(currentActiveDevice.GetFriendlyName()))
+                if (devicePluginMap.ContainsKey(currentActiveDevice.GetDeviceInterfaceFriendlyName()))
                 {
-                    devicePluginMap.Remove(currentActiveDevice.GetFriendlyName());
+                    devicePluginMap.Remove(currentActiveDevice.GetDeviceInterfaceFriendlyName());
                     if (logger.IsEnabled(LogLevel.Information))
                     {
                         logger.LogInformation("UnregisterDevice: Removed device mapping for device " + this.currentActiveDevice.GetDeviceInterfaceFriendlyName());

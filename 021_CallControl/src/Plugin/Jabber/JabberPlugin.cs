@@ -690,11 +690,9 @@ namespace CallControl.Plugin.Jabber
             {
                 callState.Muted = true;
 
-                // Notify CallControl that system is muted
-                lock(activeDeviceLock)
-                {
-                    OnMixerMuted(Guid.Empty);
-                }                
+                // Notify CallControl that system is muted. No lock is held: the mute manager waits here for the
+                // headset to confirm, and the confirmation sends the mute state back through this plugin.
+                OnMixerMuted(Guid.Empty);
             }
             else
             {
@@ -717,11 +715,9 @@ namespace CallControl.Plugin.Jabber
             {
                 callState.Muted = false;
 
-                // Notify CallControl that system is unmuted
-                lock(activeDeviceLock)
-                {
-                    OnMixerUnmuted(Guid.Empty);
-                }                
+                // Notify CallControl that system is unmuted. No lock is held: the mute manager waits here for the
+                // headset to confirm, and the confirmation sends the mute state back through this plugin.
+                OnMixerUnmuted(Guid.Empty);
             }
             else
             {
