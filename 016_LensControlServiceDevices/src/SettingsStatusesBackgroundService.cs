@@ -21,7 +21,16 @@ public sealed class SettingsStatusesBackgroundService : EventHandlingBackgroundS
     /// blocking handlers for ordering.
     /// </summary>
     private readonly ConcurrentDictionary<string, HashSet<SettingStatus>> deviceIdToStatuses = new();
-    private readonly Dictionary<DFUWarning, SettingStatus> dfuWarningToDeviceStatus;
+    // The firmware-update warnings that disable settings; the map was never built.
+    private readonly Dictionary<DFUWarning, SettingStatus> dfuWarningToDeviceStatus = new()
+    {
+        [DFUWarning.BatteryLowError] = SettingStatus.DFU_BATTERY_LOW,
+        [DFUWarning.CallInProgressError] = SettingStatus.DFU_CALL_IN_PROGRESS,
+        [DFUWarning.DeviceIncorrectState] = SettingStatus.DFU_DEVICE_INCORRECT_STATE,
+        [DFUWarning.SingleEarbudError] = SettingStatus.DFU_SINGLE_EARBUD,
+        [DFUWarning.MultipleDevicesError] = SettingStatus.DFU_MULTIPLE_DEVICES,
+        [DFUWarning.DeviceShouldBeConnectedOnlyViaUSBCable] = SettingStatus.DFU_USB_CABLE_REQUIRED,
+    };
 
     public SettingsStatusesBackgroundService(
         ILogger<SettingsStatusesBackgroundService> logger,
@@ -35,6 +44,7 @@ public sealed class SettingsStatusesBackgroundService : EventHandlingBackgroundS
         // Handlers are registered before any event can arrive, so a device must be attached before
         // its statuses are tracked.
         subscription.RegisterBlocking<DeviceAttached>(HandleDeviceAttached);
+        subscription.RegisterBlocking<DevicesEnumerated>(HandleDevicesEnumerated);
         subscription.RegisterBlocking<DeviceDetached>(HandleDeviceDetached);
         subscription.RegisterBlocking<DeviceDFUStatusResponse>(HandleDeviceDFUStatusResponse);
         subscription.RegisterBlocking<InCallUpdated>(HandleInCallUpdated);
@@ -45,6 +55,17 @@ public sealed class SettingsStatusesBackgroundService : EventHandlingBackgroundS
         // TryAdd keeps the existing set if the same device is reported attached twice, so its
         // statuses survive a duplicate attach.
         deviceIdToStatuses.TryAdd(deviceAttached.Properties.DeviceId, new HashSet<SettingStatus>());
+    }
+
+    /// <summary>
+    /// Devices present at start are enumerated, not attached, so they are tracked from here.
+    /// </summary>
+    private void HandleDevicesEnumerated(DevicesEnumerated devicesEnumerated)
+    {
+        foreach (var deviceData in devicesEnumerated.DevicesProperties.Where(deviceData => deviceData.Attached))
+        {
+            deviceIdToStatuses.TryAdd(deviceData.DeviceId, new HashSet<SettingStatus>());
+        }
     }
 
     private void HandleDeviceDetached(DeviceDetached deviceDetached)
