@@ -3,7 +3,7 @@ using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using CallControl.Plugin.Jabber;
 using LensControlService.JsonMessageClient;
-using LensControlService;
+using IMessageHandlerRegistration = LensControlService.IMessageHandlerRegistration;
 using LensControlService.Utilities.Messaging;
 
 namespace CallControl.Tests;

@@ -14,6 +14,12 @@ using LensControlService.Utilities.Messaging;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+// The service's own types of these names are in scope too; the app means the client API's.
+using ClientRegistered = LensControlService.LensServiceApi.Messages.ClientRegistered;
+using DeviceAttached = LensControlService.LensServiceApi.Messages.DeviceAttached;
+using DeviceDetached = LensControlService.LensServiceApi.Messages.DeviceDetached;
+using DeviceState = LensControlService.LensServiceApi.Messages.DeviceState;
+using DeviceUpdated = LensControlService.LensServiceApi.Messages.DeviceUpdated;
 
 namespace CallControl.CallControlApp
 {
