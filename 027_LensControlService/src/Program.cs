@@ -147,7 +147,7 @@ namespace LensControlService {
                     services.AddSingleton<DeviceLanguages.Helpers.ILanguagesProvider, DeviceLanguages.Helpers.LanguagesProvider>()
                         .AddHostedService<DeviceLanguages.DeviceLanguagesBackgroundService>()
                         .UseDeviceSettingsPolicies()
-                        .UseCloudPolicyStandIn()
+                        .UseCloudSettingsPolicyStandIn()
                         .UseInCallStateEvents()
                         .UseCallEvents();
                 })

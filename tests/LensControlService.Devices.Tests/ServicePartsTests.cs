@@ -24,7 +24,7 @@ public class ServicePartsTests
         services.AddSingleton<ILanguagesProvider, LanguagesProvider>()
             .AddHostedService<DeviceLanguagesBackgroundService>()
             .UseDeviceSettingsPolicies()
-            .UseCloudPolicyStandIn()
+            .UseCloudSettingsPolicyStandIn()
             .UseInCallStateEvents()
             .UseCallEvents();
 

@@ -1,5 +1,5 @@
-// A stand-in for the vendor's cloud policy feed, which can't be reached here (and whose link is not
-// in the first commit): it delivers the policies of the data file's Policies section
+// A stand-in for the vendor's cloud settings-policy feed, which can't be reached here (and whose link is not
+// in the first commit): it delivers the policies of the data file's SettingsPolicies section
 // (cloud-catalog.json, or the file named by CloudCatalog:DataFile), each once, when a device it is
 // for (by Lens device id) is first seen, as the cloud link would deliver the policies it receives.
 using System.Text.Json.Nodes;
@@ -8,17 +8,17 @@ using LensControlService.Utilities;
 
 namespace LensControlService.CloudStandIn;
 
-public sealed class CloudPolicyStandIn : EventHandlingBackgroundService
+public sealed class CloudSettingsPolicyStandIn : EventHandlingBackgroundService
 {
     private readonly Lazy<List<JsonNode>> policies;
     private readonly HashSet<JsonNode> delivered = [];
 
-    public CloudPolicyStandIn(ILogger<CloudPolicyStandIn> logger, IBus eventBus, IConfiguration configuration)
-        : base(logger, nameof(CloudPolicyStandIn), eventBus)
+    public CloudSettingsPolicyStandIn(ILogger<CloudSettingsPolicyStandIn> logger, IBus eventBus, IConfiguration configuration)
+        : base(logger, nameof(CloudSettingsPolicyStandIn), eventBus)
     {
         var dataFile = Path.Combine(AppContext.BaseDirectory, configuration[CloudCatalogStandIn.DataFileSetting] ?? "cloud-catalog.json");
         policies = new(() => File.Exists(dataFile)
-            ? [.. JsonNode.Parse(File.ReadAllText(dataFile))?["Policies"]?.AsArray().OfType<JsonNode>() ?? []]
+            ? [.. JsonNode.Parse(File.ReadAllText(dataFile))?["SettingsPolicies"]?.AsArray().OfType<JsonNode>() ?? []]
             : []);
         subscription.RegisterBlocking<DeviceAttached>(attached => DeliverPolicies(attached.Properties))
             .RegisterBlocking<DeviceUpdated>(updated => DeliverPolicies(updated.Properties))
@@ -42,11 +42,11 @@ public sealed class CloudPolicyStandIn : EventHandlingBackgroundService
     }
 }
 
-public static class CloudPolicyStandInExtensions
+public static class CloudSettingsPolicyStandInExtensions
 {
-    /// <summary> Registers the stand-in as the source of the cloud's device policies. </summary>
-    public static IServiceCollection UseCloudPolicyStandIn(this IServiceCollection services)
+    /// <summary> Registers the stand-in as the source of the cloud's device settings policies. </summary>
+    public static IServiceCollection UseCloudSettingsPolicyStandIn(this IServiceCollection services)
     {
-        return services.AddHostedService<CloudPolicyStandIn>();
+        return services.AddHostedService<CloudSettingsPolicyStandIn>();
     }
 }
