@@ -109,7 +109,9 @@ public class ServicePartsRulesTests
         var brokenCatalog = Path.GetTempFileName();
         File.WriteAllText(brokenCatalog, "not json");
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { [CloudCatalogStandIn.DataFileSetting] = brokenCatalog }).Build();
-        var cloud = new CloudCatalogStandIn(configuration, new LensControlServiceVersion(), NullLogger<CloudCatalogStandIn>.Instance);
+        var cloud = new ServiceCollection().AddLogging().AddSingleton<IConfiguration>(configuration)
+            .AddSingleton<Interfaces.Version.ILensControlServiceVersion, LensControlServiceVersion>()
+            .UseCloudCatalogStandIn().BuildServiceProvider().GetRequiredService<CloudConnectivity.GraphQl.IGraphQlQuery>();
         var languages = new DeviceLanguagesBackgroundService(NullLogger<DeviceLanguagesBackgroundService>.Instance, bus, cloud, new LanguagesProvider(bus));
         var errors = new System.Collections.Concurrent.ConcurrentQueue<ErrorOccurred>();
         var offered = new TaskCompletionSource<DeviceSettingPossibleValuesUpdateRequested>();
