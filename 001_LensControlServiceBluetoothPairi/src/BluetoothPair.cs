@@ -68,7 +68,7 @@ namespace LensControlService.BluetoothPairing
             LoggerExtensions.LogError(this.Logger, "Bluetooth settings are disabled");
           }
 
-          return DevicePairingResultStatus.AlreadyPaired;
+          return DevicePairingResultStatus.Failed;
         }
 
         if (!this.bluetoothHelper.IsBthServiceRunning())
@@ -78,7 +78,7 @@ namespace LensControlService.BluetoothPairing
             LoggerExtensions.LogError(this.Logger, "Bluetooth service is not running");
           }
 
-          return DevicePairingResultStatus.AlreadyPaired;
+          return DevicePairingResultStatus.Failed;
         }
 
         macAddress = macAddress.Replace(":", "").Replace("-", "");

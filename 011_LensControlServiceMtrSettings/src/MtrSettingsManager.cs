@@ -69,7 +69,7 @@ public class MtrSettingsManager : ISettingsManager
         if (mtrGetSettings.TryGetValue(settingName, out var lookup))
             return FormatSetting(lookup.Invoke(), settingName);
 
-        throw new ArgumentException("GetMtrSetting(): Setting $" + settingName + " not supported");
+        throw new ArgumentException("GetMtrSetting(): Setting " + settingName + " not supported");
 
     }
 

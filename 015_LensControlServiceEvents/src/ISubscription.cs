@@ -27,4 +27,6 @@ public enum SessionEventType
     Lock,
     Login,
     Logout,
+    SessionLogon,
+    ConsoleConnect,
 }

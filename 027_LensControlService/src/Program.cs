@@ -141,6 +141,16 @@ namespace LensControlService {
                     // The client API that the apps connect to.
                     services.Configure<DeviceSettingsOptions>(context.Configuration.GetSection(DeviceSettingsOptions.OptionsSection))
                         .UseLensServiceApiSocketServer();
+
+                    // The MTR settings and the Bluetooth device watcher, with the system information the
+                    // watcher waits for: they need the registry, WMI, service control, user sessions and
+                    // the pair filter driver, so they run on Windows only.
+                    if (isWindows)
+                    {
+                        services.UseMtrSettings()
+                            .UseBluetoothDeviceWatcher()
+                            .AddHostedService<SystemEventMonitor.SystemInformationBackgroundService>();
+                    }
                 })
                 .UseSerilog((context, services, configuration) =>
                 {
@@ -187,6 +197,15 @@ namespace LensControlService {
                         .WriteTo.Console(formatter: fileLogTemplate);
                 })
                 .UseWindowsService()
+                // As a Windows service, the lifetime also reports session changes (after
+                // UseWindowsService, whose lifetime it replaces).
+                .ConfigureServices(services =>
+                {
+                    if (Microsoft.Extensions.Hosting.WindowsServices.WindowsServiceHelpers.IsWindowsService())
+                    {
+                        services.AddSingleton<IHostLifetime, SystemEventMonitor.SessionChangeWindowsServiceLifetime>();
+                    }
+                })
                 .Build();
 
             try

@@ -11,6 +11,9 @@ using LensControlService.Utilities.Wrappers.EventWatcher;
 using LensControlService.Utilities.Wrappers.ObjectSearcher;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using IImpersonationImportedMethodsHelper = LensControlService.Utilities.Impersonation.IImpersonationImportedMethodsHelper;
+using IManagementEventWatcher = LensControlService.Interfaces.IManagementEventWatcher;
+using IManagementObjectSearcher = LensControlService.Interfaces.IManagementObjectSearcher;
 
 namespace LensControlService;
 
@@ -29,6 +32,7 @@ public static class DependencyInjection
             .AddSingleton<IMtrUserSessionHelper, MtrUserSessionHelper>()
             .AddSingleton<IImpersonationImportedMethodsHelper, ImpersonationImportedMethodsHelper>()
             .AddSingleton<IWtsMethods, NativeMethods>()
+            .AddSingleton<IStaticProcess, Utilities.Wrappers.Process.StaticProcessWrapper>()
             .AddSingleton<Func<System.Management.ManagementEventWatcher, IManagementEventWatcher>>(watcher => new ManagementEventWatcherWrapper(watcher))
             .AddSingleton<Func<string, IManagementObjectSearcher>>(searcher => new ManagementObjectSearcherWrapper(searcher))
             .AddHostedService<MtrSettingsBackgroundService>();

@@ -22,6 +22,10 @@ namespace LensControlService
                 .AddSingleton<IManagementEventWatcherFactory, WrappedManagementEventWatcherFactory>()
                 .AddSingleton<IWindowsRegistryTool, WindowsRegistryTool>()
                 .AddSingleton<ILowerFiltersSettingWatchdog, LowerFiltersSettingWatchdog>()
+                .AddSingleton<Utilities.Impersonation.UiAppStarter>()
+                .AddSingleton<Utilities.Impersonation.IProcessServices, Utilities.Impersonation.ProcessServices>()
+                .AddSingleton<Utilities.Impersonation.IWtsMethods, Utilities.Impersonation.NativeMethods>()
+                .AddSingleton<Utilities.Impersonation.IImpersonationImportedMethodsHelper, Utilities.Impersonation.ImpersonationImportedMethodsHelper>()
                 .AddHostedService<BluetoothDeviceWatcherBackgroundService>();
         }
     }

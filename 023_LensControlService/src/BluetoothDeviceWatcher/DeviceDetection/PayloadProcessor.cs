@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Net.NetworkInformation;
 
-namespace BluetoothDeviceWatcher.DeviceDetection
+namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
 {
     public static class PayloadProcessor
     {

@@ -36,9 +36,9 @@ namespace LensControlService.BluetoothDeviceWatcher
             this.environmentProvider = environmentProvider;
 
             this.runHpPairOnNonHPBIOSManufacturer = configuration.GetValue<bool?>("RunHpPairOnNonHPBIOSManufacturer");
-            // Subscription happens in the constructor, so registration events are tracked before
-            // the listener starts.
-            this.subscription = eventBus.Subscribe(this.name)
+            // The base class subscribes in its constructor, so registration events are tracked
+            // before the listener starts.
+            this.subscription
                 .RegisterBlocking<ClientRegistered>(this.HandleClientRegistered)
                 .RegisterBlocking<ClientUnregistered>(this.HandleClientUnregistered)
                 .RegisterBlocking<SystemInformationCollected>(this.HandleSystemInformationCollected);

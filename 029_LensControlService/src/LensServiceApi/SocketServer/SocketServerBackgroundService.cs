@@ -105,6 +105,18 @@ public sealed class SocketServerBackgroundService : EventHandlingBackgroundServi
         Report<DeviceLibraryLogRetrieved>(log => new DeviceLibraryLogConfiguration { Path = log.Path, LogLevel = log.LogLevel },
             message => responseCache.deviceLibraryLog = (DeviceLibraryLogConfiguration)message);
         Report<ErrorOccurredEvent>(error => new ErrorOccurred { Source = error.Source, Code = error.Code, Message = error.Message });
+
+        // The MTR settings (answered on Windows only): MtrSettingsList reads them all; MtrSetting
+        // reads one, or sets it when it carries a value.
+        HandleRequest<MtrSettingsList>(_ => new MtrSettingsRequested());
+        HandleRequest<MtrSetting>(request =>
+            (request.Setting.Value?.ToString() ?? request.Setting.ValueBool?.ToString() ?? request.Setting.ValueString) is { Length: > 0 } value
+                ? new MtrSettingUpdateRequested { Name = request.Setting.Name, Value = value }
+                : new MtrSettingValueRequested { Name = request.Setting.Name });
+        Report<MtrSettingsRead>(read => new MtrSettingsList { Settings = [.. read.Settings] },
+            message => responseCache.mtrSettingsList = (MtrSettingsList)message);
+        Report<MtrSettingValueRead>(read => new MtrSetting { Setting = read.Setting },
+            message => responseCache.mtrSetting = (MtrSetting)message);
     }
 
     protected override Task InitializeAsync(CancellationToken gracefulShutdownToken)

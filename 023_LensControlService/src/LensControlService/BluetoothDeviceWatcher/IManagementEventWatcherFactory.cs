@@ -1,0 +1,13 @@
+namespace LensControlService.BluetoothDeviceWatcher
+{
+    /// <summary>
+    /// Registered with the watcher's services; no code in the service calls a member of it.
+    /// </summary>
+    public interface IManagementEventWatcherFactory
+    {
+    }
+
+    public class WrappedManagementEventWatcherFactory : IManagementEventWatcherFactory
+    {
+    }
+}
