@@ -45,10 +45,6 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
         public void StopFilterDriverListener(CancellationToken cancellationToken)
         {
             stopping.Cancel();
-            if (device is { IsInvalid: false, IsClosed: false })
-            {
-                interop.CallCancelIoEx(device);
-            }
         }
 
         public void Dispose()
@@ -72,7 +68,14 @@ namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection
                 logger.LogInformation("Listening to the pair filter driver");
                 for (var requestId = 1; !stopping.IsCancellationRequested; requestId++)
                 {
-                    var payload = await ReadNotificationAsync(requestId);
+                    var reading = ReadNotificationAsync(requestId);
+                    byte[] payload;
+                    // Stopping cancels the pending request, which then completes as aborted.
+                    using (stopping.Token.Register(() => interop.CallCancelIoEx(device)))
+                    {
+                        payload = await reading;
+                    }
+
                     var detected = new DetectedBluetoothDevice(PayloadProcessor.MacAddressFromPayload(payload),
                         PayloadProcessor.DeviceIdFromPayload(payload), PayloadProcessor.DeviceBluetoothTypeFromPayload(payload));
                     if (string.IsNullOrEmpty(detected.macAddress))
