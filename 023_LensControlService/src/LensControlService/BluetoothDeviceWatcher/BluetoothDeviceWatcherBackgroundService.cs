@@ -36,8 +36,8 @@ namespace LensControlService.BluetoothDeviceWatcher
             this.environmentProvider = environmentProvider;
 
             this.runHpPairOnNonHPBIOSManufacturer = configuration.GetValue<bool?>("RunHpPairOnNonHPBIOSManufacturer");
-            // The base class subscribes in its constructor, so registration events are tracked
-            // before the listener starts.
+            // Subscription happens in the constructor, so registration events are tracked before
+            // the listener starts.
             this.subscription
                 .RegisterBlocking<ClientRegistered>(this.HandleClientRegistered)
                 .RegisterBlocking<ClientUnregistered>(this.HandleClientUnregistered)
