@@ -137,7 +137,7 @@ public sealed class ValviFenTests : BunitContext
     [Theory]
     [InlineData(DevicePairingResultStatus.Paired, null, "/SuccessfulPairing")]
     [InlineData(DevicePairingResultStatus.NotPaired, null, "/FailedPairing/true")]
-    [InlineData(DevicePairingResultStatus.AlreadyPaired, null, "/FailedPairing/true")]
+    [InlineData(DevicePairingResultStatus.AlreadyPaired, null, "/SuccessfulPairing")]
     [InlineData(DevicePairingResultStatus.PairingCanceled, null, "/FailedPairing/true")]
     [InlineData(DevicePairingResultStatus.Failed, "false", "/FailedPairing/false")]
     [InlineData(null, null, "/FailedPairing/true")]
@@ -161,7 +161,7 @@ public sealed class ValviFenTests : BunitContext
         var navigation = Services.GetRequiredService<BunitNavigationManager>();
         page.WaitForAssertion(() => Assert.EndsWith(route, navigation.History.First().Uri));
         Assert.True(navigation.History.First().Options.ForceLoad);
-        Assert.Equal(result == DevicePairingResultStatus.Paired, page.FindAll("[data-test=deviceImageWithButtons-img-successful]").Count == 1);
+        Assert.Equal(route == "/SuccessfulPairing", page.FindAll("[data-test=deviceImageWithButtons-img-successful]").Count == 1);
     }
 
     /// <summary>

@@ -90,9 +90,11 @@ namespace ValviFen.Pages
                 Logger.LogDebug($"Paired device {DataModel.Device.MacAddress} with result: {pairingResult}");
             }
 
-            // Disconnecting counts as success alongside Paired.
+            // Disconnecting and AlreadyPaired (a device paired before; 001 reports a radio that is off
+            // as Failed) count as success alongside Paired.
             if (pairingResult == LensControlService.Utilities.PairingResultStatus.Disconnecting ||
-                pairingResult == LensControlService.Utilities.PairingResultStatus.Paired)
+                pairingResult == LensControlService.Utilities.PairingResultStatus.Paired ||
+                pairingResult == LensControlService.Utilities.PairingResultStatus.AlreadyPaired)
             {
                 DataModel.Device.Attached = true;
                 // PairingComponent draws the success overlay for Successful, not for Paired.
@@ -104,7 +106,7 @@ namespace ValviFen.Pages
                 NavigationManager.NavigateTo("/SuccessfulPairing", true);
             }
 
-            // Every other result fails: the mapper's NotPaired, AlreadyPaired, ConnectionSlow and Failed as well as
+            // Every other result fails: the mapper's NotPaired, ConnectionSlow and Failed as well as
             // ConnectError and ConnectionFailed.
             else
             {
