@@ -142,6 +142,16 @@ namespace LensControlService {
                     services.Configure<DeviceSettingsOptions>(context.Configuration.GetSection(DeviceSettingsOptions.OptionsSection))
                         .UseLensServiceApiSocketServer();
 
+                    // The MTR settings and the Bluetooth device watcher, with the system information the
+                    // watcher waits for: they need the registry, WMI, service control, user sessions and
+                    // the pair filter driver, so they run on Windows only.
+                    if (isWindows)
+                    {
+                        services.UseMtrSettings()
+                            .UseBluetoothDeviceWatcher()
+                            .AddHostedService<SystemEventMonitor.SystemInformationBackgroundService>();
+                    }
+
                     // Device languages, cloud settings policies (delivered by the cloud stand-in), the
                     // in-call state and the call events.
                     services.AddSingleton<DeviceLanguages.Helpers.ILanguagesProvider, DeviceLanguages.Helpers.LanguagesProvider>()
@@ -196,6 +206,15 @@ namespace LensControlService {
                         .WriteTo.Console(formatter: fileLogTemplate);
                 })
                 .UseWindowsService()
+                // As a Windows service, the lifetime also reports session changes (after
+                // UseWindowsService, whose lifetime it replaces).
+                .ConfigureServices(services =>
+                {
+                    if (Microsoft.Extensions.Hosting.WindowsServices.WindowsServiceHelpers.IsWindowsService())
+                    {
+                        services.AddSingleton<IHostLifetime, SystemEventMonitor.SessionChangeWindowsServiceLifetime>();
+                    }
+                })
                 .Build();
 
             try
