@@ -113,7 +113,7 @@ public class ClientApiTests
         }
 
         client.Send(new GetDeviceSettingsMetadata { DeviceId = "no-such-device" });
-        Assert.Contains("no-such-device", (await inbox.Next<ErrorOccurred>()).Message);
+        Assert.NotNull(await inbox.Next<ErrorOccurred>(error => error.Message.Contains("no-such-device")));
         client.Send(new GetDeviceList());
         Assert.Equal(2, (await inbox.Next<DeviceList>()).Devices.Count);
     }
