@@ -3,7 +3,6 @@ using LensControlService.DfuExecution.ServiceUpdate;
 using LensControlService.DfuExecution.SoftwareUpdate;
 using LensControlService.Interfaces;
 using LensControlService.Utilities;
-using LensControlService.Utilities.Wrappers;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace LensControlService;
@@ -25,7 +24,7 @@ public static class DependencyInjection
             .AddSingleton<ISoftwareUpdateHandler, SoftwareUpdateHandler>()
             .AddSingleton<IEventAwaiter, EventAwaiter>()
             // A process and a download each get their own instance.
-            .AddTransient<IProcess, ProcessWrapper>()
+            .AddTransient<IProcess>(_ => new Utilities.Wrappers.Process.ExistingProcessWrapper(new System.Diagnostics.Process()))
             .AddTransient<IWebFileDownloader, Utilities.Web.WebFileDownloader>()
             .AddHostedService<DfuExecutionBackgroundService>()
             .AddHostedService<LensDesktopSoftwareUpdateBackgroundService>();

@@ -171,7 +171,7 @@ public class DfuTests
         headset["FirmwareReleases"]!.AsArray().Add(JsonNode.Parse("""{ "Version": "2.3.0", "Components": [ { "Name": "usb", "Version": "230" }, { "Name": "headset", "Version": "2.3.0" } ] }"""));
         File.WriteAllText(Path.Combine(folder, "catalog.json"), catalog.ToJsonString());
 
-        await using var service = await Service.StartAsync(folder, settings: new()
+        await using var service = await Service.StartAsync(folder, cloud: new()
         {
             [CloudCatalogStandIn.DataFileSetting] = Path.Combine(folder, "catalog.json"),
             [CloudFileServer.FilesFolderSetting] = files,
@@ -228,7 +228,7 @@ public class DfuTests
 
         public DevicesHost Host { get; private set; } = null!;
 
-        public static async Task<Service> StartAsync(string? folder = null, Action<JsonNode>? devices = null, Dictionary<string, string?>? settings = null)
+        public static async Task<Service> StartAsync(string? folder = null, Action<JsonNode>? devices = null, Dictionary<string, string?>? cloud = null)
         {
             folder ??= Directory.CreateTempSubdirectory("lcs-dfu").FullName;
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -237,33 +237,37 @@ public class DfuTests
             listener.Stop();
 
             var service = new Service();
-            (service.Host, _) = await DevicesHost.StartAsync(folder, devices, port, builder =>
+            (service.Host, _) = await DevicesHost.StartAsync(folder, devices, port, services =>
             {
-                builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
-                {
-                    ["Constants:DfuProgramDataPath"] = Path.Combine(folder, "DFU"),
-                    ["Constants:NugetRootPath"] = AppContext.BaseDirectory,
-                    ["Dfu:SilentUpdateInitialDelayInSeconds"] = "0",
-                    ["Dfu:PostponeDfuInHours"] = "4",
-                    ["Dfu:PostponeSoftwareUpdateInHours"] = "4",
-                    ["Dfu:AwaitForPoliciesMaxLengthInSeconds"] = "1",
-                    ["Dfu:AwaitForPoliciesRetryIntervalInSeconds"] = "0.2",
-                });
-                builder.Configuration.AddInMemoryCollection(settings ?? []);
-                builder.Services.Configure<DfuOptions>(builder.Configuration.GetSection("Dfu"))
-                    .Configure<LensOptions>(builder.Configuration.GetSection("Lens"))
+                services.Configure<ConstantsOptions>(constants =>
+                    {
+                        constants.DfuProgramDataPath = Path.Combine(folder, "DFU");
+                        constants.NugetRootPath = AppContext.BaseDirectory;
+                    })
+                    .Configure<DfuOptions>(dfu =>
+                    {
+                        dfu.SilentUpdateInitialDelayInSeconds = 0;
+                        (dfu.PostponeDfuInHours, dfu.PostponeSoftwareUpdateInHours) = (4, 4);
+                        (dfu.AwaitForPoliciesMaxLengthInSeconds, dfu.AwaitForPoliciesRetryIntervalInSeconds) = (1, 0.2);
+                    })
                     .UseProgramDataDatabase()
                     .UseMacSystemDatabase()
                     .UseDfuExecution()
                     .UseDfuValidation()
                     .UseLensDesktopInstallerStandIn()
                     .UseCloudPolicyStandIn();
+                if (cloud is not null)
+                {
+                    // Another catalog and its files in place of the shipped ones.
+                    var configuration = new ConfigurationBuilder().AddInMemoryCollection(cloud).Build();
+                    services.AddSingleton(provider => ActivatorUtilities.CreateInstance<CloudFileServer>(provider, configuration))
+                        .AddSingleton(provider => ActivatorUtilities.CreateInstance<CloudCatalogStandIn>(provider, configuration));
+                }
             });
 
-            var configuration = new ConfigurationBuilder()
+            service.client = new WebSocketMessageClient(NullLogger<WebSocketMessageClient>.Instance, new ConfigurationBuilder()
                 .AddInMemoryCollection(new Dictionary<string, string?> { [WebSocketMessageClient.PortSetting] = port.ToString() })
-                .Build();
-            service.client = new WebSocketMessageClient(NullLogger<WebSocketMessageClient>.Instance, configuration);
+                .Build());
             var register = new RegisterClient { Name = "DFU tests" };
             service.Receive<DeviceDFUStatus>(register);
             service.Receive<DfuExecutionStatus>(register);

@@ -5,13 +5,6 @@ namespace LensControlService.Events;
 // The bus events of firmware updates (006 DFU execution, 025 DFU availability) and of the cloud
 // policies and application settings that steer them.
 
-/// <summary> A device reports the connection status of its call; "connected" while in a call. </summary>
-public record DeviceCallConnectionStatusChanged : IEvent
-{
-    public string Source { get; init; } = string.Empty;
-    public string CallStatus { get; init; } = string.Empty;
-}
-
 /// <summary> Asks to cancel a scheduled or running firmware update. </summary>
 public record DfuCancellationRequested : IEvent
 {

@@ -38,7 +38,7 @@ namespace LensControlService.BluetoothDeviceWatcher
             this.runHpPairOnNonHPBIOSManufacturer = configuration.GetValue<bool?>("RunHpPairOnNonHPBIOSManufacturer");
             // Subscription happens in the constructor, so registration events are tracked before
             // the listener starts.
-            this.subscription = eventBus.Subscribe(this.name)
+            this.subscription
                 .RegisterBlocking<ClientRegistered>(this.HandleClientRegistered)
                 .RegisterBlocking<ClientUnregistered>(this.HandleClientUnregistered)
                 .RegisterBlocking<SystemInformationCollected>(this.HandleSystemInformationCollected);

@@ -84,6 +84,13 @@ public sealed class SocketServerBackgroundService : EventHandlingBackgroundServi
         HandleRequest<SoftphoneStatus>((_, status) => Forward(status, () =>
             responseCache.softphoneStatuses = [.. responseCache.softphoneStatuses.Where(s => s.Id != status.Id), status]));
         HandleRequest<SoftphoneControl>((_, control) => Forward(control, () => SetSoftphoneEnabled(control.Id, control.Enabled)));
+        HandleRequest<Messages.Api.InCall>(inCall => new SoftphoneInCallUpdated { InCall = inCall.IsInCall });
+        HandleRequest<Messages.Api.CallEvent>(callEvent => new Events.Events.CallControl.CallEventReceived
+        {
+            CallId = callEvent.CallEventInfo.CallId,
+            DeviceId = callEvent.CallEventInfo.DeviceId,
+            Name = callEvent.CallEventInfo.Name,
+        });
 
         Report<DevicesEnumerated>(enumerated => new DeviceList { Devices = [.. enumerated.DevicesProperties.Select(ToDevice)] },
             list => responseCache.deviceList = (DeviceList)list);
@@ -106,6 +113,18 @@ public sealed class SocketServerBackgroundService : EventHandlingBackgroundServi
         Report<DeviceLibraryLogRetrieved>(log => new DeviceLibraryLogConfiguration { Path = log.Path, LogLevel = log.LogLevel },
             message => responseCache.deviceLibraryLog = (DeviceLibraryLogConfiguration)message);
         Report<ErrorOccurredEvent>(error => new ErrorOccurred { Source = error.Source, Code = error.Code, Message = error.Message });
+
+        // The MTR settings (answered on Windows only): MtrSettingsList reads them all; MtrSetting
+        // reads one, or sets it when it carries a value.
+        HandleRequest<MtrSettingsList>(_ => new MtrSettingsRequested());
+        HandleRequest<MtrSetting>(request =>
+            (request.Setting.Value?.ToString() ?? request.Setting.ValueBool?.ToString() ?? request.Setting.ValueString) is { Length: > 0 } value
+                ? new MtrSettingUpdateRequested { Name = request.Setting.Name, Value = value }
+                : new MtrSettingValueRequested { Name = request.Setting.Name });
+        Report<MtrSettingsRead>(read => new MtrSettingsList { Settings = [.. read.Settings] },
+            message => responseCache.mtrSettingsList = (MtrSettingsList)message);
+        Report<MtrSettingValueRead>(read => new MtrSetting { Setting = read.Setting },
+            message => responseCache.mtrSetting = (MtrSetting)message);
 
         // Firmware and software updates.
         HandleRequest<ScheduleDfu>(request => new ScheduleDfuRequested

@@ -1,32 +1,20 @@
 using System.Diagnostics;
 
-namespace LensControlService.Utilities.Wrappers;
+namespace LensControlService.Utilities.Wrappers.Process;
 
 /// <summary>
-/// A pass-through to one System.Diagnostics.Process; a new instance for each process started.
+/// IProcess over a new System.Diagnostics.Process.
 /// </summary>
-public sealed class ProcessWrapper : Interfaces.IProcess, IDisposable
+public sealed class ProcessWrapper : IProcess
 {
     public System.Diagnostics.Process SystemProcess { get; } = new();
-
     public ProcessStartInfo StartInfo => SystemProcess.StartInfo;
-
-    public bool EnableRaisingEvents
-    {
-        get => SystemProcess.EnableRaisingEvents;
-        set => SystemProcess.EnableRaisingEvents = value;
-    }
-
+    public bool EnableRaisingEvents { get => SystemProcess.EnableRaisingEvents; set => SystemProcess.EnableRaisingEvents = value; }
     public int ExitCode => SystemProcess.ExitCode;
-
     public int PID => SystemProcess.Id;
-
     public IntPtr MainWindowHandle => SystemProcess.MainWindowHandle;
-
     public string MainWindowTitle => SystemProcess.MainWindowTitle;
-
     public string ProcessName => SystemProcess.ProcessName;
-
     public int SessionId => SystemProcess.SessionId;
 
     public event DataReceivedEventHandler OutputDataReceived
@@ -42,18 +30,10 @@ public sealed class ProcessWrapper : Interfaces.IProcess, IDisposable
     }
 
     public bool Start() => SystemProcess.Start();
-
     public void BeginOutputReadLine() => SystemProcess.BeginOutputReadLine();
-
     public void BeginErrorReadLine() => SystemProcess.BeginErrorReadLine();
-
     public Task WaitForExitAsync() => SystemProcess.WaitForExitAsync();
-
     public Task WaitForExitAsync(CancellationToken cancellationToken) => SystemProcess.WaitForExitAsync(cancellationToken);
-
     public void Close() => SystemProcess.Close();
-
-    public void Kill() => SystemProcess.Kill(entireProcessTree: true);
-
-    public void Dispose() => SystemProcess.Dispose();
+    public void Kill() => SystemProcess.Kill();
 }
