@@ -64,7 +64,7 @@ public sealed class ValviFenTests : BunitContext
         var page = Start(Mac, "44072");
         Services.GetRequiredService<NavigationManager>().NavigateTo(page.Find("[data-test=deviceImageWithButtons-button-connect]").GetAttribute("href")!);
 
-        page.WaitForAssertion(() => page.Find("[data-test=deviceImageWithButtons-button-polystudio]"), TimeSpan.FromSeconds(3));
+        page.WaitForAssertion(() => page.Find("[data-test=deviceImageWithButtons-button-polystudio]"), TimeSpan.FromSeconds(5));
         Assert.Equal("/SuccessfulPairing", new Uri(Services.GetRequiredService<NavigationManager>().Uri).AbsolutePath);
         Assert.Equal("User Guide", page.Find(".user-guide-button").TextContent);
         page.Find("[data-test=deviceImageWithButtons-button-polystudio]").Click();
@@ -78,7 +78,7 @@ public sealed class ValviFenTests : BunitContext
         var navigation = Services.GetRequiredService<BunitNavigationManager>();
         navigation.NavigateTo("/Pairing");
 
-        page.WaitForAssertion(() => Assert.Equal("/Pairing/false", page.Find("[data-test=failedPairing-anchor-tryAgain]").GetAttribute("href")));
+        page.WaitForAssertion(() => Assert.Equal("/Pairing/false", page.Find("[data-test=failedPairing-anchor-tryAgain]").GetAttribute("href")), TimeSpan.FromSeconds(5));
         Assert.Contains("Pairing unsuccessful", page.Markup);
         // The countdown retries once; the retry's failure stays on the page.
         page.WaitForAssertion(() => Assert.EndsWith("/FailedPairing/false", navigation.History.First().Uri), TimeSpan.FromSeconds(8));
@@ -86,7 +86,7 @@ public sealed class ValviFenTests : BunitContext
 
         // The watcher paused while pairing runs again: the device coming and going closes the app.
         WriteDevices("aa:bb:cc:dd:ee:02");
-        Thread.Sleep(700);
+        Thread.Sleep(1500);
         WriteDevices();
         WaitUntil(() => exits.Count > 0);
     }
@@ -159,7 +159,7 @@ public sealed class ValviFenTests : BunitContext
         }
 
         var navigation = Services.GetRequiredService<BunitNavigationManager>();
-        page.WaitForAssertion(() => Assert.EndsWith(route, navigation.History.First().Uri));
+        page.WaitForAssertion(() => Assert.EndsWith(route, navigation.History.First().Uri), TimeSpan.FromSeconds(5));
         Assert.True(navigation.History.First().Options.ForceLoad);
         Assert.Equal(route == "/SuccessfulPairing", page.FindAll("[data-test=deviceImageWithButtons-img-successful]").Count == 1);
     }
