@@ -6,7 +6,7 @@
  *
  *   <protocol>Executor --device <bus device id> --firmware <image> [--language <name>]
  *
- * The image is the cloud stand-in's firmware file: {"Product": "0xAC28", "Version": "2.2.0",
+ * The image is the cloud stand-in's firmware file: {"Product": "0x430B", "Version": "2.2.0",
  * "Components": {...}}. The flash takes five steps, written as "progress N" lines; a device that
  * leaves the file meanwhile fails it. Then the entry gets the image's version (and component
  * versions, where the device lists them in Generic.firmwareVersionsList), or for a language the

@@ -19,7 +19,7 @@ namespace LensControlService.Devices.Tests;
 /// </summary>
 internal sealed class DevicesHost : IAsyncDisposable
 {
-    public const string Headset = "047FAC28_H20A0000123";
+    public const string Headset = "047F430B_H20A0000123";
     public const string Camera = "047F92B2_C2B0000456";
 
     private readonly IHost host;

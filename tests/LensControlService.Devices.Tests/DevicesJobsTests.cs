@@ -24,7 +24,7 @@ public class DevicesJobsTests
     {
         var (host, enumerated) = await StartAsync();
         await using var _ = host;
-        Assert.Equal([Camera, Headset], enumerated.DevicesProperties.Where(d => d.Attached).Select(d => d.DeviceId).Order());
+        Assert.Equal([Headset, Camera], enumerated.DevicesProperties.Where(d => d.Attached).Select(d => d.DeviceId).Order());
 
         var detached = host.WaitFor<DeviceDetached>(d => d.Properties.DeviceId == Camera);
         JsonNode? camera = null;

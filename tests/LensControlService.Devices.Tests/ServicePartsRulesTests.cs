@@ -120,7 +120,7 @@ public class ServicePartsRulesTests
         await languages.StartAsync(CancellationToken.None);
 
         // Asked again, a lookup that failed is reported instead of being repeated.
-        var request = new LanguagesReadRequested { DeviceId = "d", LensProductId = "ac28", FirmwareVersion = "2.1.0", CurrentValue = LanguageCode.EnglishUS };
+        var request = new LanguagesReadRequested { DeviceId = "d", LensProductId = "430b", FirmwareVersion = "2.1.0", CurrentValue = LanguageCode.EnglishUS };
         for (var i = 0; i < 50 && errors.IsEmpty; i++)
         {
             probe.Publish(request);
@@ -128,7 +128,7 @@ public class ServicePartsRulesTests
         }
 
         Assert.Equal(ErrorCode.Languages_LanguagesList_Exception, errors.First().Code);
-        probe.Publish(new DeviceAttached { Properties = new DeviceData { DeviceId = "d", LensProductId = "ac28", FirmwareVersion = "2.1.0" } });
+        probe.Publish(new DeviceAttached { Properties = new DeviceData { DeviceId = "d", LensProductId = "430b", FirmwareVersion = "2.1.0" } });
         Assert.Equal(["English US"], (await offered.Task.WaitAsync(TimeSpan.FromSeconds(5))).PossibleValues);
         await languages.StopAsync(CancellationToken.None);
     }

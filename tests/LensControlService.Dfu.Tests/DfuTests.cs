@@ -139,7 +139,7 @@ public class DfuTests
         });
 
         await service.Next<DeviceDFUStatus>(s => s.DeviceId == Headset && s.Statuses.Contains(DFUWarning.MultipleDevicesError));
-        await service.Next<DeviceDFUStatus>(s => s.DeviceId == "047FAC28_H20A0000999" && s.Statuses.Contains(DFUWarning.DeviceNotSupportedByAnyExecutor));
+        await service.Next<DeviceDFUStatus>(s => s.DeviceId == "047F430B_H20A0000999" && s.Statuses.Contains(DFUWarning.DeviceNotSupportedByAnyExecutor));
     }
 
     [Fact]
@@ -164,7 +164,7 @@ public class DfuTests
             File.Copy(file, Path.Combine(files, Path.GetFileName(file)));
         }
 
-        File.WriteAllText(Path.Combine(files, "headset-h20-2.3.0.fw"), """{ "Product": "0xAC28", "Version": "2.3.0", "Components": { "setId": "2.3.0", "usb": "230", "headset": "2.3.0" } }""");
+        File.WriteAllText(Path.Combine(files, "headset-h20-2.3.0.fw"), """{ "Product": "0x430B", "Version": "2.3.0", "Components": { "setId": "2.3.0", "usb": "230", "headset": "2.3.0" } }""");
         var catalog = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "cloud-catalog.json")))!;
         var headset = catalog["Products"]![0]!;
         headset["Releases"]!.AsArray().Add(JsonNode.Parse("""{ "Id": "h20-fw-2.3.0", "Version": "2.3.0", "File": "headset-h20-2.3.0.fw", "RequiresVersion": "2.2.0" }"""));
