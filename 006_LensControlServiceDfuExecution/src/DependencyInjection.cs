@@ -24,7 +24,7 @@ public static class DependencyInjection
             .AddSingleton<ISoftwareUpdateHandler, SoftwareUpdateHandler>()
             .AddSingleton<IEventAwaiter, EventAwaiter>()
             // A process and a download each get their own instance.
-            .AddTransient<IProcess>(_ => new Utilities.Wrappers.Process.ExistingProcessWrapper(new System.Diagnostics.Process()))
+            .AddTransient<IProcess>(_ => new Utilities.Wrappers.Process.ProcessWrapper())
             .AddTransient<IWebFileDownloader, Utilities.Web.WebFileDownloader>()
             .AddHostedService<DfuExecutionBackgroundService>()
             .AddHostedService<LensDesktopSoftwareUpdateBackgroundService>();

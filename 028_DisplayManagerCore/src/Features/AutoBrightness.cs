@@ -1,6 +1,4 @@
 using DisplayManagerCore.Defines;
-using HP.ExternalDisplayControl.Enumerations;
-using System;
 
 namespace DisplayManagerCore.Features
 {
@@ -8,66 +6,10 @@ namespace DisplayManagerCore.Features
     /// Auto brightness on/off: the display sets its own brightness. The value is always a bool,
     /// since brightness and dynamic contrast read it as one.
     /// </summary>
-    public class AutoBrightness : BoolFeatureDefinition
+    public class AutoBrightness : VcpToggleFeature
     {
-        private IFeatureDevice _device;
-
-        public AutoBrightness(IFeatureDevice device) : base(FeatureName.AutoBrightness, FeatureNameDefines.GetFeatureLabel(FeatureName.AutoBrightness))
+        public AutoBrightness(IFeatureDevice device) : base(device, FeatureName.AutoBrightness)
         {
-            _device = device ?? throw new ArgumentNullException(nameof(device), "Feature Device cannot be null");
-            Initialize();
-
-            // Supported when the display answers with a known on or off code.
-            IsSupported = GetFeatureValueFromDisplay(out object value);
-            if (IsSupported)
-            {
-                SetValueLocal(value);
-            }
-        }
-
-        public override void Dispose()
-        {
-            _device = null;
-            IsSupported = false;
-
-            base.Dispose();
-        }
-
-        public override bool GetFeatureValueFromDisplay(out object value)
-        {
-            value = null;
-            if (!_device.GetDisplayControls().GetVCPFeatureValue(_device.GetDeviceId(), FeatureNameDefines.GetVCPMasterFunction((FeatureName)Name), out int current) ||
-                !FeatureValuesDefines.GetVCPSubFunctionBool((FeatureName)Name, (VCPSubFunction)current, out bool enabled))
-            {
-                return false;
-            }
-            value = enabled;
-            return true;
-        }
-
-        public override bool SetFeatureValueToDisplay(object value)
-        {
-            if (!IsValidValue(value))
-            {
-                return false;
-            }
-            VCPSubFunction vcpSubFunction = FeatureValuesDefines.GetVCPSubFunction((FeatureName)Name, (bool)value);
-            if (vcpSubFunction == VCPSubFunction.SUB_FUNCTION_NOT_FOUND)
-            {
-                return false;
-            }
-            return _device.GetDisplayControls().SetVCPFeatureValue(_device.GetDeviceId(), FeatureNameDefines.GetVCPMasterFunction((FeatureName)Name), (int)vcpSubFunction);
-        }
-
-        public override bool SetValue(object newValue)
-        {
-            // The cache changes only after the display accepts the write.
-            return SetFeatureValueToDisplay(newValue) && SetValueLocal(newValue);
-        }
-
-        public override object GetValue()
-        {
-            return GetValueLocal();
         }
     }
 }

@@ -3,11 +3,21 @@ using System.Diagnostics;
 namespace LensControlService.Utilities.Wrappers.Process;
 
 /// <summary>
-/// IProcess over a new System.Diagnostics.Process.
+/// Both IProcess contracts (the clients' and the service's) over a new or a running
+/// System.Diagnostics.Process; every member passes through to it.
 /// </summary>
-public sealed class ProcessWrapper : IProcess
+public sealed class ProcessWrapper : IProcess, Interfaces.IProcess
 {
-    public System.Diagnostics.Process SystemProcess { get; } = new();
+    public ProcessWrapper() : this(new System.Diagnostics.Process())
+    {
+    }
+
+    public ProcessWrapper(System.Diagnostics.Process process)
+    {
+        SystemProcess = process;
+    }
+
+    public System.Diagnostics.Process SystemProcess { get; }
     public ProcessStartInfo StartInfo => SystemProcess.StartInfo;
     public bool EnableRaisingEvents { get => SystemProcess.EnableRaisingEvents; set => SystemProcess.EnableRaisingEvents = value; }
     public int ExitCode => SystemProcess.ExitCode;

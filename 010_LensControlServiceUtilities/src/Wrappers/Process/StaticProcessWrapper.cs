@@ -9,11 +9,11 @@ namespace LensControlService.Utilities.Wrappers.Process
         public System.Diagnostics.Process[] GetProcessesByName(string name) => System.Diagnostics.Process.GetProcessesByName(name);
 
         public Interfaces.IProcess[] GetMockableProcessesByName(string name) =>
-            System.Diagnostics.Process.GetProcessesByName(name).Select(found => (Interfaces.IProcess)new ExistingProcessWrapper(found)).ToArray();
+            System.Diagnostics.Process.GetProcessesByName(name).Select(found => (Interfaces.IProcess)new ProcessWrapper(found)).ToArray();
 
         /// <summary>
         /// Throws ArgumentException when no process has this id.
         /// </summary>
-        public Interfaces.IProcess GetProcessById(int processId) => new ExistingProcessWrapper(System.Diagnostics.Process.GetProcessById(processId));
+        public Interfaces.IProcess GetProcessById(int processId) => new ProcessWrapper(System.Diagnostics.Process.GetProcessById(processId));
     }
 }
