@@ -275,6 +275,7 @@ public sealed class SocketServerBackgroundService : EventHandlingBackgroundServi
                 .. responseCache.softphoneStatuses, .. responseCache.deviceSettingsMetadata.Values,
                 responseCache.dfuAutomaticUpdate, responseCache.firmwareListForDevice, responseCache.availableSoftwareUpdate,
                 .. responseCache.dfuAvailability.Values, .. responseCache.dfuExecutionStatuses.Values,
+                responseCache.mtrSettingsList, responseCache.mtrSetting,
             ];
         }
 
