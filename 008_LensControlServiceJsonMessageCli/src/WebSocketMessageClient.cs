@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
-using System.Text;
 using System.Text.Json;
 using LensControlService.Utilities;
 using LensControlService.Utilities.Messaging;
@@ -82,19 +81,13 @@ public sealed class WebSocketMessageClient : IMessageClient<JsonMessage>, IDispo
             return;
         }
 
-        var json = JsonSerializer.SerializeToUtf8Bytes(message, message.GetType(), DefaultJsonOptions.Serialize);
-        sendLock.Wait();
         try
         {
-            current.SendAsync(json, WebSocketMessageType.Text, true, CancellationToken.None).GetAwaiter().GetResult();
+            JsonMessageSocket.Send(current, sendLock, message);
         }
         catch (Exception exception) when (exception is WebSocketException or ObjectDisposedException or OperationCanceledException)
         {
             logger.LogWarning(exception, "Sending {Type} failed", message.Type);
-        }
-        finally
-        {
-            sendLock.Release();
         }
     }
 
@@ -115,7 +108,7 @@ public sealed class WebSocketMessageClient : IMessageClient<JsonMessage>, IDispo
                 await socket.ConnectAsync(serviceUri, cancellationToken);
                 logger.LogInformation("Connected to the service at {Uri}", serviceUri);
                 Connected?.Invoke();
-                await ReceiveAsync(socket, cancellationToken);
+                await JsonMessageSocket.ReceiveAsync(socket, Dispatch, cancellationToken);
             }
             catch (Exception exception) when (exception is WebSocketException or OperationCanceledException or HttpRequestException)
             {
@@ -137,33 +130,11 @@ public sealed class WebSocketMessageClient : IMessageClient<JsonMessage>, IDispo
         while (ReconnectAutomatically && !cancellationToken.IsCancellationRequested);
     }
 
-    private async Task ReceiveAsync(ClientWebSocket connection, CancellationToken cancellationToken)
-    {
-        var buffer = new byte[16 * 1024];
-        using var message = new MemoryStream();
-        while (connection.State == WebSocketState.Open)
-        {
-            var result = await connection.ReceiveAsync(buffer, cancellationToken);
-            if (result.MessageType == WebSocketMessageType.Close)
-            {
-                return;
-            }
-
-            message.Write(buffer, 0, result.Count);
-            if (result.EndOfMessage)
-            {
-                Dispatch(Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length));
-                message.SetLength(0);
-            }
-        }
-    }
-
     private void Dispatch(string json)
     {
         try
         {
-            using var document = JsonDocument.Parse(json);
-            var type = document.RootElement.GetProperty(nameof(JsonMessage.Type)).GetString();
+            var type = JsonMessageSocket.ReadType(json);
             foreach (var registration in registrations.Keys.Where(r => r.MessageType == type))
             {
                 registration.Handle(json);

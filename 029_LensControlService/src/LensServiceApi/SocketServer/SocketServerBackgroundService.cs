@@ -430,7 +430,7 @@ public sealed class SocketServerBackgroundService : EventHandlingBackgroundServi
         clients[client] = true;
         try
         {
-            await ReceiveAsync(client, cancellationToken);
+            await JsonMessageSocket.ReceiveAsync(client.Socket, json => Dispatch(client, json), cancellationToken);
         }
         catch (Exception exception) when (exception is WebSocketException or OperationCanceledException or IOException)
         {
@@ -448,33 +448,11 @@ public sealed class SocketServerBackgroundService : EventHandlingBackgroundServi
         }
     }
 
-    private async Task ReceiveAsync(Client client, CancellationToken cancellationToken)
-    {
-        var buffer = new byte[16 * 1024];
-        using var message = new MemoryStream();
-        while (client.Socket.State == WebSocketState.Open)
-        {
-            var result = await client.Socket.ReceiveAsync(buffer, cancellationToken);
-            if (result.MessageType == WebSocketMessageType.Close)
-            {
-                return;
-            }
-
-            message.Write(buffer, 0, result.Count);
-            if (result.EndOfMessage)
-            {
-                Dispatch(client, Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length));
-                message.SetLength(0);
-            }
-        }
-    }
-
     private void Dispatch(Client client, string json)
     {
         try
         {
-            using var document = JsonDocument.Parse(json);
-            var type = document.RootElement.GetProperty(nameof(JsonMessage.Type)).GetString() ?? string.Empty;
+            var type = JsonMessageSocket.ReadType(json) ?? string.Empty;
             if (requestHandlers.TryGetValue(type, out var handler))
             {
                 handler(client, json);
@@ -492,19 +470,13 @@ public sealed class SocketServerBackgroundService : EventHandlingBackgroundServi
 
     private void Send(Client client, JsonMessage message)
     {
-        var json = JsonSerializer.SerializeToUtf8Bytes(message, message.GetType(), DefaultJsonOptions.Serialize);
-        client.SendLock.Wait();
         try
         {
-            client.Socket.SendAsync(json, WebSocketMessageType.Text, true, CancellationToken.None).GetAwaiter().GetResult();
+            JsonMessageSocket.Send(client.Socket, client.SendLock, message);
         }
         catch (Exception exception) when (exception is WebSocketException or ObjectDisposedException or IOException)
         {
             logger.LogDebug(exception, "Sending {Type} to client {Name} failed", message.Type, client.Name);
-        }
-        finally
-        {
-            client.SendLock.Release();
         }
     }
 
