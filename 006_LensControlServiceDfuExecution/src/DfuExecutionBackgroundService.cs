@@ -363,7 +363,7 @@ public sealed class DfuExecutionBackgroundService : EventHandlingBackgroundServi
     private void HandleCancelDfu(DfuCancellationRequested obj)
     {
         // Cancelling an unknown or finished request id does nothing. The scheduler holds the
-        // tokens of the requests; the map above is never filled.
+        // tokens of the requests.
         this.dfuScheduler.Cancel(obj.DfuRequestId);
     }
 

@@ -25,7 +25,7 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
 {
     private readonly IDeviceLibrary deviceLibrary;
     private readonly IDevicesRepository devicesRepository;
-    // No setting is excluded from single reads for now; the set was never assigned.
+    // No setting is excluded from single reads.
     private readonly FrozenSet<string> excludedDeviceSettings = FrozenSet<string>.Empty;
 
     public DevicesBackgroundService(ILogger<DevicesBackgroundService> logger, IBus eventBus, IDeviceLibrary deviceLibrary, IDevicesRepository devicesRepository)

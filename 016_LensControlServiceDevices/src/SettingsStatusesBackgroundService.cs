@@ -21,7 +21,7 @@ public sealed class SettingsStatusesBackgroundService : EventHandlingBackgroundS
     /// blocking handlers for ordering.
     /// </summary>
     private readonly ConcurrentDictionary<string, HashSet<SettingStatus>> deviceIdToStatuses = new();
-    // The firmware-update warnings that disable settings; the map was never built.
+    // The firmware-update warnings that disable settings.
     private readonly Dictionary<DFUWarning, SettingStatus> dfuWarningToDeviceStatus = new()
     {
         [DFUWarning.BatteryLowError] = SettingStatus.DFU_BATTERY_LOW,
@@ -41,8 +41,8 @@ public sealed class SettingsStatusesBackgroundService : EventHandlingBackgroundS
             eventBus,
             ShutdownTimeouts.DevicesBackgroundService)
     {
-        // Handlers are registered before any event can arrive, so a device must be attached before
-        // its statuses are tracked.
+        // Handlers are registered before any event can arrive, so the statuses of devices present at
+        // start (DevicesEnumerated) are tracked as well as those of devices attached later.
         subscription.RegisterBlocking<DeviceAttached>(HandleDeviceAttached);
         subscription.RegisterBlocking<DevicesEnumerated>(HandleDevicesEnumerated);
         subscription.RegisterBlocking<DeviceDetached>(HandleDeviceDetached);

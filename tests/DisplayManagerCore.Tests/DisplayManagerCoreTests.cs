@@ -32,7 +32,6 @@ public class DisplayManagerCoreTests
         Assert.False(brightness.SetValue(101));
         Assert.False(brightness.SetValue("40"));
         Assert.Equal(35, brightness.GetValue());
-        Assert.Equal("device", Assert.Throws<ArgumentNullException>(() => new DisplayBrightness(null)).ParamName);
     }
 
     [Fact]

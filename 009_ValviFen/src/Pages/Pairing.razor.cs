@@ -90,8 +90,8 @@ namespace ValviFen.Pages
                 Logger.LogDebug($"Paired device {DataModel.Device.MacAddress} with result: {pairingResult}");
             }
 
-            // Disconnecting and AlreadyPaired (a device paired before; 001 reports a radio that is off
-            // as Failed) count as success alongside Paired.
+            // Disconnecting and AlreadyPaired (the device is paired already) count as success
+            // alongside Paired.
             if (pairingResult == LensControlService.Utilities.PairingResultStatus.Disconnecting ||
                 pairingResult == LensControlService.Utilities.PairingResultStatus.Paired ||
                 pairingResult == LensControlService.Utilities.PairingResultStatus.AlreadyPaired)

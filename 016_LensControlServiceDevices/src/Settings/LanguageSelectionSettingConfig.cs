@@ -96,8 +96,8 @@ internal class LanguageSelectionSettingConfig : SettingConfigBase
 		if (data.SettingValue is null) return false;
 
 		var requestedLanguage = (data.SettingValue?.ToString() ?? string.Empty).ToLanguageCode();
-		// Unknown marks an unparsable value (ToLanguageCode's result); it and any language outside the loaded list are
-		// refused without scheduling anything.
+		// Unknown marks an unparsable value (ToLanguageCode's result); it and any language outside
+		// the loaded list are refused without scheduling anything.
 		if (requestedLanguage == LanguageCode.Unknown || !possibleLanguages.Contains(requestedLanguage)) return false;
 
 		subscription.Publish(new ScheduleDfuRequested

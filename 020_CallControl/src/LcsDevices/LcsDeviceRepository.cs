@@ -106,7 +106,7 @@ public sealed class LcsDeviceRepository : ILcsDeviceRepository
                         serialNumber);
                 }
 
-                // A snapshot entry is kept only if it is attached, in StateActive and supported.
+                // A snapshot entry is kept only if it is attached, Online and supported.
                 // Add and update skip the Attached check.
                 if (attached && deviceState == DeviceState.Online && IsSupportedDevice(item))
                 {

@@ -504,7 +504,7 @@ namespace CallControl.CallControlApp
                     // Skip not activated devices.
                     return;
                 }
-                // Presence is checked by SystemName only (connection type Any). A device that is
+                // Presence is checked by SystemName only (connection type All). A device that is
                 // still listed but matches only by serial number counts as gone.
                 var lcsDevicePresentInDeviceList = FetchCorrespondingLcsDevice(activeDevice.DeviceName, activeDevice.DeviceId, connectionType: SupportedDeviceConnectionType.All) != null;
                 if (!lcsDevicePresentInDeviceList)
@@ -769,7 +769,7 @@ namespace CallControl.CallControlApp
                       || string.Equals(lcsDevice.SerialNumber, deviceId, StringComparison.OrdinalIgnoreCase)));
                 return activeLcsDevice;
             }
-            // The Any case ignores connection details and the id and matches by SystemName alone.
+            // The All case ignores connection details and the id and matches by SystemName alone.
             var lcsDevice = lcsDevices.FirstOrDefault(
                         lcsDevice =>
                         lcsDevice.State == DeviceState.Online && lcsDevice.Attached &&
