@@ -65,7 +65,7 @@ public class ClientApiTests
         client.RegisterMessageHandler<ErrorOccurred>(inbox.Add);
         client.Connected += () => client.Send(new RegisterClient { Name = "Test client" }
             .SubscribeTo<ClientRegistered>().SubscribeTo<DeviceList>().SubscribeTo<DeviceSettingsMetadata>()
-            .SubscribeTo<DeviceSettings>().SubscribeTo<DeviceSetting>().SubscribeTo<DeviceDetached>(), registerClient: true);
+            .SubscribeTo<DeviceSettings>().SubscribeTo<DeviceSetting>().SubscribeTo<DeviceDetached>().SubscribeTo<ErrorOccurred>(), registerClient: true);
         client.Start();
         return client;
     }
@@ -96,7 +96,7 @@ public class ClientApiTests
     }
 
     [Fact]
-    public async Task UnknownDevicesAndUnknownMessageTypesAreAnsweredOrIgnored()
+    public async Task UnknownDevicesRefusedWritesAndUnknownMessageTypesAreAnsweredOrIgnored()
     {
         var port = FreePort();
         var (host, _) = await StartAsync(clientApiPort: port);
@@ -114,6 +114,9 @@ public class ClientApiTests
 
         client.Send(new GetDeviceSettingsMetadata { DeviceId = "no-such-device" });
         Assert.NotNull(await inbox.Next<ErrorOccurred>(error => error.Message.Contains("no-such-device")));
+        client.Send(new SetDeviceSetting { DeviceId = Headset, Name = "No Such Setting", Value = 1 });
+        var refused = await inbox.Next<ErrorOccurred>(error => error.Message.Contains("No Such Setting"));
+        Assert.Contains("[NOT_SUPPORTED]", refused.Message);
         client.Send(new GetDeviceList());
         Assert.Equal(2, (await inbox.Next<DeviceList>()).Devices.Count);
     }

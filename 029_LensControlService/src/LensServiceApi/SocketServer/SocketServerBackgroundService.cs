@@ -113,6 +113,14 @@ public sealed class SocketServerBackgroundService : EventHandlingBackgroundServi
         Report<DeviceLibraryLogRetrieved>(log => new DeviceLibraryLogConfiguration { Path = log.Path, LogLevel = log.LogLevel },
             message => responseCache.deviceLibraryLog = (DeviceLibraryLogConfiguration)message);
         Report<ErrorOccurredEvent>(error => new ErrorOccurred { Source = error.Source, Code = error.Code, Message = error.Message });
+        // A write that the device refuses reaches the clients as an error with its text; a done
+        // write is answered by the setting's new value.
+        Report<DeviceSettingUpdated>(updated => updated.Status ? null : new ErrorOccurred
+        {
+            Source = ErrorSource.DeviceSettings,
+            Code = ErrorCode.General_Unknown,
+            Message = $"Failed to update setting {updated.SettingName} of {updated.DeviceId}: {updated.ErrorDesc}",
+        });
 
         // The MTR settings (answered on Windows only): MtrSettingsList reads them all; MtrSetting
         // reads one, or sets it when it carries a value.
@@ -125,6 +133,12 @@ public sealed class SocketServerBackgroundService : EventHandlingBackgroundServi
             message => responseCache.mtrSettingsList = (MtrSettingsList)message);
         Report<MtrSettingValueRead>(read => new MtrSetting { Setting = read.Setting },
             message => responseCache.mtrSetting = (MtrSetting)message);
+        Report<MtrSettingUpdated>(updated => updated.Status ? null : new ErrorOccurred
+        {
+            Source = ErrorSource.DeviceSettings,
+            Code = ErrorCode.General_Unknown,
+            Message = $"Failed to update MTR setting {updated.Name}: {updated.ErrorDesc}",
+        });
 
         // Firmware and software updates.
         HandleRequest<ScheduleDfu>(request => new ScheduleDfuRequested
