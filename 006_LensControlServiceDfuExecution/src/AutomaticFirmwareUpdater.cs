@@ -144,10 +144,13 @@ public sealed class AutomaticFirmwareUpdater : IDisposable
         }
     }
 
-    /// <summary> Defers a DFU request to the window; a later request for the device replaces it. </summary>
+    /// <summary>
+    /// Defers a DFU request to the window; a later request for the device replaces it. A language
+    /// request keeps the installed version, so it is deferred even for that version.
+    /// </summary>
     public void TryScheduleDeviceForFirmwareUpdate(ScheduleDfuRequested request, DeviceData? deviceData)
     {
-        if (deviceData is not null && this.IsInstalled(deviceData.FirmwareVersion, request.FirmwareVersion))
+        if (deviceData is not null && this.IsInstalled(deviceData.FirmwareVersion, request))
         {
             this.logger.LogInformation("[Device Update] {DeviceId} already runs {Version}, nothing to defer", request.DeviceId, request.FirmwareVersion);
             return;
@@ -159,11 +162,11 @@ public sealed class AutomaticFirmwareUpdater : IDisposable
                                    request.DeviceId, this.StartTime, this.EndTime);
     }
 
-    /// <summary> A device's firmware changed: a deferred update to that version is done. </summary>
+    /// <summary> A device's firmware changed: a deferred update (not a language) to that version is done. </summary>
     public void AddOrUpdateDeviceFirmwareVersion(string deviceId, DeviceData deviceData)
     {
         if (this.scheduledRequests.TryGetValue(deviceId, out var scheduled) &&
-            this.IsInstalled(deviceData.FirmwareVersion, scheduled.Request.FirmwareVersion))
+            this.IsInstalled(deviceData.FirmwareVersion, scheduled.Request))
         {
             this.scheduledRequests.TryRemove(deviceId, out _);
             this.Save();
@@ -190,9 +193,10 @@ public sealed class AutomaticFirmwareUpdater : IDisposable
         this.running?.Dispose();
     }
 
-    private bool IsInstalled(string currentVersion, string targetVersion) =>
-        !string.IsNullOrEmpty(currentVersion) && !string.IsNullOrEmpty(targetVersion) &&
-        VersionsHelper.Compare(currentVersion, targetVersion) == 0;
+    private bool IsInstalled(string currentVersion, ScheduleDfuRequested request) =>
+        string.IsNullOrEmpty(request.LanguageId) &&
+        !string.IsNullOrEmpty(currentVersion) && !string.IsNullOrEmpty(request.FirmwareVersion) &&
+        VersionsHelper.Compare(currentVersion, request.FirmwareVersion) == 0;
 
     private void Save() => this.objectDatabase.Save(new Dictionary<string, ScheduledRequest>(this.scheduledRequests), ScheduledRequestsFileName, this.directory);
 

@@ -220,6 +220,28 @@ public class DfuTests
         Assert.Equal(within, AutomaticFirmwareUpdater.IsWithinWindow(TimeSpan.Parse(now), TimeSpan.Parse(start), TimeSpan.Parse(end)));
     }
 
+    [Theory]
+    [InlineData("", false)]
+    [InlineData("1034", true)]
+    public void OnlyALanguageRequestForTheInstalledVersionIsDeferredAndRunsInTheWindow(string languageId, bool runs)
+    {
+        var folder = Directory.CreateTempSubdirectory("lcs-dfu").FullName;
+        var constants = new ConstantsOptions { ProgramDataPath = folder, ServiceProgramDataPath = folder, DfuProgramDataPath = folder };
+        var updater = new AutomaticFirmwareUpdater(NullLogger<AutomaticFirmwareUpdater>.Instance, null!, null!, null!, null!,
+            new ProgramDataDatabase(NullLogger<ProgramDataDatabase>.Instance, Options.Create(constants), new FileSystem()),
+            new JsonObjectDatabase(NullLogger<JsonObjectDatabase>.Instance, Options.Create(constants), new FileSystem()),
+            new ConfigurationBuilder().Build(), constants) { StartTime = TimeSpan.Zero, EndTime = TimeSpan.FromDays(1) };
+        var executed = new List<ScheduleDfuRequested>();
+        updater.ExecuteDfuRequestedNow += (_, e) => executed.Add(e.ScheduledDfuData);
+        var headset = new DeviceData { DeviceId = Headset, FirmwareVersion = "2.1.0" };
+
+        updater.TryScheduleDeviceForFirmwareUpdate(new ScheduleDfuRequested { DeviceId = Headset, FirmwareVersion = "2.1.0", LanguageId = languageId }, headset);
+        updater.AddOrUpdateDeviceFirmwareVersion(Headset, headset);
+        updater.TryFirmwareUpdateNow();
+
+        Assert.Equal(runs ? [languageId] : [], executed.Select(request => request.LanguageId));
+    }
+
     /// <summary> The DFU parts over the devices part, and a client of the client API. </summary>
     private sealed class Service : IAsyncDisposable
     {
