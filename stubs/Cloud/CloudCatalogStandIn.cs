@@ -78,6 +78,11 @@ public sealed class CloudCatalogStandIn : IGraphQlQuery, IHardwareProductDataPro
     /// <summary> The update policy of a product's devices, if the data file gives one. </summary>
     public CatalogPolicy? FindPolicy(string lensProductId) => string.IsNullOrEmpty(lensProductId) ? null : FindProduct(lensProductId)?.Policy;
 
+    /// <summary> The applications that the cloud registers (a product with an ApplicationId): their cloud id, component and policy. </summary>
+    public IEnumerable<(string ApplicationId, string Component, CatalogPolicy Policy)> FindApplicationPolicies() =>
+        catalog.Value.Products.Where(p => !string.IsNullOrEmpty(p.ApplicationId) && p.Policy is not null)
+            .Select(p => (p.ApplicationId, p.LensProductId, p.Policy!));
+
     private static readonly Comparer<string> VersionOrder = Comparer<string>.Create((first, second) => VersionsHelper.Compare(first, second));
 
     private static CatalogRelease? Newest(List<CatalogRelease> releases) => releases.OrderByDescending(r => r.Version, VersionOrder).FirstOrDefault();
@@ -181,6 +186,7 @@ public sealed class CloudCatalogStandIn : IGraphQlQuery, IHardwareProductDataPro
     private sealed class CatalogProduct
     {
         public string LensProductId { get; set; } = string.Empty;
+        public string ApplicationId { get; set; } = string.Empty;
         public HardwareProduct HardwareProduct { get; set; } = new();
         public List<FirmwareRelease> FirmwareReleases { get; set; } = [];
         public List<CatalogRelease> Releases { get; set; } = [];

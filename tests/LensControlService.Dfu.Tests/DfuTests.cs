@@ -10,6 +10,7 @@ using LensControlService.DfuValidation;
 using LensControlService.Events;
 using LensControlService.InstallerStandIn;
 using LensControlService.Interfaces.Configuration;
+using LensControlService.Interfaces.Database;
 using LensControlService.Interfaces.MessagingAbstractions.ServiceToService;
 using LensControlService.JsonMessageClient;
 using LensControlService.LensServiceApi.Messages;
@@ -118,12 +119,30 @@ public class DfuTests
         service.Send(new SoftwareUpdateExecution { Component = LensDesktop, TargetVersion = "1.6.0" });
         Assert.Equal(SoftwareUpdateStatus.Success, (await service.Next<SoftwareUpdateExecutionStatus>(s => s.Status != SoftwareUpdateStatus.InProgress)).Status);
         service.Send(new AvailableSoftwareUpdate { Component = LensDesktop });
-        var installed = await service.Next<AvailableSoftwareUpdate>();
-        Assert.Equal("1.6.0", installed.CurrentVersion);
+        // The check that the app's cloud policy started may answer too, with the version before.
+        var installed = await service.Next<AvailableSoftwareUpdate>(update => update.CurrentVersion == "1.6.0");
         Assert.DoesNotContain(DFUWarning.DFUAvailable, installed.Statuses);
 
         service.Send(new PostponeSoftwareUpdate { Component = LensDesktop });
-        Assert.Contains(DFUWarning.DFUPostponed, (await service.Next<AvailableSoftwareUpdate>()).Statuses);
+        await service.Next<AvailableSoftwareUpdate>(update => update.Statuses.Contains(DFUWarning.DFUPostponed));
+    }
+
+    [Fact]
+    public async Task TheCloudRegistersTheDesktopAppWhosePolicyWithoutPostponesInstallsItsUpdateSilently()
+    {
+        var folder = Directory.CreateTempSubdirectory("lcs-dfu").FullName;
+        var catalog = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "cloud-catalog.json")))!;
+        catalog["Products"]!.AsArray().Single(product => (string?)product!["LensProductId"] == LensDesktop)!["Policy"]!["AllowUpdatePostponeTimes"] = 0;
+        File.WriteAllText(Path.Combine(folder, "catalog.json"), catalog.ToJsonString());
+
+        await using var service = await Service.StartAsync(folder, cloud: new() { [CloudCatalogStandIn.DataFileSetting] = Path.Combine(folder, "catalog.json") });
+        var system = service.Host.Services.GetRequiredService<ISystemDatabase>();
+        for (var wait = 0; wait < 100 && system.GetProductVersion() != "1.6.0"; wait++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.Equal("1.6.0", system.GetProductVersion());
     }
 
     [Fact]
