@@ -163,9 +163,9 @@ internal class DfuScheduler : IDisposable
         // The request must be stored before ExecuteDfu, which looks it up by device id with First
         // and would throw if it were missing.
         dfuRequestIdToDfuData[dfuRequest.Id] = dfuData;
-        // A device already in DfuMode, FirmwareUpdating or Dfu starts at once; any other state waits
-        // for AddDevice to report entry into DFU mode, which AttachedDevice makes on the Preparing
-        // status (PreparingToDfu, then Dfu).
+        // A device already in DfuMode, FirmwareUpdating or Dfu starts at once; any other state
+        // waits for AddDevice to report entry into DFU mode, which AttachedDevice makes on the
+        // Preparing status (PreparingToDfu, then Dfu).
         if (device.State != DeviceState.DfuMode && device.State != DeviceState.FirmwareUpdating && device.State != DeviceState.Dfu)
         {
             dfuData.StatusChange = published with { ScheduleStatus = DfuStatus.Scheduled, LensProductId = device.LensProductId, LensDeviceId = device.LensDeviceId, SteppedVersionsList = dfuRequest.SteppedVersionsList };

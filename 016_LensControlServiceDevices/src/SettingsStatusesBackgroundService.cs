@@ -41,8 +41,8 @@ public sealed class SettingsStatusesBackgroundService : EventHandlingBackgroundS
             eventBus,
             ShutdownTimeouts.DevicesBackgroundService)
     {
-        // Handlers are registered before any event can arrive, so the statuses of devices present at
-        // start (DevicesEnumerated) are tracked as well as those of devices attached later.
+        // Handlers are registered before any event can arrive, so the statuses of the devices
+        // present at start (DevicesEnumerated) are tracked as well as those attached later.
         subscription.RegisterBlocking<DeviceAttached>(HandleDeviceAttached);
         subscription.RegisterBlocking<DevicesEnumerated>(HandleDevicesEnumerated);
         subscription.RegisterBlocking<DeviceDetached>(HandleDeviceDetached);

@@ -78,7 +78,7 @@ public sealed class CloudCatalogStandIn : IGraphQlQuery, IHardwareProductDataPro
     /// <summary> The update policy of a product's devices, if the data file gives one. </summary>
     public CatalogPolicy? FindPolicy(string lensProductId) => string.IsNullOrEmpty(lensProductId) ? null : FindProduct(lensProductId)?.Policy;
 
-    /// <summary> The applications that the cloud registers (a product with an ApplicationId): their cloud id, component and policy. </summary>
+    /// <summary> The products with an ApplicationId and a Policy: the applications the cloud registers. </summary>
     public IEnumerable<(string ApplicationId, string Component, CatalogPolicy Policy)> FindApplicationPolicies() =>
         catalog.Value.Products.Where(p => !string.IsNullOrEmpty(p.ApplicationId) && p.Policy is not null)
             .Select(p => (p.ApplicationId, p.LensProductId, p.Policy!));
