@@ -271,8 +271,18 @@ namespace CallControlProvider.CallControllers
                 Task.Delay(300).Wait();
 
                 // Same promotion rules as reject. Here both controls being present is logged as a
-                // warning.
-                if (contextDeviceControl != null && deviceControl != null)
+                // warning. If the retained call itself was ended, it is dropped and the current one
+                // stays.
+                if (contextDeviceControl != null && deviceControl != null && contextDeviceControl.control == sender)
+                {
+                    logger.LogInformation("OnEndRequested - Retained call ended: {0}.", contextDeviceControl.GetCallContext());
+                    contextDeviceControl.deviceState = CallState.Idle;
+                    UnregisterDeviceControlEvents(contextDeviceControl.control);
+                    contextDeviceControl = null;
+                    // The current call goes on, so Terminate, which ends it, is not raised.
+                    return;
+                }
+                else if (contextDeviceControl != null && deviceControl != null)
                 {
                     logger.LogWarning("OnEndRequested - Unexpected. Both control and it's context active: {0}, {1}.", deviceControl.GetCallContext(), contextDeviceControl.GetCallContext());
                     deviceControl.deviceState = CallState.Idle;
