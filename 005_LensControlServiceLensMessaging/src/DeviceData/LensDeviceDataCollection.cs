@@ -149,7 +149,7 @@ internal class LensDeviceDataCollection : ILensDeviceDataCollection
 
         // A device that acts as a parent gets one adapter connection per known child, carrying the
         // parent's connected flag; a child already linked by To is not added twice.
-        if (parentToChildren.TryGetValue(device.DeviceId, out var children))
+        if (parentToChildren.TryGetValue(device.DeviceId.ToLower(), out var children))
         {
             foreach (var childId in children)
             {
@@ -247,7 +247,7 @@ internal class LensDeviceDataCollection : ILensDeviceDataCollection
                 UpdateDevice(i, updateType);
             });
         }
-        else if (!connected && parentToChildren.TryGetValue(parent.DeviceId, out var children))
+        else if (!connected && parentToChildren.TryGetValue(parent.DeviceId.ToLower(), out var children))
         {
             foreach (var childDeviceId in children)
             {
@@ -444,11 +444,11 @@ internal class LensDeviceDataCollection : ILensDeviceDataCollection
             deviceInfoStates.Add(hostPcData);
         }
 
-        // Devices whose last update was REMOVED are purged from the store before the snapshot, so
-        // they are neither listed nor linked.
+        // Devices whose last update was REMOVED and has already been sent are purged from the store
+        // before the snapshot, so they are neither listed nor linked.
         foreach (var (deviceId, update) in mostRecentUpdate)
         {
-            if (update == "REMOVED")
+            if (update == "REMOVED" && !updates.ContainsKey(deviceId))
             {
                 devices.TryRemove(deviceId, out _);
             }
@@ -753,9 +753,13 @@ internal class LensDeviceDataCollection : ILensDeviceDataCollection
             {
                 continue;
             }
-            else
+            else if (connected)
             {
                 UpdateDevice(deviceState with { Connected = connected }, "CHANGED");
+            }
+            else
+            {
+                ScheduleDeviceUpdate(deviceState with { Connected = connected }, "CHANGED");
             }
         }
     }
