@@ -34,6 +34,8 @@ public sealed class DfuExecutionBackgroundService : EventHandlingBackgroundServi
     /// Each entry maps a DFU request id to the token that cancels its firmware download.
     /// </summary>
     private readonly ConcurrentDictionary<Guid, CancellationTokenSource> requestIdFirmwareDownloadCancellationTokenPairs = [];
+    private readonly ConcurrentDictionary<string, bool> deviceCallStatuses = [];
+    private volatile bool systemInCall;
     private readonly DfuOptions dfuOptions;
     private bool isDisposed = false;
     private readonly bool isRoom;
@@ -186,6 +188,7 @@ public sealed class DfuExecutionBackgroundService : EventHandlingBackgroundServi
         // The previous blocking state is read before it is overwritten, so a change from blocked
         // to unblocked can be detected below.
         var automaticUpdaterBlocking = this.automaticFirmwareUpdater.BlockUpdates;
+        this.systemInCall = inCallUpdated.IsInCall;
 
         this.dfuScheduler.BlockDfu = inCallUpdated.IsInCall;
         this.automaticFirmwareUpdater.BlockUpdates = inCallUpdated.IsInCall;
@@ -550,8 +553,10 @@ public sealed class DfuExecutionBackgroundService : EventHandlingBackgroundServi
     {
         var automaticUpdaterBlocking = this.automaticFirmwareUpdater.BlockUpdates;
         // The match is an exact, case-sensitive comparison with "connected"; any other status
-        // counts as not in a call.
-        var currentCallStatus = callUpdate.CallStatus == CallConnectedStatus;
+        // counts as that device not being in a call. The system stays in a call while it or any
+        // device still reports one.
+        this.deviceCallStatuses[callUpdate.Source] = callUpdate.CallStatus == CallConnectedStatus;
+        var currentCallStatus = this.systemInCall || this.deviceCallStatuses.Values.Any(inCall => inCall);
         var previousInCallStatus = this.silentUpdateManager.GetInCallStatusForTesting();
 
         logger.LogDebug("Device {DeviceId} call status changed to {CallStatus}", callUpdate.Source, callUpdate.CallStatus);
