@@ -105,7 +105,7 @@ internal class DfuScheduler : IDisposable
 
         // Only one DFU per device may be pending or running; this finds it by device id, not by
         // request id.
-        var previousDfu = dfuRequestIdToDfuData.Values.FirstOrDefault(dfu => dfu.Request.DeviceId == dfuRequest.DeviceId);
+        var previousDfu = dfuRequestIdToDfuData.Values.FirstOrDefault(dfu => string.Equals(dfu.Request.DeviceId, dfuRequest.DeviceId, StringComparison.OrdinalIgnoreCase));
         if (previousDfu != null)
         {
             // A silent request never fails on a duplicate; it only carries a non-empty firmware
@@ -160,8 +160,8 @@ internal class DfuScheduler : IDisposable
             StatusChange = published
         };
 
-        // The request must be stored before ExecuteDfu, which looks it up by device id with First
-        // and would throw if it were missing.
+        // The request must be stored before ExecuteDfu, which looks it up by device id and would
+        // do nothing if it were missing.
         dfuRequestIdToDfuData[dfuRequest.Id] = dfuData;
         // A device already in DfuMode, FirmwareUpdating or Dfu starts at once; any other state
         // waits for AddDevice to report entry into DFU mode, which AttachedDevice makes on the
@@ -180,7 +180,7 @@ internal class DfuScheduler : IDisposable
 
     public void PreparingForDfuFailedStatusUpdate(string deviceId)
     {
-        var dfuExecution = dfuRequestIdToDfuData.Values.FirstOrDefault(dfu => dfu.Request.DeviceId == deviceId);
+        var dfuExecution = dfuRequestIdToDfuData.Values.FirstOrDefault(dfu => string.Equals(dfu.Request.DeviceId, deviceId, StringComparison.OrdinalIgnoreCase));
         if (dfuExecution == null)
         {
             if (logger.IsEnabled(LogLevel.Error))
@@ -228,7 +228,7 @@ internal class DfuScheduler : IDisposable
 
         // A SteelDrive device in DfuMode with no pending request for it is reported as stuck,
         // since nothing here will start an update for it.
-        if (deviceData.State == DeviceState.DfuMode && deviceData.DfuProtocol == DeviceDfuProtocol.SteelDriveDfu && !dfuRequestIdToDfuData.Values.Any(dfu => dfu.Request.DeviceId == deviceData.DeviceId))
+        if (deviceData.State == DeviceState.DfuMode && deviceData.DfuProtocol == DeviceDfuProtocol.SteelDriveDfu && !dfuRequestIdToDfuData.Values.Any(dfu => string.Equals(dfu.Request.DeviceId, deviceData.DeviceId, StringComparison.OrdinalIgnoreCase)))
         {
             subscription?.Publish(new DeviceStuckInDfu
             {
@@ -270,8 +270,12 @@ internal class DfuScheduler : IDisposable
     private void ExecuteDfu(string deviceId)
     {
         var skipStep = false;
-        // Assumes a request for this device exists; both callers ensure this first.
-        var dfuData = dfuRequestIdToDfuData.Values.First(dfu => dfu.Request.DeviceId == deviceId);
+        // Does nothing if no request for this device exists.
+        var dfuData = dfuRequestIdToDfuData.Values.FirstOrDefault(dfu => string.Equals(dfu.Request.DeviceId, deviceId, StringComparison.OrdinalIgnoreCase));
+        if (dfuData == null)
+        {
+            return;
+        }
         var device = dfuData.DeviceData;
         var dfuType = dfuData.Request.DfuType;
         // A language change skips the stepped upgrades and does not fill in the archive URL from
