@@ -14,7 +14,7 @@ namespace ValviFen.Pages
     public class Pairing : ComponentBase, IDisposable
     {
         /// <summary>
-        /// Any non-blank value, including the default, is treated as a first attempt.
+        /// Any value other than false, including the default, is treated as a first attempt.
         /// </summary>
         [Parameter]
         public string? FirstTry { get; set; } = "true";
@@ -111,9 +111,9 @@ namespace ValviFen.Pages
             else
             {
                 DataModel.Device.Attached = false;
-                // A blank FirstTry routes with /true, anything else with /false, so the failure
+                // A FirstTry of false routes with /false, anything else with /true, so the failure
                 // page can tell a retry from a first try.
-                string firstTry = string.IsNullOrWhiteSpace(FirstTry) ? "/true" : "/false";
+                string firstTry = string.Equals(FirstTry, "false", StringComparison.OrdinalIgnoreCase) ? "/false" : "/true";
                 string route = "/FailedPairing" + firstTry;
                 NavigationManager.NavigateTo(route, true);
             }
