@@ -71,7 +71,7 @@ namespace LensControlService.Utilities
 
                 return true;
             }
-            catch (TaskCanceledException)
+            catch (OperationCanceledException)
             {
                 if (logger.IsEnabled(LogLevel.Information))
                 {

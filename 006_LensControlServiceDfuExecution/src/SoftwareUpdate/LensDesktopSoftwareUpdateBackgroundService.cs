@@ -604,7 +604,7 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
                 policyReceived.Set();
                 logger.LogInformation("Waiting for LD policies timeouted, will continue, policies received: {PolicyReceived}", policyReceived.IsSet);
             }
-            catch (TaskCanceledException)
+            catch (OperationCanceledException)
             {
                 logger.LogInformation("Waiting for policies canceled, exiting");
                 return;

@@ -1219,7 +1219,7 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
                 deviceData.DeviceId, eventHandle.IsSet);
             return true;
         }
-        catch (TaskCanceledException)
+        catch (OperationCanceledException)
         {
             logger.LogInformation("Waiting for policies canceled, exiting");
             // Cancellation here means shutdown, so the check stops instead of continuing without
