@@ -30,11 +30,11 @@ public class TasksTracker
 
     /// <summary>
     /// LongRunning asks for a dedicated thread. With an async delegate, the tracked task is the
-    /// outer one, which completes at the first await.
+    /// unwrapped inner one, which completes when the delegate's work completes.
     /// </summary>
     public void RunLongRunning(Func<Task> function)
     {
-        Add(Task.Factory.StartNew(function, TaskCreationOptions.LongRunning));
+        Add(Task.Factory.StartNew(function, TaskCreationOptions.LongRunning).Unwrap());
     }
 
     /// <summary>
