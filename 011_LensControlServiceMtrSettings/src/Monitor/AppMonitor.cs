@@ -233,10 +233,9 @@ public class AppMonitor : IAppMonitor, IDisposable
 
         lock (startStopAppsSync)
         {
-            // The match is a substring test, so a process named "app.exe" also matches a
-            // configured "myapp.exe".
+            // The match compares whole file names, ignoring case.
             if (string.IsNullOrEmpty(procName) || string.IsNullOrEmpty(procId) ||
-                !appsToMonitor.Any(x => x.FileName.Contains(procName, StringComparison.CurrentCultureIgnoreCase)))
+                !appsToMonitor.Any(x => string.Equals(x.FileName, procName, StringComparison.OrdinalIgnoreCase)))
                 return null;
 
             var appDetails = new AppDetails
