@@ -117,7 +117,7 @@ public class MtrAppManager : IMtrAppManager
         logger.LogInformation("AppSettingsChanged(): {App}", settingName);
 
         // Only the camera-control setting affects the app; other names are ignored.
-        if (settingName == MtrSettingsConstants.SettingCameraControl) StartStopHpccApp();
+        if (settingName == MtrSettingsConstants.SettingCameraControl && !IsHpccInstalled()) StartStopHpccApp();
     }
 
     public void Stop()
@@ -180,10 +180,13 @@ public class MtrAppManager : IMtrAppManager
                 try
                 {
                     // Stop the service
-                    hpccService.Stop();
-                    // Each wait allows 10 seconds; a timeout throws and is caught below, so Start
-                    // is skipped if Stop does not finish.
-                    hpccService.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
+                    if (hpccService.Status != ServiceControllerStatus.Stopped)
+                    {
+                        hpccService.Stop();
+                        // Each wait allows 10 seconds; a timeout throws and is caught below, so Start
+                        // is skipped if Stop does not finish.
+                        hpccService.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
+                    }
 
                     // Start the service
                     hpccService.Start();
