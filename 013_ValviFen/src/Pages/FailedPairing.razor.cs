@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -21,6 +22,7 @@ namespace ValviFen.Pages
     public class FailedPairing : ComponentBase, IDisposable
     {
         private const string BluetoothSettingsLink = "bthprops.cpl";
+        private readonly CancellationTokenSource countdownCancellation = new CancellationTokenSource();
         [Inject] public IServiceProvider ServiceProvider { get; set; }        
         [Inject] public DataModel DataModel { get; set; }
         [Inject] public NavigationManager NavigationManager { get; set; }
@@ -78,9 +80,16 @@ namespace ValviFen.Pages
             // the user sees 3, 2, 1 and then a blank label.
             if (this.TryAgainCounter >= 0)
             {
-                // This delay keeps running after the page is disposed, so navigation to Pairing
-                // can still happen after leaving this page.
-                await Task.Delay(1000);
+                // The delay is cancelled when the page is disposed, so no navigation to Pairing
+                // happens after leaving this page.
+                try
+                {
+                    await Task.Delay(1000, this.countdownCancellation.Token);
+                }
+                catch (TaskCanceledException)
+                {
+                    return;
+                }
                 await InvokeAsync(StateHasChanged);
                 await HandleTryAgainCounterAsync(leftSeconds - 1);
             }
@@ -107,6 +116,7 @@ namespace ValviFen.Pages
         {
             this.DataModel.OnUpdated -= OnModelUpdated;
             this.DataModel.ServiceDisconnected -= OnServiceDisconnected;
+            this.countdownCancellation.Cancel();
         }
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
