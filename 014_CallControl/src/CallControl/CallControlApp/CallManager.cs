@@ -606,9 +606,7 @@ public class CallManager(
                 var callIdList = GetAllCallIdsForPlugin(pluginId);
                 foreach (var callId in callIdList)
                 {
-                    // OnCallEnded ends the current call whatever ID is passed. This loop therefore
-                    // ends as many calls as the plugin owns, taking them from the end of the list.
-                    OnCallEnded(pluginId, callId);
+                    EndPluginCall(callId);
                 }
 
                 // Disconnects from active device if it's the last plugin to still use it
@@ -901,7 +899,7 @@ public class CallManager(
     }
 
     /// <summary>
-    /// Ends calls one at a time through OnCallEnded, so the in-call events fire once the list
+    /// Ends calls one at a time through EndPluginCall, so the in-call events fire once the list
     /// empties. Exceptions are logged and not rethrown.
     /// </summary>
     public void OnPluginEndAllCalls(Guid pluginId)
@@ -913,7 +911,7 @@ public class CallManager(
                 var callIdList = GetAllCallIdsForPlugin(pluginId);
                 foreach (var callId in callIdList)
                 {
-                    OnCallEnded(pluginId, callId);
+                    EndPluginCall(callId);
                 }
             }
         }
@@ -923,6 +921,28 @@ public class CallManager(
             {
                 logger.LogError(exp, "OnPluginEndAllCalls(): Exception");
             }
+        }
+    }
+
+    /// <summary>
+    /// Ends a plugin's call by its own ID, so calls of other plugins are left untouched. As in
+    /// OnCallEnded, Disconnected and InCallStateChanged(false) are reported once the list empties.
+    /// </summary>
+    private void EndPluginCall(Guid callId)
+    {
+        var call = callList.FirstOrDefault(c => c.Id == callId);
+        if (call == null)
+        {
+            return;
+        }
+        var callInfo = call.GetCallInfo();
+        callInfo.StateName = LensControlService.Utilities.CallStateName.Disconnected;
+        call.SetCallEnded();
+        RemoveCall(call);
+        if (callList.Count == 0)
+        {
+            CallControlEvent?.Invoke(callInfo);
+            InCallStateChanged?.Invoke(false);
         }
     }
 
