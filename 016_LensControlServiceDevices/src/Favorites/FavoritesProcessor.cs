@@ -368,9 +368,13 @@ public class FavoritesProcessor : IFavoritesProcessor
         if (favoriteEntry != null)
         {
             favoriteEntry.PossibleValues.Remove(favoriteEntry.Value);
-            // First() throws InvalidOperationException when no settings are stored under the
-            // current Value, for example while Value is "None".
-            favoriteEntry.FavoriteSettings.Remove(favoriteEntry.FavoriteSettings.Where(t => t.FavoriteName == favoriteEntry.Value).First());
+            // No settings are removed when none are stored under the current Value, for example
+            // while Value is "None".
+            var settingsToRemove = favoriteEntry.FavoriteSettings.FirstOrDefault(t => t.FavoriteName == favoriteEntry.Value);
+            if (settingsToRemove != null)
+            {
+                favoriteEntry.FavoriteSettings.Remove(settingsToRemove);
+            }
             var updatedEntry = favoriteEntry with
             {
                 Value = "None",
