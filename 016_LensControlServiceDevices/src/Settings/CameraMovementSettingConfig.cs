@@ -17,7 +17,7 @@ internal class CameraMovementSettingConfig(string settingName, IDeviceOperations
             "Camera Tracking Mode",
             SettingName,
             async (name) => await this.deviceOperations.GetSettingAsync(device.PrimaryConnectionBusDeviceId, name, CancellationToken.None),
-            (parentSetting) => CameraTrackingModeSettingConfig.IsChildSettingVisible(parentSetting?.Value?.ToString()));
+            (parentSetting) => CameraTrackingModeSettingConfig.IsChildSettingVisible(parentSetting?.Value?.ToString()) && parentSetting?.Value?.ToString() != "Presenter");
 
     // No need to override OnSettingChanged, as the parent setting handles visibility.
 }

@@ -134,9 +134,10 @@ internal class CameraTrackingModeSettingConfig : SettingConfigBase
     }
 
     /// <summary>
-    /// "Gallery", "People Framing" and "Off" hide Camera Movement; null or other modes show it.
+    /// "Gallery", "People Framing", "Conversation" and "Off" hide the children; null or other modes show them.
+    /// "Presenter" hides only Camera Movement and Maximum Zoom, which check it themselves.
     /// </summary>
-    public static bool IsChildSettingVisible(string? trackingModeValue) => !(trackingModeValue == "Gallery" || trackingModeValue == "People Framing" || trackingModeValue == "Off");
+    public static bool IsChildSettingVisible(string? trackingModeValue) => !(trackingModeValue == "Gallery" || trackingModeValue == "People Framing" || trackingModeValue == "Conversation" || trackingModeValue == "Off");
 
     private Setting SetPossibleTrackingMode(IAttachedDevice device, Setting setting)
     {
