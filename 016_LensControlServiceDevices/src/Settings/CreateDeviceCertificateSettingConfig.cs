@@ -72,7 +72,7 @@ internal class CreateDeviceCertificateSettingConfig : SettingConfigBase
         await SetCSRInfoProvision(csrParams, device, cancellationToken);
 
         // Delays double before each wait and are capped at 240: 30, 60, 120, 240, 240... over at
-        // most 10 polls. Task.Delay takes milliseconds here.
+        // most 10 polls. The values are in seconds.
         var retryTime = fileWaitDelayInitial;
         for (var retryCount = 0; retryCount < csrFileRetriesMax; retryCount++)
         {
@@ -81,7 +81,7 @@ internal class CreateDeviceCertificateSettingConfig : SettingConfigBase
             // the device has not regenerated it yet.
             if (!string.IsNullOrWhiteSpace(csr) && !string.Equals(csr, csrInitial)) return csr;
             retryTime = Math.Min(retryTime * 2, fileWaitDelayMax);
-            await Task.Delay(retryTime, cancellationToken);
+            await Task.Delay(TimeSpan.FromSeconds(retryTime), cancellationToken);
         }
 
         // Reached only when all polls return blank or the old CSR.
