@@ -70,9 +70,9 @@ public sealed class LcsDeviceRepository : ILcsDeviceRepository
     {
         lock (serviceDeviceListLock)
         {
-            // The read-only wrapper is a view of the live list, not a copy. Enumerating it after
-            // the lock is released can race with later changes.
-            return serviceDeviceList.AsReadOnly();
+            // The read-only wrapper is over a copy taken under the lock, so enumerating it after
+            // the lock is released does not race with later changes.
+            return new List<Device>(serviceDeviceList).AsReadOnly();
         }
     }
 
