@@ -176,9 +176,8 @@ public class DeviceMuteManager : IDeviceMuteManager, IDisposable, IActiveDeviceL
                 // inform the plugin about the device mute change
                 if (devicePluginMap.TryGetValue(devFriendlyName, out var pluginSet))
                 {
-                    // The first plugin without an active call, or the first plugin already in the
-                    // requested state, returns from the whole method, so later plugins in the set
-                    // are not visited.
+                    // A plugin without an active call, or already in the requested state, is
+                    // skipped, and the remaining plugins in the set are still visited.
                     foreach (var pluginState in pluginSet)
                     {
                         var plugin = pluginsWithActiveCalls.FirstOrDefault(p => p.PluginGuid == pluginState.PluginGuid);
@@ -188,7 +187,7 @@ public class DeviceMuteManager : IDeviceMuteManager, IDisposable, IActiveDeviceL
                             {
                                 logger.LogInformation($"OnDeviceMuteChanged: No plugin with active call found for plugin Guid {pluginState.PluginGuid} and device name {devFriendlyName}");
                             }
-                            return;
+                            continue;
                         }
                         if (pluginState.IsMuted == isMuted)
                         {
@@ -196,10 +195,10 @@ public class DeviceMuteManager : IDeviceMuteManager, IDisposable, IActiveDeviceL
                             {
                                 logger.LogDebug($"OnDeviceMuteChanged: No change in mute state for plugin Guid {pluginState.PluginGuid} and device name {devFriendlyName}");
                             }
-                            return;
+                            continue;
                         }
                         // The state is recorded before the request so that the echoing event in
-                        // ProcessCCSDKMuteEvent sees no change and returns.
+                        // ProcessCCSDKMuteEvent sees no change and sends no request.
                         pluginState.IsMuted = isMuted;
                         plugin.SendSetMuteRequest(isMuted);
                     }
@@ -238,23 +237,6 @@ public class DeviceMuteManager : IDeviceMuteManager, IDisposable, IActiveDeviceL
                     }
                     return;
                 }
-                if (pluginState.IsMuted == IsMuted)
-                {
-                    if (logger.IsEnabled(LogLevel.Debug))
-                    {
-                        logger.LogDebug($"ProcessCCSDKMuteEvent: Mute state already changed for plugin Guid {pluginState.PluginGuid}");
-                    }
-                    return;
-                }
-                // The state is stored before the null check, so a null plugin still changes the
-                // recorded state.
-                pluginState.IsMuted = IsMuted;
-                if(plugin == null)
-                {
-                    logger.LogWarning($"ProcessCCSDKMuteEvent: Plugin is null - skip sending mute state request");
-                    return;
-                }
-                plugin.SendSetMuteRequest(IsMuted);
                 // A mute event confirms only a pending mixer mute wait, and an unmute event only a
                 // pending unmute wait. Cancelling the timer wakes the blocked mixer call with a
                 // CONFIRMED result.
@@ -273,6 +255,23 @@ public class DeviceMuteManager : IDeviceMuteManager, IDisposable, IActiveDeviceL
                     unmuteTimerCts?.Cancel();
                     logger.LogInformation($"ProcessCCSDKMuteEvent: Device confirmed unmute state, stopping Unmute_timer");
                 }
+                if (pluginState.IsMuted == IsMuted)
+                {
+                    if (logger.IsEnabled(LogLevel.Debug))
+                    {
+                        logger.LogDebug($"ProcessCCSDKMuteEvent: Mute state already changed for plugin Guid {pluginState.PluginGuid}");
+                    }
+                    return;
+                }
+                // The state is stored before the null check, so a null plugin still changes the
+                // recorded state.
+                pluginState.IsMuted = IsMuted;
+                if(plugin == null)
+                {
+                    logger.LogWarning($"ProcessCCSDKMuteEvent: Plugin is null - skip sending mute state request");
+                    return;
+                }
+                plugin.SendSetMuteRequest(IsMuted);
             }
         }
         catch (Exception ex)
