@@ -143,6 +143,7 @@ namespace CallControl.Plugin.Jabber
                 {
                     activeDevice?.SetDeactivated();
                     activeDevice = null;
+                    activeDevicePath = string.Empty;
                 }
             }
             catch (Exception ex)
@@ -640,10 +641,11 @@ namespace CallControl.Plugin.Jabber
             {
                 // A terminate for the call that was answered from CallControl is dropped, because
                 // the softphone sends a stray end-of-call message after that answer.
-                // lastAcceptedCallId stays set until an AnsweredCall arrives, so every later
-                // terminate with the same id is dropped too.
+                // lastAcceptedCallId is cleared after the first such terminate, so a later
+                // terminate with the same id is handled.
                 if (lastAcceptedCallId == jabberMessage.id)
                 {
+                    lastAcceptedCallId = 0;
                     // In Cisco Jabber, there is a known issue where the mute event is not properly processed after accepting a call. Cisco Jabber issues a mute event followed by a call termination message immediately after the call is accepted using the headset button. 
                     // This violates expected behavior, as the call end event should only be sent after the user terminates the call using the headset button.
                     // To address this, the CallControl SDK ignores the unexpected call termination message following an accepted Jabber answered call event immediately after the call.
