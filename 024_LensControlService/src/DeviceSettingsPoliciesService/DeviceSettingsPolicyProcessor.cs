@@ -128,7 +128,7 @@ public class DeviceSettingsPolicyProcessor
         }
 
         // MTR settings target the application, not a device, so no device ids are passed.
-        if (valnenex.MtrUpdate != null)
+        if (valnenex.MtrUpdate?.Mirivo != null)
         {
             this.ProcessMtrPolicyUpdate(valnenex.MtrUpdate.Mirivo);
         }
@@ -162,8 +162,8 @@ public class DeviceSettingsPolicyProcessor
     {
         this.logger.LogDebug("Processing MtrSchema settings policy for MTR application");
 
-        // Reflects over Mirivo even when it is null; GetPropertiesMap then fails on the null
-        // property list.
+        // Reflects over Mirivo, which the caller passes only when it is present; GetPropertiesMap
+        // would fail on a null property list.
         SettingsHelper settingsHelper = new(policy);
         var mtrSettingsList = settingsHelper.GetPropertiesMap();
         this.PublishSetMtrSettingsEvents(mtrSettingsList);
