@@ -215,11 +215,11 @@ namespace LensControlService.DfuValidation
         /// </summary>
         public static bool IsSamePolicy(PoliciesUpdatePostponeChanged incomingPolicy, PostponeUpdateData currentPolicy)
         {
-            return currentPolicy.ReleaseNotesUrl == incomingPolicy.ReleaseNotesUrl
+            return currentPolicy.ReleaseNotesUrl == (incomingPolicy.ReleaseNotesUrl ?? string.Empty)
                 && currentPolicy.UseLatest == incomingPolicy.UseLatest
                 && currentPolicy.AllowedNumberOfPostpones == incomingPolicy.AllowUpdatePostponeTimes
-                && currentPolicy.ArchiveUrl == incomingPolicy.ArchiveUrl
-                && currentPolicy.Version == incomingPolicy.Version;
+                && currentPolicy.ArchiveUrl == (incomingPolicy.ArchiveUrl ?? string.Empty)
+                && currentPolicy.Version == (incomingPolicy.Version ?? string.Empty);
         }
 
         /// <summary>
@@ -425,6 +425,7 @@ namespace LensControlService.DfuValidation
             var devicesPostponeDataForDfu = PostponeDataPairs
                 .Where(x =>
                     x.Value.AllowedNumberOfPostpones != UnlimitedPostpones &&
+                    x.Value.AllowedNumberOfPostpones != 0 &&
                     x.Value.AllowedNumberOfPostpones <= x.Value.NumberOfPostpones
                     && x.Value.DateWhenPostponeFinishes != null && x.Value.DateWhenPostponeFinishes <= now)
                     .ToList();
