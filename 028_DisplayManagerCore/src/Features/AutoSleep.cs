@@ -139,6 +139,12 @@ namespace DisplayManagerCore.Features
         /// <returns>True if new setting has been applied</returns>
         public override bool SetValue(dynamic newValue)
         {
+            // A boolean string is taken as its bool, as the remark above says.
+            if (newValue is string && bool.TryParse((string)newValue, out bool parsedValue))
+            {
+                newValue = parsedValue;
+            }
+
             // The display is written first and the cache only on success, so a failed write leaves
             // the cached value unchanged.
             return SetFeatureValueToDisplay(newValue) && SetValueLocal(newValue);
