@@ -16,6 +16,7 @@ namespace DisplayManagerCore.Features
     {
         private readonly Dictionary<string, List<string>> _possibleRefreshRatesAndResolutions;
         private IFeatureDevice _device;
+        private string _writtenRefreshRate;
 
         public ResolutionAndRefreshRate(IFeatureDevice device) : base(FeatureName.ResolutionAndRefreshRate, FeatureNameDefines.GetFeatureLabel(FeatureName.ResolutionAndRefreshRate))
         {
@@ -72,7 +73,8 @@ namespace DisplayManagerCore.Features
 
             bool ret = true;
             ((List<DisplaySetting>)newValue).ForEach(delegate (DisplaySetting newSetting) {
-                if (!Settings.Find(v => v.Label == newSetting.Name).SetValue(newSetting.Value))
+                object settingValue = newSetting.Name == FeatureNameDefines.GetFeatureLabel(FeatureName.RefreshRate) ? _writtenRefreshRate : newSetting.Value;
+                if (!Settings.Find(v => v.Label == newSetting.Name).SetValue(settingValue))
                 {
                     ret = false;
                 }
@@ -150,6 +152,7 @@ namespace DisplayManagerCore.Features
                 return false;
             }
 
+            _writtenRefreshRate = refreshRate as string;
             Log.Information("Setting resolution to {Resolution} and refresh rate to {RefreshRate}", resolution, refreshRate);
             // Only ERR_CODE_NO_ERROR counts as success.
             return _device.GetDisplayControls().SetResolutionAndFrequency(_device.GetDeviceId(), (string)resolution, refreshRateInt) == HP.ExternalDisplayControl.Enumerations.ErrorCode.ERR_CODE_NO_ERROR;
