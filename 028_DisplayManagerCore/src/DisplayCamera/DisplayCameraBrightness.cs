@@ -51,9 +51,9 @@ namespace DisplayManagerCore.DisplayCamera
         public override bool GetFeatureValueFromDisplay(out object value)
         {
             value = null;
-            // Unlike Initialize, this does not guard against a null property set coming back with
-            // success.
-            if (!_device.GetDisplayControls().CameraHandler.GetBrightnessStatus(_device.GetDeviceId(), out CameraPropertyValues cameraPropertyValues))
+            // Like Initialize, this treats a null property set coming back with success as a
+            // failure.
+            if (!_device.GetDisplayControls().CameraHandler.GetBrightnessStatus(_device.GetDeviceId(), out CameraPropertyValues cameraPropertyValues) || cameraPropertyValues == null)
             {
                 return false;
             }
