@@ -115,6 +115,27 @@ public class CallManagerRulesTests : ISoftphoneRequestDispatcher
         Assert.Equal(1, usb.Disconnects);
     }
 
+    [Fact]
+    public void APluginsResetOrEndOfAllCallsEndsOnlyItsOwnCalls()
+    {
+        manager.SetActiveDevice(PluginGuid.ZOOM, new UsbDevice());
+        manager.OnOutgoingCall(Plugin, Guid.NewGuid(), "");
+        var zoom = Guid.NewGuid();
+        manager.OnIncomingCall(PluginGuid.ZOOM, zoom, "", "", null!, "", null!);
+        manager.OnPluginEndAllCalls(Plugin);
+        manager.OnOutgoingCall(Plugin, Guid.NewGuid(), "");
+        var secondZoom = Guid.NewGuid();
+        manager.OnIncomingCall(PluginGuid.ZOOM, secondZoom, "", "", null!, "", null!);
+        manager.OnActiveDeviceReset(Plugin, new UsbDevice());
+
+        headset.RaiseAnswer();
+        Assert.Equal([$"answer {secondZoom}"], requests);
+        manager.OnCallEnded(PluginGuid.ZOOM, secondZoom);
+        headset.RaiseAnswer();
+        Assert.Equal($"answer {zoom}", requests.Last());
+        Assert.Equal([true], inCall);
+    }
+
     public void SendSetMuteRequest(Guid pluginId, bool isMuted) => requests.Add($"mute {isMuted}");
     public void SendAnswerCallRequest(Guid pluginId, Guid callId) => requests.Add($"answer {callId}");
     public void SendEndCallRequest(Guid pluginId, Guid callId) => requests.Add($"end {callId}");

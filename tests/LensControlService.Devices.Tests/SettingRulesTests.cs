@@ -72,6 +72,15 @@ public sealed class SettingRulesTests : IAsyncLifetime
         Assert.True((await host.SetAsync(Camera, "Camera Tracking Mode", "Gallery")).Status);
         await hidden;
         Assert.False((await host.ReadAsync(Camera, "Frame Size")).Setting.Meta!.Visible);
+
+        // Read one by one, the dependent settings follow the mode as its change shows them.
+        var shown = Changed(Camera, "Tracking Speed", s => s.Meta!.Visible);
+        Assert.True((await host.SetAsync(Camera, "Camera Tracking Mode", "Presenter")).Status);
+        await shown;
+        Assert.False((await host.ReadAsync(Camera, "Camera Movement")).Setting.Meta!.Visible);
+        Assert.True((await host.ReadAsync(Camera, "Tracking Speed")).Setting.Meta!.Visible);
+        Assert.True((await host.SetAsync(Camera, "Camera Tracking Mode", "Conversation")).Status);
+        Assert.False((await host.ReadAsync(Camera, "Camera Movement")).Setting.Meta!.Visible);
     }
 
     [Fact]

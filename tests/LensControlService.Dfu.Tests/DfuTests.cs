@@ -8,6 +8,7 @@ using LensControlService.Devices.Tests;
 using LensControlService.DfuExecution;
 using LensControlService.DfuValidation;
 using LensControlService.Events;
+using LensControlService.Events.Data;
 using LensControlService.InstallerStandIn;
 using LensControlService.Interfaces.Configuration;
 using LensControlService.Interfaces.Database;
@@ -74,6 +75,21 @@ public class DfuTests
         await service.Next<DfuExecutionStatus>(s => s.Status == DfuStatus.InProgress && s.Progress == 20);
         service.Host.EditDevices(file => file["Devices"]!.AsArray().RemoveAt(0));
         Assert.Equal(DfuStatus.Failed, (await service.NextOutcome()).Status);
+    }
+
+    [Fact]
+    public async Task ADfuWaitsUntilNoDeviceIsInACall()
+    {
+        await using var service = await Service.StartAsync();
+        service.Host.Publish(new DeviceCallConnectionStatusChanged { Source = Headset, CallStatus = DefinedCallStatus.Connected });
+        service.Host.Publish(new DeviceCallConnectionStatusChanged { Source = Camera, CallStatus = DefinedCallStatus.Stopped });
+
+        service.Send(new ScheduleDfu { DeviceId = Headset, DfuType = DfuExecutionType.Explicit, FirmwareVersion = "2.2.0" });
+        await Assert.ThrowsAsync<TimeoutException>(() => service.Next<DfuExecutionStatus>(seconds: 3));
+
+        service.Host.Publish(new DeviceCallConnectionStatusChanged { Source = Headset, CallStatus = DefinedCallStatus.Stopped });
+        service.Send(new DfuAutomaticUpdateSettings { StartTime = "00:00:00", EndTime = "23:59:59", CheckInterval = "600" });
+        Assert.Equal(DfuStatus.Executed, (await service.NextOutcome()).Status);
     }
 
     [Fact]
@@ -326,9 +342,9 @@ public class DfuTests
         public void Send(JsonMessage message) => client.Send(message);
 
         /// <summary> The first message of type T that matches and was not taken before, taken. </summary>
-        public async Task<T> Next<T>(Func<T, bool>? match = null) where T : JsonMessage
+        public async Task<T> Next<T>(Func<T, bool>? match = null, int seconds = 20) where T : JsonMessage
         {
-            for (var wait = 0; wait < 400; wait++)
+            for (var wait = 0; wait < seconds * 20; wait++)
             {
                 lock (inbox)
                 {
