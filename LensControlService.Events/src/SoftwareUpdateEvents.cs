@@ -4,7 +4,7 @@ using LensControlService.Utilities;
 
 namespace LensControlService.Interfaces.MessagingAbstractions.ServiceToService;
 
-// The requests and answers of the Lens Desktop software update (006's LensDesktopSoftwareUpdate
+// The requests and answers of the Lens Desktop software update (the DFU execution's LensDesktopSoftwareUpdate
 // service, which imports this namespace), exchanged with the client apps over the bus.
 
 /// <summary> Asks to install a component's target version. </summary>

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the headset vendor's native call-control SDK (call_control_internal_sdk), because neither that
- * library nor its USB headset can be had here. It exports the seven functions 003 CallControl.cs imports and
- * simulates one connected headset:
+ * library nor its USB headset can be had here. It exports the seven functions CallControlSDK's CallControl.cs imports
+ * and simulates one connected headset:
  *   - connect_headset/disconnect_headset connect it by serial number and report the result through the
  *     registered event handler, as the SDK does, from its own thread;
  *   - set_call_state/set_mute_state record what the app shows on the headset;
@@ -12,7 +12,7 @@
  *   buttons  answer, end, reject, hold, resume, redial, flash, mute, unmute, volup, voldown, unplug
  *            (only lines written after connect_headset count);
  *   state    what the headset holds now: connected, serial, call, mute, exclusive (rewritten on each change).
- * Numbers are those of 003's enums: CallState, SdkEvent, InternalCommand, InternalEvent.
+ * Numbers are those of CallControlSDK's enums: CallState, SdkEvent, InternalCommand, InternalEvent.
  */
 #define _GNU_SOURCE
 #include <errno.h>

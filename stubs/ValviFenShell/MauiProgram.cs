@@ -1,4 +1,4 @@
-// Stand-in for the pair app's missing MauiProgram and for the start of its WinUI App (009 WinUI/App.xaml.cs),
+// Stand-in for the pair app's missing MauiProgram and for the start of its WinUI App (src/WinUI/App.xaml.cs),
 // because the MAUI and Windows App SDK packages they build on are not served here: a web host that reads the
 // app's command line, registers the app's services, starts it and serves its components to a browser.
 using System.Text.RegularExpressions;

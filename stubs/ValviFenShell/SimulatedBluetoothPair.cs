@@ -1,6 +1,7 @@
-// Stand-in for 001's WinRT pairing (BluetoothPair), because WinRT Bluetooth does not run here: a device pairs
-// when it is among the simulated Bluetooth devices, after BluetoothStandIn:PairingMilliseconds; otherwise, as
-// when the system finds no device for the address, the pairing fails.
+// Stand-in for the WinRT pairing of LensControlService.BluetoothPairing (BluetoothPair), because WinRT Bluetooth
+// does not run here: a device pairs when it is among the simulated Bluetooth devices, after
+// BluetoothStandIn:PairingMilliseconds; otherwise, as when the system finds no device for the address, the pairing
+// fails.
 using LensControlService.BluetoothPairing;
 using Windows.Devices.Enumeration;
 

@@ -2,7 +2,7 @@ using LensControlService.Utilities;
 
 namespace LensControlService.Events;
 
-// The bus events of firmware updates (006 DFU execution, 025 DFU availability) and of the cloud
+// The bus events of firmware updates (DFU execution, DFU availability) and of the cloud
 // policies and application settings that steer them.
 
 /// <summary> Asks to cancel a scheduled or running firmware update. </summary>
