@@ -83,12 +83,16 @@ public class DfuTests
         await using var service = await Service.StartAsync();
         service.Host.Publish(new DeviceCallConnectionStatusChanged { Source = Headset, CallStatus = DefinedCallStatus.Connected });
         service.Host.Publish(new DeviceCallConnectionStatusChanged { Source = Camera, CallStatus = DefinedCallStatus.Stopped });
+        // Answered from the same event queue as the call statuses, so they are taken in before the DFU request.
+        var allDay = new DfuAutomaticUpdateSettings { StartTime = "00:00:00", EndTime = "23:59:59", CheckInterval = "600" };
+        service.Send(allDay);
+        await service.Next<DfuAutomaticUpdateSettings>(s => s.StartTime == allDay.StartTime);
 
         service.Send(new ScheduleDfu { DeviceId = Headset, DfuType = DfuExecutionType.Explicit, FirmwareVersion = "2.2.0" });
         await Assert.ThrowsAsync<TimeoutException>(() => service.Next<DfuExecutionStatus>(seconds: 3));
 
         service.Host.Publish(new DeviceCallConnectionStatusChanged { Source = Headset, CallStatus = DefinedCallStatus.Stopped });
-        service.Send(new DfuAutomaticUpdateSettings { StartTime = "00:00:00", EndTime = "23:59:59", CheckInterval = "600" });
+        service.Send(allDay);
         Assert.Equal(DfuStatus.Executed, (await service.NextOutcome()).Status);
     }
 
