@@ -960,11 +960,11 @@ public sealed class JalreLixLibrary : IDeviceLibrary, IDeviceEnumeration, IDevic
         // was already stored. A child that arrives before its parent keeps empty parent fields.
         if (!string.IsNullOrEmpty(data.ParentBusDeviceId) && mapOfParentChildDeviceEvents.ContainsKey(data.ParentBusDeviceId))
         {
-            var temp = mapOfParentChildDeviceEvents[data.ParentBusDeviceId];
-            data.ParentVid = temp.Vid;
-            data.ParentPid = temp.Pid;
-            data.ParentSerialNumber = temp.SerialNumber;
-            data.ParentConnection = temp.Connection;
+            var parent = mapOfParentChildDeviceEvents[data.ParentBusDeviceId];
+            data.ParentVid = parent.Vid;
+            data.ParentPid = parent.Pid;
+            data.ParentSerialNumber = parent.SerialNumber;
+            data.ParentConnection = parent.Connection;
         }
     }
 
