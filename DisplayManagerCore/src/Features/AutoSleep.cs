@@ -140,7 +140,7 @@ namespace DisplayManagerCore.Features
         public override bool SetValue(dynamic newValue)
         {
             // A boolean string is taken as its bool, as the remark above says.
-            if (newValue is string && bool.TryParse((string)newValue, out bool parsedValue))
+            if (newValue is string text && bool.TryParse(text, out bool parsedValue))
             {
                 newValue = parsedValue;
             }

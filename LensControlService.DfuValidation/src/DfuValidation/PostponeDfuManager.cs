@@ -431,8 +431,7 @@ namespace LensControlService.DfuValidation
                     .ToList();
 
             var devicesIdsForDfu = devicesPostponeDataForDfu.Select(x => x.Key).ToList();
-            var d = devicesData.Where(x => devicesIdsForDfu.Contains(x.Key));
-            var devicesDataForDfu = d.Select(x => x.Value).ToList();
+            var devicesDataForDfu = devicesData.Where(x => devicesIdsForDfu.Contains(x.Key)).Select(x => x.Value).ToList();
 
             if (devicesDataForDfu.Count == 0)
             {
