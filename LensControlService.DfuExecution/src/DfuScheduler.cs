@@ -105,7 +105,7 @@ internal class DfuScheduler : IDisposable
 
         // Only one DFU per device may be pending or running; this finds it by device id, not by
         // request id.
-        var previousDfu = dfuRequestIdToDfuData.Values.FirstOrDefault(dfu => string.Equals(dfu.Request.DeviceId, dfuRequest.DeviceId, StringComparison.OrdinalIgnoreCase));
+        var previousDfu = FindDfuData(dfuRequest.DeviceId);
         if (previousDfu != null)
         {
             // A silent request never fails on a duplicate; it only carries a non-empty firmware
@@ -180,7 +180,7 @@ internal class DfuScheduler : IDisposable
 
     public void PreparingForDfuFailedStatusUpdate(string deviceId)
     {
-        var dfuExecution = dfuRequestIdToDfuData.Values.FirstOrDefault(dfu => string.Equals(dfu.Request.DeviceId, deviceId, StringComparison.OrdinalIgnoreCase));
+        var dfuExecution = FindDfuData(deviceId);
         if (dfuExecution == null)
         {
             if (logger.IsEnabled(LogLevel.Error))
@@ -228,7 +228,7 @@ internal class DfuScheduler : IDisposable
 
         // A SteelDrive device in DfuMode with no pending request for it is reported as stuck,
         // since nothing here will start an update for it.
-        if (deviceData.State == DeviceState.DfuMode && deviceData.DfuProtocol == DeviceDfuProtocol.SteelDriveDfu && !dfuRequestIdToDfuData.Values.Any(dfu => string.Equals(dfu.Request.DeviceId, deviceData.DeviceId, StringComparison.OrdinalIgnoreCase)))
+        if (deviceData.State == DeviceState.DfuMode && deviceData.DfuProtocol == DeviceDfuProtocol.SteelDriveDfu && FindDfuData(deviceData.DeviceId) == null)
         {
             subscription?.Publish(new DeviceStuckInDfu
             {
@@ -267,11 +267,18 @@ internal class DfuScheduler : IDisposable
         }
     }
 
+    /// <summary>
+    /// The pending or running request for a device, matched by device id ignoring case as
+    /// deviceIdToDeviceData matches it; null if there is none.
+    /// </summary>
+    private DfuData? FindDfuData(string deviceId) =>
+        dfuRequestIdToDfuData.Values.FirstOrDefault(dfu => string.Equals(dfu.Request.DeviceId, deviceId, StringComparison.OrdinalIgnoreCase));
+
     private void ExecuteDfu(string deviceId)
     {
         var skipStep = false;
         // Does nothing if no request for this device exists.
-        var dfuData = dfuRequestIdToDfuData.Values.FirstOrDefault(dfu => string.Equals(dfu.Request.DeviceId, deviceId, StringComparison.OrdinalIgnoreCase));
+        var dfuData = FindDfuData(deviceId);
         if (dfuData == null)
         {
             return;
