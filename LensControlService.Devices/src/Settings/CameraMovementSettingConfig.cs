@@ -10,14 +10,14 @@ internal class CameraMovementSettingConfig(string settingName, IDeviceOperations
 
     /// <summary>
     /// Visible only when the tracking mode allows it; see
-    /// CameraTrackingModeSettingConfig.IsChildSettingVisible.
+    /// CameraTrackingModeSettingConfig.IsMovementOrZoomVisible.
     /// </summary>
     public override async Task<Setting?> GetAsync(string deviceId, IAttachedDevice device)
         => await SubSettingHelper.SetVisibilityAndReturnSettingAsync(
             "Camera Tracking Mode",
             SettingName,
             async (name) => await this.deviceOperations.GetSettingAsync(device.PrimaryConnectionBusDeviceId, name, CancellationToken.None),
-            (parentSetting) => CameraTrackingModeSettingConfig.IsChildSettingVisible(parentSetting?.Value?.ToString()) && parentSetting?.Value?.ToString() != "Presenter");
+            (parentSetting) => CameraTrackingModeSettingConfig.IsMovementOrZoomVisible(parentSetting?.Value?.ToString()));
 
     // No need to override OnSettingChanged, as the parent setting handles visibility.
 }

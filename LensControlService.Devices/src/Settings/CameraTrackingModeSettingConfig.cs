@@ -135,9 +135,13 @@ internal class CameraTrackingModeSettingConfig : SettingConfigBase
 
     /// <summary>
     /// "Gallery", "People Framing", "Conversation" and "Off" hide the children; null or other modes show them.
-    /// "Presenter" hides only Camera Movement and Maximum Zoom, which check it themselves.
     /// </summary>
     public static bool IsChildSettingVisible(string? trackingModeValue) => !(trackingModeValue == "Gallery" || trackingModeValue == "People Framing" || trackingModeValue == "Conversation" || trackingModeValue == "Off");
+
+    /// <summary>
+    /// Camera Movement and Maximum Zoom are also hidden for "Presenter", as SetRelatedSettings hides them.
+    /// </summary>
+    public static bool IsMovementOrZoomVisible(string? trackingModeValue) => IsChildSettingVisible(trackingModeValue) && trackingModeValue != "Presenter";
 
     private Setting SetPossibleTrackingMode(IAttachedDevice device, Setting setting)
     {

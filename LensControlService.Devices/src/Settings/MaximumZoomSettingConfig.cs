@@ -22,7 +22,7 @@ internal class MaximumZoomSettingConfig : SettingConfigBase
 			parentSettingName: "Camera Tracking Mode",
 			childSettingName: SettingName,
 			getParentSettingFunc: async (name) => await deviceOperations.GetSettingAsync(device.PrimaryConnectionBusDeviceId, name, CancellationToken.None),
-			isChildSettingVisibleFunc: (parentSetting) => CameraTrackingModeSettingConfig.IsChildSettingVisible(parentSetting.Value?.ToString()) && parentSetting.Value?.ToString() != "Presenter"
+			isChildSettingVisibleFunc: (parentSetting) => CameraTrackingModeSettingConfig.IsMovementOrZoomVisible(parentSetting.Value?.ToString())
 		);
 	}
 }
