@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using LensControlService.CloudStandIn;
 using LensControlService.Database;
@@ -145,6 +146,26 @@ public class DfuTests
 
         service.Send(new PostponeSoftwareUpdate { Component = LensDesktop });
         await service.Next<AvailableSoftwareUpdate>(update => update.Statuses.Contains(DFUWarning.DFUPostponed));
+
+        // A policy without postpones then starts a silent update, which the update just made holds
+        // back; it still ends.
+        service.Host.Publish(new PoliciesUpdatePostponeChanged { LensDeviceId = "0000LD000001", AllowUpdatePostponeTimes = 0, UseLatest = false, Version = "1.6.0" });
+        await service.Next<SoftwareUpdateExecutionStatus>(s => s.Status == SoftwareUpdateStatus.InProgress);
+        Assert.Equal(SoftwareUpdateStatus.Error, (await service.Next<SoftwareUpdateExecutionStatus>(s => s.Status != SoftwareUpdateStatus.InProgress)).Status);
+    }
+
+    [Fact]
+    public async Task TheDesktopUiKeepsThePostponesWhenThereIsNoVersionToForce()
+    {
+        // All postpones of the app's cloud policy, which names no version, are used and over.
+        var folder = Directory.CreateTempSubdirectory("lcs-dfu").FullName;
+        File.WriteAllText(Path.Combine(folder, "PostponeLDUpdateData"), JsonSerializer.Serialize(new Dictionary<string, PostponeUpdateData>
+            { [LensDesktop] = new() { AllowedNumberOfPostpones = 2, NumberOfPostpones = 2, DateWhenPostponeFinishes = DateTime.UtcNow.AddHours(-1) } }));
+        await using var service = await Service.StartAsync(folder, flavor: ConfigurationFlavor.LensDesktop);
+
+        service.Host.Publish(new Events.ClientRegistered { Name = "Lens Desktop UI" });
+        service.Send(new AvailableSoftwareUpdate { Component = LensDesktop });
+        await Assert.ThrowsAsync<TimeoutException>(() => service.Next<AvailableSoftwareUpdate>(update => update.Statuses.Contains(DFUWarning.DFURequired), 3));
     }
 
     [Fact]
@@ -289,7 +310,8 @@ public class DfuTests
 
         public DevicesHost Host { get; private set; } = null!;
 
-        public static async Task<Service> StartAsync(string? folder = null, Action<JsonNode>? devices = null, Dictionary<string, string?>? cloud = null)
+        public static async Task<Service> StartAsync(string? folder = null, Action<JsonNode>? devices = null, Dictionary<string, string?>? cloud = null,
+            string? flavor = null)
         {
             folder ??= Directory.CreateTempSubdirectory("lcs-dfu").FullName;
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -317,6 +339,11 @@ public class DfuTests
                     .UseDfuValidation()
                     .UseLensDesktopInstallerStandIn()
                     .UseCloudPolicyStandIn();
+                if (flavor is not null)
+                {
+                    services.Configure<ServiceOptions>(options => options.ConfigurationFlavor = flavor);
+                }
+
                 if (cloud is not null)
                 {
                     // Another catalog and its files in place of the shipped ones.

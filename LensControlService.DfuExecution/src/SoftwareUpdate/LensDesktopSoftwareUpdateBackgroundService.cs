@@ -161,9 +161,10 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
         }
 
         // FirstOrDefault on an empty dictionary yields a pair with a null Value.
-        // ShouldNotExecuteUpdateRequest treats null as "do not run".
+        // ShouldNotExecuteUpdateRequest treats null as "do not run". Without a stored version (the
+        // policy asks for the latest) the update would be refused, so the postpones stay as they are.
         var postponeDataPair = ComponentIdPostponeDataPairs.FirstOrDefault();
-        if (ShouldNotExecuteUpdateRequest(postponeDataPair.Value))
+        if (ShouldNotExecuteUpdateRequest(postponeDataPair.Value) || string.IsNullOrWhiteSpace(postponeDataPair.Value.Version))
         {
             return;
         }
@@ -454,7 +455,9 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
                 }
             }
 
-            var success = await ExecuteUpdateIfNewer(componentId, targetVersion, true);
+            // The finished event is published here, as ExecuteUpdateIfNewer returns false without
+            // one when it skips the update.
+            var success = await ExecuteUpdateIfNewer(componentId, targetVersion, true, false);
             
             // A successful run marks the component processed and restarts its postpone state. This
             // prevents CheckAndExecuteSilentUpdates from repeating it.
@@ -465,6 +468,13 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
                 ComponentIdPostponeDataPairs[componentId].DateWhenPostponeFinishes = DateTime.UtcNow;
                 TrySavePostponeDFUData();
             }
+
+            subscription.Publish(new LensDesktopUpdateStatusEvent
+            {
+                UpdateInProgress = false,
+                Version = targetVersion,
+                Success = success
+            });
         }
         catch (Exception exception)
         {
