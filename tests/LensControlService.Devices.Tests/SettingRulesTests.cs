@@ -110,6 +110,11 @@ public sealed class SettingRulesTests : IAsyncLifetime
 
         Assert.True((await changed).Status);
         Assert.True((await host.ReadAsync(Camera, "Simple Password Value")).Setting.ValueBool);
+
+        // A password that is not weak clears the flag.
+        Assert.True((await host.SetAsync(Camera, "Change password", null,
+            [new() { Name = "weakPassword", Type = "bool", Value = false }, new() { Name = "Admin Password", Type = "string", Value = "Str0ng-Passw0rd" }])).Status);
+        Assert.False((await host.ReadAsync(Camera, "Simple Password Value")).Setting.ValueBool);
     }
 
     [Fact]

@@ -76,14 +76,13 @@ internal class ChangeDevicePasswordAdminSettingConfig : SettingConfigBase
 
             if (weakPassValueCompound is not null) localCopyValuesCompound.Remove(weakPassValueCompound);
 
-            // The flag is true only when a boolean weakPassword entry was present; its own value
-            // is not read.
+            // The flag takes the value of the boolean weakPassword entry, and is false without one.
             await DeviceOperations.SetSettingAsync(new DeviceSettingRequestData
             {
                 DeviceType = device.DeviceType,
                 Path = device.PrimaryConnectionBusDeviceId,
                 SettingName = "Simple Password Value",
-                SettingValue = weakPassValueCompound is not null
+                SettingValue = bool.TryParse(weakPassValueCompound?.Value?.ToString(), out var weakPassword) && weakPassword
             }, cancellationToken);
 
             // The password request is forwarded unchanged except for the weakPassword entry.
