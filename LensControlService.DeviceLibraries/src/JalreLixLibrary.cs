@@ -118,12 +118,11 @@ public sealed class JalreLixLibrary : IDeviceLibrary, IDeviceEnumeration, IDevic
             logger.LogDebug(ex, "Error logging device timing statistics during disposal");
         }
 
-        notificationsAvailable.Dispose();
         settingsMetadataCache.Dispose();
-        // The context is cleaned up last, after the managed wait handle and the metadata cache are
-        // disposed. Notifications that the native side delivers before cleanup finishes still
-        // reach OnBusNotification.
+        // Notifications that the native side delivers before cleanup finishes still reach
+        // OnBusNotification, so the wait handle that it sets is disposed only after the cleanup.
         dll.poly_cleanup_context(context);
+        notificationsAvailable.Dispose();
     }
 
     public void Initialize()
@@ -367,7 +366,17 @@ public sealed class JalreLixLibrary : IDeviceLibrary, IDeviceEnumeration, IDevic
         }
         catch (Exception ex)
         {
-            var current = await GetSettingAsync(settingRequestData.Path, settingRequestData.SettingName, cancellationToken);
+            Setting? current = null;
+            try
+            {
+                current = await GetSettingAsync(settingRequestData.Path, settingRequestData.SettingName, cancellationToken);
+            }
+            catch
+            {
+                // A read that fails too (a cancelled write, a detached device) leaves no current
+                // value, and the write's own error is thrown below.
+            }
+
             // An unsupported setting reads as null; there is no current value to report then.
             if (current is not null)
             {

@@ -1902,8 +1902,9 @@ internal sealed class AttachedDevice : IAttachedDevice, IDevice, IDisposable
 
     private void RemoveConnection(DeviceNotificationData data)
     {
+        // No key is found for a bus ID that this device does not hold, and nothing is removed.
         var key = Connections.FirstOrDefault(c => c.Value.BusDeviceId == data.BusDeviceId).Key;
-        if (Connections.TryRemove(key, out Connection? connection))
+        if (key is not null && Connections.TryRemove(key, out Connection? connection))
         {
             logger.LogDebug(
                 "[{LogDeviceId:l}] Removed {BusDeviceId} connection of {Device}",
