@@ -85,8 +85,8 @@ namespace DisplayManagerCore
 
                         meta.RangeMin = featureDef.MinValue;
                         meta.RangeMax = featureDef.MaxValue;
-                        // Int features always move in steps of 1.
-                        meta.RangeStep = 1;
+                        // Int features move in the step of their range, 1 unless one was given.
+                        meta.RangeStep = featureDef.StepValue;
                         // The default shown is the maximum, not the starting middle value.
                         meta.DefaultValue = featureDef.MaxValue;
                         break;

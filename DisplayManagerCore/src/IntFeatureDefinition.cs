@@ -12,6 +12,7 @@ public abstract class IntFeatureDefinition : FeatureDefinition
 {
     public int MaxValue { get; set; }
     public int MinValue { get; set; }
+    public int StepValue { get; set; } = 1;
 
     /* === Constructors === */
 
@@ -49,12 +50,12 @@ public abstract class IntFeatureDefinition : FeatureDefinition
 
     public bool UpdateRange(int min, int max, int step)
     {
-        // Needs min below max; equal bounds are refused. The step argument is not used.
+        // Needs min below max; equal bounds are refused. The step is kept for the clients.
         if(min >= max)
         {
             return false;
         }
-        MinValue = min; MaxValue = max;
+        MinValue = min; MaxValue = max; StepValue = step;
         // An out-of-range or non-integer value resets to the midpoint, for example 15 for 10..20.
         if ((Value == null || Value is not int) || ((int)Value < MinValue || (int)Value > MaxValue))
         {

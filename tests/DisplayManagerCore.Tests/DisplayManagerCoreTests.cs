@@ -115,6 +115,8 @@ public class DisplayManagerCoreTests
         var camera = Make(cameraPath).GetCameras()[0];
         var visible = camera.GetSettings().Where(s => s.DisplayMeta.Visible).Select(s => s.Name).ToList();
         Assert.Contains("Display Camera Zoom", visible);
+        // The camera moves its zoom in steps of 10, and the client is told so.
+        Assert.Equal(10, camera.GetSetting("Display Camera Zoom").DisplayMeta.RangeStep);
         foreach (var label in new[] { "Display Camera Background Blur", "Display Camera Auto Framing", "Display Camera HDR", "Display Camera AI Face AE" })
         {
             Assert.Equal(ai, visible.Contains(label));
