@@ -276,16 +276,16 @@ namespace ValviFen.WinUI
 
         }
         /// <summary>
-        /// May be called off the UI thread, so the animation is marshalled to the main thread.
+        /// May be called off the UI thread, so the window is unhooked and animated on the main thread.
         /// </summary>
         void CloseAppOnEvent()
         {
             deviceWatcherService.StopWatcher();
-            // Unhooked first so the corner re-pinning does not snap the window back while it
-            // slides away.
-            appWindow.Changed -= AppWindow_Changed;
             MainThread.BeginInvokeOnMainThread(() =>
             {
+                // Unhooked first, on the window's thread, so the corner re-pinning does not snap
+                // the window back while it slides away.
+                appWindow.Changed -= AppWindow_Changed;
                 // cleaning up
                 AnimateOffScreen();
             });
