@@ -455,9 +455,9 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
                 }
             }
 
-            // The finished event is published here, as ExecuteUpdateIfNewer returns false without
-            // one when it skips the update.
-            var success = await ExecuteUpdateIfNewer(componentId, targetVersion, true, false);
+            // ExecuteUpdateIfNewer publishes no update status events, so the finished one is
+            // published here, whether the update ran, was not needed or was skipped.
+            var success = await ExecuteUpdateIfNewer(componentId, targetVersion, true);
             
             // A successful run marks the component processed and restarts its postpone state. This
             // prevents CheckAndExecuteSilentUpdates from repeating it.
@@ -789,9 +789,9 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
     {
         try
         {
-            // Status events are published here instead of inside ExecuteUpdateIfNewer, which
-            // avoids sending them twice. That method catches its own errors and returns false.
-            var success = await ExecuteUpdateIfNewer(request.Component, request.TargetVersion, false, false);
+            // Update status events are published by the callers of ExecuteUpdateIfNewer, as here.
+            // That method catches its own errors and returns false.
+            var success = await ExecuteUpdateIfNewer(request.Component, request.TargetVersion);
                 
             subscription.Publish(new LensDesktopUpdateStatusEvent
             {
@@ -952,7 +952,7 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
 
                 // The blocking state is not checked before this point. ExecuteUpdateIfNewer checks
                 // the call and DFU state and returns false while either is active.
-                var success = await ExecuteUpdateIfNewer(componentId, targetVersionCopy, true, false);
+                var success = await ExecuteUpdateIfNewer(componentId, targetVersionCopy, true);
                 
                 if (success && ComponentIdPostponeDataPairs.ContainsKey(componentId))
                 {
@@ -991,7 +991,7 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
     /// the same or newer. Returns false when it was skipped or failed. Failures are logged and
     /// published, never thrown.
     /// </summary>
-    private async Task<bool> ExecuteUpdateIfNewer(string componentId, string targetVersion, bool isSilentUpdate = false, bool publishStatusEvents = true)
+    private async Task<bool> ExecuteUpdateIfNewer(string componentId, string targetVersion, bool isSilentUpdate = false)
     {
         try
         {
@@ -1065,16 +1065,6 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
             // holds back the next attempt for 15 minutes.
             StoreLastUpdateTime(DateTime.UtcNow);
             
-            if (publishStatusEvents)
-            {
-                subscription.Publish(new LensDesktopUpdateStatusEvent
-                {
-                    UpdateInProgress = true,
-                    Version = targetVersion,
-                    Success = false
-                });
-            }
-            
             if (isSilentUpdate && ComponentIdPostponeDataPairs.ContainsKey(componentId))
             {
                 // The component is marked processed before the update runs, so a restart or
@@ -1091,16 +1081,6 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
                 TimeoutInMinutesForDownload, 
                 gracefulShutdownToken);
                 
-            if (publishStatusEvents)
-            {
-                subscription.Publish(new LensDesktopUpdateStatusEvent
-                {
-                    UpdateInProgress = false,
-                    Version = targetVersion,
-                    Success = true
-                });
-            }
-            
             return true;
         }
         catch (Exception exception)
@@ -1109,16 +1089,6 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
                 componentId, targetVersion);
             
             PublishErrorStatus(componentId);
-
-            if (publishStatusEvents)
-            {
-                subscription.Publish(new LensDesktopUpdateStatusEvent
-                {
-                    UpdateInProgress = false,
-                    Version = targetVersion,
-                    Success = false
-                });
-            }
 
             return false;
         }
